@@ -356,7 +356,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                         }
                     }
 
-                    var svr = ServiceFactory.GetService<IQueryService>(context);
+                    var svr = Kingdee.BOS.Contracts.ServiceFactory.GetService<IQueryService>(context);
                     DynamicObjectCollection querySon = svr.GetDynamicObjectCollection(context, queryBuilderParemeter, null);
                     if ((querySon != null))
                     {

@@ -145,15 +145,15 @@ namespace Kingdee.K3.SCM.App.Validator
                 return;
 
             //获取库存组织对应的最大关账日期（按组织分组）
-            ICommonService commonService = ServiceFactory.GetCommonService(ctx);
+            ICommonService commonService = Kingdee.K3.SCM.Contracts.ServiceFactory.GetCommonService(ctx);
             // The same organisation list is queried once per batch with "STK" for stock close
             // dates and again with "HS" for accounting close dates, rather than once per bill.
             var orgMaxCloseDates = commonService.GetMaxCloseDateByOrgId(ctx, orgIds, "STK");
             //获取库存组织对应的启用日期（按组织分组）
-            IStartStockService startStockService = ServiceFactory.GetStartStockService(ctx);
+            IStartStockService startStockService = Kingdee.K3.SCM.Contracts.ServiceFactory.GetStartStockService(ctx);
             Dictionary<string, object> orgdates = startStockService.GetBatchStockDate(ctx, orgIds);
             //获取库存组织正在执行库存关账的关账日期（按组织分组）
-            IStockCloseService sscs = ServiceFactory.GetStockCloseService(ctx);
+            IStockCloseService sscs = Kingdee.K3.SCM.Contracts.ServiceFactory.GetStockCloseService(ctx);
             IEnumerable<KeyValuePair<long, DateTime>> orgStockCloseDates = sscs.GetOrgOperatingInfo(ctx, "STKCLOSING", orgIds);
             //货主组织最大关账日期
             IEnumerable<KeyValuePair<long, DateTime>> ownerMaxCloseDates = commonService.GetMaxCloseDateByOrgId(ctx, orgIds, "HS");

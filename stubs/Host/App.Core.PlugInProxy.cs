@@ -1,0 +1,12 @@
+// Stand-in for the host platform: only the members the project calls.
+using System;
+using System.Collections.Generic;
+using Kingdee.BOS.Orm.DataEntity;
+
+namespace Kingdee.BOS.App.Core.PlugInProxy
+{
+    public class DynamicFormModelProxy
+    {
+        public DynamicObject DataObject { get; set; }
+    }
+}

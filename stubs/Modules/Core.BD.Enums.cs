@@ -1,0 +1,11 @@
+// Stand-in for another application module: only the members the project calls.
+using System;
+using System.Collections.Generic;
+
+namespace Kingdee.K3.Core.BD.Enums
+{
+    public enum Enu_MtrlInvpty
+    {
+        InvPty1003 = 1003
+    }
+}
