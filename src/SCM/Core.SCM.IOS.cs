@@ -5,6 +5,10 @@ namespace Kingdee.K3.Core.SCM.IOS
 {
     public class SettlementConfig
     {
+        public long Id { get; set; }
+
+        public string FormId { get; set; }
+
         public List<ConfigEntity> ConfigEntityList { get; set; } = new List<ConfigEntity>();
     }
 

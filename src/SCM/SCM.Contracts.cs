@@ -4,6 +4,7 @@ using Kingdee.BOS;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.K3.Core.SCM.IOS;
 using Kingdee.K3.Core.SCM.SAL;
+using Kingdee.K3.SCM.App.Core;
 
 namespace Kingdee.K3.SCM.Contracts
 {
@@ -39,10 +40,15 @@ namespace Kingdee.K3.SCM.Contracts
     {
         public static Dictionary<Type, Type> _mapServer;
 
+        // The host's container creates each service from this map (interface -> implementation).
         public static void RegisterService()
         {
-            // Registration with the host container follows once the container can take the map.
-            _mapServer = new Dictionary<Type, Type>();
+            Dictionary<Type, Type> map = new Dictionary<Type, Type>();
+            map[typeof(ICommonService)] = typeof(CommonService);
+            map[typeof(IOverOrgAccountService)] = typeof(OverOrgAccountService);
+            map[typeof(IStockCloseService)] = typeof(StockCloseService);
+            map[typeof(IStartStockService)] = typeof(StartStockService);
+            _mapServer = map;
         }
 
         public static T GetService<T>(Context ctx)

@@ -8,7 +8,7 @@ namespace Kingdee.BOS.App
     {
         public static T GetService<T>()
         {
-            throw new NotImplementedException();
+            return StandIn.Services.Get<T>();
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Kingdee.BOS
         public object Value { get; set; }
     }
 
-    public class ServicesContainer
+    public partial class ServicesContainer
     {
         public T GetService<T>(string serviceName, string extension)
         {
@@ -111,6 +111,7 @@ namespace Kingdee.BOS
         public static readonly DateTime MinSystemDateTime = new DateTime(1900, 1, 1);
     }
 
+    // A localized text; a name given for one locale answers every locale that has none of its own.
     public class LocaleValue
     {
         private readonly Dictionary<int, string> _values = new Dictionary<int, string>();
@@ -125,7 +126,7 @@ namespace Kingdee.BOS
             get
             {
                 string value;
-                return _values.TryGetValue(lcid, out value) ? value : null;
+                return _values.TryGetValue(lcid, out value) ? value : this.ToString();
             }
             set { _values[lcid] = value; }
         }

@@ -68,21 +68,22 @@ namespace Kingdee.BOS.Contracts
         Dictionary<long, Dictionary<long, string>> GetAuxPropIdInAllOrgs(Context ctx);
     }
 
+    // Resolves through the same registry as ServicesContainer (StandIn.Services).
     public static class ServiceFactory
     {
         public static T GetService<T>(Context ctx)
         {
-            throw new NotImplementedException();
+            return StandIn.Services.Get<T>();
         }
 
         public static IMetaDataService GetMetaDataService(Context ctx)
         {
-            throw new NotImplementedException();
+            return StandIn.Services.Get<IMetaDataService>();
         }
 
         public static IFlexService GetFlexService(Context ctx)
         {
-            throw new NotImplementedException();
+            return StandIn.Services.Get<IFlexService>();
         }
     }
 }

@@ -29,6 +29,11 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
         public DynamicProperty DynamicProperty { get; set; }
 
         public DynamicObjectType DynamicObjectType { get; set; }
+
+        internal Entity Clone()
+        {
+            return (Entity)this.MemberwiseClone();
+        }
     }
 
     public static class EntityType

@@ -27,9 +27,17 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
 
         public object DefaultValue { get; set; }
 
+        // The type of the field's own value (not used for reference fields).
+        internal Type ValueType { get; set; }
+
         public object GetFieldValue(DynamicObject dataObject)
         {
             return dataObject[this.PropertyName];
+        }
+
+        internal Field Clone()
+        {
+            return (Field)this.MemberwiseClone();
         }
     }
 
@@ -66,9 +74,12 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
 
         public Field NumberProperty { get; set; }
 
+        // key is a field key of the referenced form (or a property name of the referenced object).
         public object GetRefPropertyValue(DynamicObject refObject, string key)
         {
-            throw new NotImplementedException();
+            FormMetadata refForm = this.LookUpObject == null ? null : StandIn.FormFiles.Load(this.LookUpObject.FormId);
+            Field refField = refForm == null ? null : refForm.BusinessInfo.GetField(key);
+            return refObject[refField == null ? key : refField.PropertyName];
         }
     }
 

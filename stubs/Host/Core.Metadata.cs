@@ -59,12 +59,14 @@ namespace Kingdee.BOS.Core.Metadata
 
         public BusinessInfo GetSubBusinessInfo(List<string> fieldKeys)
         {
-            throw new NotImplementedException();
+            return StandIn.FormFiles.GetSubBusinessInfo(this, fieldKeys);
         }
 
+        // The head entity's type: the type of a whole bill.
         public DynamicObjectType GetDynamicObjectType()
         {
-            throw new NotImplementedException();
+            Entity head = this.Entrys.OfType<HeadEntity>().FirstOrDefault() ?? this.Entrys.FirstOrDefault();
+            return head == null ? null : head.DynamicObjectType;
         }
     }
 
