@@ -63,10 +63,11 @@ namespace Enterprise.Example
             BusinessInfo info = LoadForm(Required(root, "FormId"));
             DynamicObject[] bills = Items(Property(root, "Bills")).Select(b => BillReader.Read(ctx, info, b)).ToArray();
             List<ValidationErrorInfo> errors;
+            OperateOption option = CreateOption(Property(root, "Option"));
             try
             {
                 errors = ValidationHost.Run(ctx, info, bills, Required(root, "PlugIn"), Values(Property(root, "Properties")),
-                    Text(root, "OperationNumber"), CreateOption(Property(root, "Option")));
+                    Text(root, "OperationNumber"), option);
             }
             catch (KDInteractionException ex)
             {
@@ -80,6 +81,14 @@ namespace Enterprise.Example
             foreach (ValidationErrorInfo error in errors)
             {
                 output.WriteLine("{0} {1} bill {2} row {3}: {4}", error.Code, error.Level, error.PkValue, error.RowIndex, error.Message);
+            }
+            // An error code that the option now carries as an interaction flag: the host asks the user about it.
+            foreach (string code in errors.Select(e => e.Code).Where(c => !string.IsNullOrEmpty(c)).Distinct())
+            {
+                if (option.HasInteractionFlag(code))
+                {
+                    output.WriteLine("interaction flag: {0}", code);
+                }
             }
             return 0;
         }

@@ -44,7 +44,7 @@ namespace Kingdee.BOS
     {
         public T GetService<T>(string serviceName, string extension)
         {
-            throw new NotImplementedException();
+            return StandIn.Services.Get<T>();
         }
     }
 

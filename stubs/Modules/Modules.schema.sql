@@ -1,5 +1,5 @@
 -- Stand-in for the other modules: their tables that belong to no form, read by the given SQL or the
--- module stand-ins read, in their plainest form. Flags are 1 or 0 (as text).
+-- module stand-ins, in their plainest form. Flags are 1 or 0 (as text).
 
 -- Basic data: the freeze limits of customer FCUSTID (the kinds of bill it is frozen for, as text).
 CREATE TABLE IF NOT EXISTS T_BD_CUSTOMEREXT (FCUSTID INTEGER, FFREEZELIMIT TEXT);

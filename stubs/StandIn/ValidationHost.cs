@@ -11,6 +11,7 @@ using Kingdee.BOS;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.EntityElement;
+using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
@@ -38,9 +39,9 @@ namespace StandIn
             }
             option = option ?? OperateOption.Create();
             AbstractValidator validator = (AbstractValidator)Activator.CreateInstance(type);
-            SetProperties(validator, properties);
-            // The operation's option goes to a validator that takes one and was given none.
-            PropertyInfo optionProperty = type.GetProperty("Option", BindingFlags.Public | BindingFlags.Instance);
+            SetProperties(validator, properties, info);
+            // The operation's option goes to a validator that takes one and was given none (some name it "option").
+            PropertyInfo optionProperty = type.GetProperty("Option", BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
             if (optionProperty != null && optionProperty.PropertyType == typeof(OperateOption) && optionProperty.CanWrite
                 && optionProperty.GetValue(validator) == null)
             {
@@ -91,7 +92,9 @@ namespace StandIn
         }
 
         // Sets public properties by name (exact case first), converting JSON values to the property types.
-        public static void SetProperties(object target, IEnumerable<KeyValuePair<string, object>> values)
+        // With the form's info, a Field is given by its key, a dictionary of Fields as {"name": "key", ...},
+        // a BusinessInfo by its form id.
+        public static void SetProperties(object target, IEnumerable<KeyValuePair<string, object>> values, BusinessInfo info = null)
         {
             if (values == null)
             {
@@ -106,8 +109,50 @@ namespace StandIn
                 {
                     throw new InvalidDataException(target.GetType().FullName + " has no public settable property " + pair.Key + ".");
                 }
-                property.SetValue(target, ToType(pair.Value, property.PropertyType));
+                bool metadata = info != null && pair.Value is JsonElement && TakesMetadata(property.PropertyType);
+                property.SetValue(target, metadata ? MetadataFromJson((JsonElement)pair.Value, property.PropertyType, info) : ToType(pair.Value, property.PropertyType));
             }
+        }
+
+        private static bool TakesMetadata(Type type)
+        {
+            return typeof(Field).IsAssignableFrom(type) || type == typeof(BusinessInfo)
+                || type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Dictionary<,>)
+                    && type.GetGenericArguments()[0] == typeof(string) && typeof(Field).IsAssignableFrom(type.GetGenericArguments()[1]);
+        }
+
+        private static object MetadataFromJson(JsonElement json, Type type, BusinessInfo info)
+        {
+            if (json.ValueKind == JsonValueKind.Null)
+            {
+                return null;
+            }
+            if (type == typeof(BusinessInfo))
+            {
+                // A form given by its id.
+                FormMetadata metadata = FormFiles.Load(json.GetString());
+                if (metadata == null)
+                {
+                    throw new InvalidDataException("No form file " + json.GetString() + ".json in " + FormFiles.Folder + ".");
+                }
+                return metadata.BusinessInfo;
+            }
+            if (typeof(Field).IsAssignableFrom(type))
+            {
+                string key = json.ValueKind == JsonValueKind.String ? json.GetString() : json.GetRawText();
+                Field field = info.GetField(key);
+                if (field == null || !type.IsInstanceOfType(field))
+                {
+                    throw new InvalidDataException("Form " + info.GetForm().Id + " has no field " + key + " of type " + type.Name + ".");
+                }
+                return field;
+            }
+            System.Collections.IDictionary dictionary = (System.Collections.IDictionary)Activator.CreateInstance(type);
+            foreach (JsonProperty item in json.EnumerateObject())
+            {
+                dictionary[item.Name] = MetadataFromJson(item.Value, type.GetGenericArguments()[1], info);
+            }
+            return dictionary;
         }
 
         public static object ToType(object value, Type type)

@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using Enterprise.Example;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    public class IOSCustomerSuppilerValidatorTests
+    {
+        [Fact]
+        public void OneWarningNamesTheOrganizationsWithoutACustomerOrSupplier()
+        {
+            StringWriter output = new StringWriter();
+
+            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "IOSCustomerSuppilerValidator", "IOSCustomerSuppilerValidator.json"), output);
+
+            Assert.Equal(0, exitCode);
+            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new[]
+            {
+                "IOSCustomerSuppilerValidator001 Warning bill 1001 row 0: 【Org C】组织下找不到对应组织是【Org A】的任何客户资料（未设置或未分配），如果不正确设置相关基础资料继续保存，后续组织间结算创建结算清单时将不会成功。",
+                "【Org A】组织下找不到对应组织是【Org C】的任何供应商资料（未设置或未分配），如果不正确设置相关基础资料继续保存，后续组织间结算创建结算清单时将不会成功。",
+                "interaction flag: IOSCustomerSuppilerValidator001"
+            }, lines);
+        }
+
+        [Fact]
+        public void SharedCustomersGiveTheOverallMessageOnlyWhenNoneIsFound()
+        {
+            StringWriter output = new StringWriter();
+
+            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "IOSCustomerSuppilerValidator", "IOSCustomerSuppilerValidatorShared.json"), output);
+
+            Assert.Equal(0, exitCode);
+            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new[]
+            {
+                "IOSCustomerSuppilerValidator001 Warning bill 1002 row 0: 找不到对应组织是【Org A】的任何客户资料，如果不正确设置相关基础资料继续保存，后续组织间结算创建结算清单时将不会成功。",
+                "interaction flag: IOSCustomerSuppilerValidator001"
+            }, lines);
+        }
+    }
+}

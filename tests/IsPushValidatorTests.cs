@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using Enterprise.Example;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    public class IsPushValidatorTests
+    {
+        [Fact]
+        public void BillsWithDownstreamLinksOutsideTheSettlementFormsHaveAnError()
+        {
+            StringWriter output = new StringWriter();
+
+            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "IsPushValidator", "IsPushValidator.json"), output);
+
+            Assert.Equal(0, exitCode);
+            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new[]
+            {
+                "SCMValid011 Error bill 1103 row 0: 该单据已经下推了其他单据！",
+                "SCMValid011 Error bill 1101 row 0: 该单据已经下推了其他单据！"
+            }, lines);
+        }
+
+        [Fact]
+        public void APurchaseReturnThatASalesReturnLinksToHasAnError()
+        {
+            StringWriter output = new StringWriter();
+
+            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "IsPushValidator", "IsPushValidatorMrb.json"), output);
+
+            Assert.Equal(0, exitCode);
+            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new[]
+            {
+                "SCMValid011 Error bill 1201 row 0: 单据编号为【CGTL201】的订单已有下游关联的单据，不允许反审核！"
+            }, lines);
+        }
+    }
+}

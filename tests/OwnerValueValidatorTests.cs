@@ -1,0 +1,27 @@
+using System;
+using System.IO;
+using Enterprise.Example;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    public class OwnerValueValidatorTests
+    {
+        [Fact]
+        public void SeveralOwnersOrAnotherOwnerOrAnotherOwnerTypeOnTheLinesAreErrors()
+        {
+            StringWriter output = new StringWriter();
+
+            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "OwnerValueValidator", "OwnerValueValidator.json"), output);
+
+            Assert.Equal(0, exitCode);
+            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new[]
+            {
+                "StockOwner001 Error bill 1001 row 0: 货主类型=业务组织时，表头和表体的货主需要相同，否则不允许保存。",
+                "StockOwner001 Error bill 1002 row 0: 货主类型=业务组织时，表头和表体的货主需要相同，否则不允许保存。",
+                "StockOwner002 Error bill 1003 row 0: 第2行的货主类型“供应商”与表头的货主类型“业务组织”不一致，保存不成功。"
+            }, lines);
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using System.IO;
+using Enterprise.Example;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    public class SecQtyValidatorTests
+    {
+        [Fact]
+        public void TheLineWithASecondaryUnitAndZeroSecondaryQtyIsListedInTheInteraction()
+        {
+            StringWriter output = new StringWriter();
+
+            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "SecQtyValidator", "SecQtyValidator.json"), output);
+
+            Assert.Equal(0, exitCode);
+            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new[]
+            {
+                "interaction: Kingdee.K3.SCM.App.Validator.SecQtyValidator;Kingdee.K3.SCM.App.Validator: Other issue部分分录辅助单位数量为0。",
+                "interaction: Kingdee.K3.SCM.App.Validator.SecQtyValidator;Kingdee.K3.SCM.App.Validator: 单据QTCK001第2行分录，物料[M22]Nut的Secondary qty为0。"
+            }, lines);
+        }
+    }
+}
