@@ -7,6 +7,8 @@ namespace Kingdee.BOS.App.Core.PlugInProxy
 {
     public class DynamicFormModelProxy
     {
+        public Kingdee.BOS.Core.Metadata.BusinessInfo BusinessInfo { get; set; }
+
         public DynamicObject DataObject { get; set; }
     }
 }

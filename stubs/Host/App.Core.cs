@@ -13,7 +13,7 @@ namespace Kingdee.BOS.App.Core
     {
         public static DynamicFormModelProxy CreateModelProxy(Context ctx, BusinessInfo businessInfo, DynamicObject dataObject)
         {
-            throw new NotImplementedException();
+            return new DynamicFormModelProxy { BusinessInfo = businessInfo, DataObject = dataObject };
         }
 
         public static DynamicObject GetHeadDataObject(DynamicObject dataObject)
@@ -29,9 +29,10 @@ namespace Kingdee.BOS.App.Core
 
     public class FunctionService
     {
+        // The stand-in's expressions use only System.Data's own functions, so the library is empty.
         public FunctionManage GetFunctionLib(Context ctx)
         {
-            throw new NotImplementedException();
+            return new FunctionManage();
         }
     }
 }

@@ -38,7 +38,7 @@ namespace StandIn
                 throw new InvalidDataException("No validator class " + validatorClass + " among the loaded assemblies.");
             }
             option = option ?? OperateOption.Create();
-            AbstractValidator validator = (AbstractValidator)Activator.CreateInstance(type);
+            AbstractValidator validator = (AbstractValidator)Create(type, ref properties, info);
             SetProperties(validator, properties, info);
             // The operation's option goes to a validator that takes one and was given none (some name it "option").
             PropertyInfo optionProperty = type.GetProperty("Option", BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
@@ -60,6 +60,36 @@ namespace StandIn
             validator.Initialize(rows, validateContext, ctx);
             validator.Validate(rows, validateContext, ctx);
             return validateContext.Error();
+        }
+
+        // A class without a parameterless constructor is built, as its caller does, with the constructor whose
+        // parameters are all named among the properties (ignoring case); those properties are then taken out.
+        private static object Create(Type type, ref IDictionary<string, object> properties, BusinessInfo info)
+        {
+            if (type.GetConstructor(Type.EmptyTypes) != null)
+            {
+                return Activator.CreateInstance(type);
+            }
+            IDictionary<string, object> values = properties ?? new Dictionary<string, object>();
+            ConstructorInfo constructor = type.GetConstructors()
+                .Where(c => c.GetParameters().All(p => values.Keys.Any(k => string.Equals(k, p.Name, StringComparison.OrdinalIgnoreCase))))
+                .OrderByDescending(c => c.GetParameters().Length).FirstOrDefault();
+            if (constructor == null)
+            {
+                throw new InvalidDataException(type.FullName + " has no constructor whose parameters are all among the properties.");
+            }
+            Dictionary<string, object> rest = new Dictionary<string, object>(values);
+            List<object> arguments = new List<object>();
+            foreach (ParameterInfo parameter in constructor.GetParameters())
+            {
+                string key = values.Keys.First(k => string.Equals(k, parameter.Name, StringComparison.OrdinalIgnoreCase));
+                object value = values[key];
+                bool metadata = info != null && value is JsonElement && TakesMetadata(parameter.ParameterType);
+                arguments.Add(metadata ? MetadataFromJson((JsonElement)value, parameter.ParameterType, info) : ToType(value, parameter.ParameterType));
+                rest.Remove(key);
+            }
+            properties = rest;
+            return constructor.Invoke(arguments.ToArray());
         }
 
         // A class by full name; the assemblies beside the program are loaded when none loaded has it.
@@ -105,6 +135,15 @@ namespace StandIn
             {
                 PropertyInfo property = all.FirstOrDefault(p => p.Name == pair.Key)
                     ?? all.FirstOrDefault(p => string.Equals(p.Name, pair.Key, StringComparison.OrdinalIgnoreCase));
+                // Some plug-ins take their settings in public fields.
+                FieldInfo member = property != null ? null : target.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)
+                    .OrderBy(f => f.Name == pair.Key ? 0 : 1).FirstOrDefault(f => string.Equals(f.Name, pair.Key, StringComparison.OrdinalIgnoreCase));
+                if (member != null && !member.IsInitOnly)
+                {
+                    bool metadataField = info != null && pair.Value is JsonElement && TakesMetadata(member.FieldType);
+                    member.SetValue(target, metadataField ? MetadataFromJson((JsonElement)pair.Value, member.FieldType, info) : ToType(pair.Value, member.FieldType));
+                    continue;
+                }
                 if (property == null || property.SetMethod == null || !property.SetMethod.IsPublic)
                 {
                     throw new InvalidDataException(target.GetType().FullName + " has no public settable property " + pair.Key + ".");
