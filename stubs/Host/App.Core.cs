@@ -27,7 +27,7 @@ namespace Kingdee.BOS.App.Core
         }
     }
 
-    public class FunctionService
+    public class FunctionService : Kingdee.BOS.Contracts.IFunctionService
     {
         // The stand-in's expressions use only System.Data's own functions, so the library is empty.
         public FunctionManage GetFunctionLib(Context ctx)

@@ -51,7 +51,27 @@ namespace Kingdee.BOS.Orm.DataEntity
                 {
                     rows.Parent = this;
                 }
-                _values[property.Name] = value;
+                _values[property.Name] = Typed(property, value);
+            }
+        }
+
+        // A number (or numeric text) set on a numeric property takes the property's type, so an int 0
+        // set on a long id reads back as 0L; what does not convert is kept as given.
+        private static object Typed(DynamicProperty property, object value)
+        {
+            Type target = property.PropertyType == null ? null : Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            if (value == null || target == null || target.IsInstanceOfType(value) || !(target.IsPrimitive || target == typeof(decimal))
+                || target == typeof(bool) || target == typeof(char) || !(value is IConvertible))
+            {
+                return value;
+            }
+            try
+            {
+                return Convert.ChangeType(value, target, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException)
+            {
+                return value;
             }
         }
 

@@ -21,7 +21,8 @@ namespace StandIn
             { typeof(IViewService), typeof(ViewService) },
             { typeof(IQueryService), typeof(QueryService) },
             { typeof(IDBService), typeof(DBService) },
-            { typeof(IMetaDataService), typeof(MetaDataService) }
+            { typeof(IMetaDataService), typeof(MetaDataService) },
+            { typeof(IFunctionService), typeof(Kingdee.BOS.App.Core.FunctionService) }
         });
 
         private static readonly ConcurrentDictionary<Type, Lazy<object>> Instances = new ConcurrentDictionary<Type, Lazy<object>>();
