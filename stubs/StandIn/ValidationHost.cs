@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Kingdee.BOS;
 using Kingdee.BOS.Core;
+using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
@@ -28,25 +29,43 @@ namespace StandIn
         };
 
         // Parses the bills into rows, creates the validator by class name, sets its properties, then
-        // Initialize and Validate on the rows of its EntityKey. A KDInteractionException goes to the caller.
+        // Initialize and Validate on the rows of its EntityKey (a plain check class: its Validate on the bills,
+        // returning the errors of the operation result). A KDInteractionException goes to the caller.
         public static List<ValidationErrorInfo> Run(Context ctx, BusinessInfo info, DynamicObject[] bills, string validatorClass,
             IDictionary<string, object> properties, string operationNumber, OperateOption option)
         {
             Type type = FindType(validatorClass);
-            if (type == null || !typeof(AbstractValidator).IsAssignableFrom(type) || type.IsAbstract)
+            // A check that an operation calls itself: Validate(Context, BusinessInfo, DynamicObject[], IOperationResult).
+            MethodInfo check = type == null || typeof(AbstractValidator).IsAssignableFrom(type) ? null
+                : type.GetMethod("Validate", new[] { typeof(Context), typeof(BusinessInfo), typeof(DynamicObject[]), typeof(IOperationResult) });
+            if (type == null || type.IsAbstract || check == null && !typeof(AbstractValidator).IsAssignableFrom(type))
             {
                 throw new InvalidDataException("No validator class " + validatorClass + " among the loaded assemblies.");
             }
             option = option ?? OperateOption.Create();
-            AbstractValidator validator = (AbstractValidator)Create(type, ref properties, info);
-            SetProperties(validator, properties, info);
+            object instance = Create(type, ref properties, info);
+            SetProperties(instance, properties, info);
             // The operation's option goes to a validator that takes one and was given none (some name it "option").
             PropertyInfo optionProperty = type.GetProperty("Option", BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
             if (optionProperty != null && optionProperty.PropertyType == typeof(OperateOption) && optionProperty.CanWrite
-                && optionProperty.GetValue(validator) == null)
+                && optionProperty.GetValue(instance) == null)
             {
-                optionProperty.SetValue(validator, option);
+                optionProperty.SetValue(instance, option);
             }
+            if (check != null)
+            {
+                OperationResult result = new OperationResult();
+                try
+                {
+                    check.Invoke(instance, new object[] { ctx, info, bills, result });
+                }
+                catch (TargetInvocationException ex)
+                {
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                }
+                return result.ValidationErrors;
+            }
+            AbstractValidator validator = (AbstractValidator)instance;
             if (string.IsNullOrEmpty(validator.EntityKey))
             {
                 HeadEntity head = info.Entrys.OfType<HeadEntity>().FirstOrDefault();
@@ -60,6 +79,11 @@ namespace StandIn
             validator.Initialize(rows, validateContext, ctx);
             validator.Validate(rows, validateContext, ctx);
             return validateContext.Error();
+        }
+
+        private class OperationResult : IOperationResult
+        {
+            public List<ValidationErrorInfo> ValidationErrors { get; } = new List<ValidationErrorInfo>();
         }
 
         // A class without a parameterless constructor is built, as its caller does, with the constructor whose

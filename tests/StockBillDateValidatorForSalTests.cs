@@ -1,0 +1,42 @@
+using System;
+using System.Globalization;
+using System.IO;
+using Enterprise.Example;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    public class StockBillDateValidatorForSalTests
+    {
+        [Fact]
+        public void EachDateRuleGivesItsCodeAndALaterDateNone()
+        {
+            StringWriter output = new StringWriter();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            int exitCode;
+            try
+            {
+                // The validator formats dates with ToShortDateString and string.Format.
+                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+                exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "StockBillDateValidatorForSal", "StockBillDateValidatorForSal.json"), output);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            Assert.Equal(0, exitCode);
+            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            // OS002 is later than every date; OS006 and OS007 are stored audited bills whose date was changed on save.
+            Assert.Equal(new[]
+            {
+                "StockBillDateValidatorForSal003 SuccessStopOp bill 901 row 0: 单据OS001日期03/31/2024必须大于表体第 2 行货主组织在核算系统最后关账日期03/31/2024",
+                "StockBillDateValidatorForSal000 SuccessStopOp bill 903 row 0: 库存组织还未设置启用日期",
+                "StockBillDateValidatorForSal001 SuccessStopOp bill 904 row 0: 单据OS004日期04/30/2024必须大于或等于库存组织启用日期05/01/2024",
+                "StockBillDateValidatorForSal002 SuccessStopOp bill 905 row 0: 单据OS005日期01/31/2024必须大于库存组织最后关账日期01/31/2024",
+                "StockBillDateValidatorForSal004 SuccessStopOp bill 906 row 0: 单据OS006表体第1行货主组织在核算系统最后关账日期为03/31/2024，不允许修改此日期及以前单据的日期！",
+                "StockBillTemplate002 SuccessStopOp bill 907 row 0: 单据OS007库存组织最后关账日期为01/31/2024 00:00:00，不允许修改此日期及以前单据的日期！"
+            }, lines);
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Globalization;
+using System.IO;
+using Enterprise.Example;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    public class StockHSBillDateValidatorTests
+    {
+        [Fact]
+        public void ADateOnOrBeforeTheAccountingCloseOfTheSettlementOrOwnerOrganizationHasAnError()
+        {
+            StringWriter output = new StringWriter();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            int exitCode;
+            try
+            {
+                // The validator formats dates with ToShortDateString.
+                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+                exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "StockHSBillDateValidator", "StockHSBillDateValidator.json"), output);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            Assert.Equal(0, exitCode);
+            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            // IN001 fails the settlement organization's close only, IN002 both; IN003 is later; IN004's settlement
+            // organization has only a stock close and its owner is no organization.
+            Assert.Equal(new[]
+            {
+                "StockBillTemplate002 SysError bill 901 row 0: 单据IN001日期03/31/2024必须大于货主组织在核算系统最后关账日期03/31/2024",
+                "StockBillTemplate002 SysError bill 902 row 0: 单据IN002日期02/29/2024必须大于货主组织在核算系统最后关账日期03/31/2024",
+                "StockBillTemplate002 SysError bill 902 row 0: 单据IN002日期02/29/2024必须大于货主组织在核算系统最后关账日期02/29/2024"
+            }, lines);
+        }
+    }
+}
