@@ -11,22 +11,7 @@ namespace Enterprise.Tests
         [Fact]
         public void ADateOutsideTheRangeOfEitherControllingOrganizationOrAMissingDateHasAnError()
         {
-            StringWriter output = new StringWriter();
-            CultureInfo culture = CultureInfo.CurrentCulture;
-            int exitCode;
-            try
-            {
-                // The validator formats dates with ToShortDateString.
-                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-                exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "StockBillDateRangeValidatorForMultOrg", "StockBillDateRangeValidatorForMultOrg.json"), output);
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
-            }
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = DateScenario.Run("StockBillDateRangeValidatorForMultOrg");
             // Both organizations of TD001-TD003 control dates (the tighter limits win: 2 days after, 3 before); TD004's
             // organizations control none; TD007 and TD008 take the limits of their one controlling organization.
             Assert.Equal(new[]

@@ -11,22 +11,7 @@ namespace Enterprise.Tests
         [Fact]
         public void EachDateRuleGivesItsCodeAndALaterDateNone()
         {
-            StringWriter output = new StringWriter();
-            CultureInfo culture = CultureInfo.CurrentCulture;
-            int exitCode;
-            try
-            {
-                // The validator formats dates with ToShortDateString and string.Format.
-                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-                exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "StockBillDateValidatorForSal", "StockBillDateValidatorForSal.json"), output);
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
-            }
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = DateScenario.Run("StockBillDateValidatorForSal");
             // OS002 is later than every date; OS006 and OS007 are stored audited bills whose date was changed on save.
             Assert.Equal(new[]
             {

@@ -11,22 +11,7 @@ namespace Enterprise.Tests
         [Fact]
         public void ADateOnOrBeforeTheLatestCloseOrWithoutAStartDateHasAnError()
         {
-            StringWriter output = new StringWriter();
-            CultureInfo culture = CultureInfo.CurrentCulture;
-            int exitCode;
-            try
-            {
-                // The validator formats dates with ToShortDateString.
-                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-                exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "StockBillDateValidator", "StockBillDateValidator.json"), output);
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
-            }
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = DateScenario.Run("StockBillDateValidator");
             // MD001: the owner's accounting close (03-31) is the latest; MD003: the owner is no organization, so the
             // close under way (03-15) is; MD002 and MD004 are later; organization 3 of MD005 has no start date;
             // MD006 is before its start date (allowed on it), MD007 on its stock close.

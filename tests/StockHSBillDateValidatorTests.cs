@@ -11,22 +11,7 @@ namespace Enterprise.Tests
         [Fact]
         public void ADateOnOrBeforeTheAccountingCloseOfTheSettlementOrOwnerOrganizationHasAnError()
         {
-            StringWriter output = new StringWriter();
-            CultureInfo culture = CultureInfo.CurrentCulture;
-            int exitCode;
-            try
-            {
-                // The validator formats dates with ToShortDateString.
-                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-                exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "StockHSBillDateValidator", "StockHSBillDateValidator.json"), output);
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
-            }
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = DateScenario.Run("StockHSBillDateValidator");
             // IN001 fails the settlement organization's close only, IN002 both; IN003 is later; IN004's settlement
             // organization has only a stock close and its owner is no organization.
             Assert.Equal(new[]

@@ -2,3 +2,29 @@ using Xunit;
 
 // The stand-in's form-file folder is one setting for the process, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Enterprise.Tests
+{
+    internal static class DateScenario
+    {
+        // Runs a scenario under tests/data with the invariant culture, since the date validators format
+        // dates with ToShortDateString, and returns its output lines.
+        public static string[] Run(string name)
+        {
+            System.IO.StringWriter output = new System.IO.StringWriter();
+            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+            int exitCode;
+            try
+            {
+                System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+                exitCode = Enterprise.Example.Scenario.Run(System.IO.Path.Combine(System.AppContext.BaseDirectory, "data", name, name + ".json"), output);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal(0, exitCode);
+            return output.ToString().Split(new[] { System.Environment.NewLine }, System.StringSplitOptions.RemoveEmptyEntries);
+        }
+    }
+}
