@@ -1,7 +1,3 @@
-using System;
-using System.Globalization;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
