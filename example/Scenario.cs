@@ -18,7 +18,7 @@ namespace Enterprise.Example
     // A scenario file names the context, the form files, the SQL that fills the database, the plug-in
     // with its properties, the form, the operation and the bills; Run does the host's part and prints
     // what came back.
-    public static class Scenario
+    public static partial class Scenario
     {
         // The form files' folder is one setting for the process, so scenarios run one at a time.
         private static readonly object Sync = new object();
@@ -48,6 +48,18 @@ namespace Enterprise.Example
                         {
                             return RunValidator(ctx, root, output);
                         }
+                        else if (string.Equals(kind, "Conversion", StringComparison.OrdinalIgnoreCase))
+                        {
+                            return RunConversion(ctx, root, output);
+                        }
+                        else if (string.Equals(kind, "Operation", StringComparison.OrdinalIgnoreCase))
+                        {
+                            return RunOperation(ctx, root, output);
+                        }
+                        else if (string.Equals(kind, "Warning", StringComparison.OrdinalIgnoreCase))
+                        {
+                            return RunWarning(ctx, root, output);
+                        }
                         throw new InvalidDataException("Unknown scenario Kind " + kind + ".");
                     }
                     finally
@@ -72,6 +84,15 @@ namespace Enterprise.Example
             catch (KDInteractionException ex)
             {
                 WriteInteraction(output, ex);
+                return 0;
+            }
+            catch (KDException ex)
+            {
+                // The host shows the message to the user: "exception: <line>" for each of its lines.
+                foreach (string line in ex.Message.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    output.WriteLine("exception: {0}", line);
+                }
                 return 0;
             }
             if (errors.Count == 0)

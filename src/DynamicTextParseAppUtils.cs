@@ -625,8 +625,9 @@ namespace Kingdee.K3.SCM.App
             }
             StringBuilder sbRunTimeDynamicText = new StringBuilder(1024);
             string[] splitKeys = dynamicText.Split(new char[] { '{' });
-            foreach (string s in splitKeys)
+            for (int n = 0; n < splitKeys.Length; n++)
             {
+                string s = splitKeys[n];
                 var i = s.IndexOf('}');
                 if (i >= 0)
                 {
@@ -643,6 +644,11 @@ namespace Kingdee.K3.SCM.App
                         sbRunTimeDynamicText.Append(suffix);
                         continue;
                     }
+                }
+                // Every piece after the first followed an opening brace, which the split took away.
+                if (n > 0)
+                {
+                    sbRunTimeDynamicText.Append("{");
                 }
                 sbRunTimeDynamicText.Append(s);
             }

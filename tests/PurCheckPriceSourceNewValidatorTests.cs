@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Enterprise.Example;
-using Kingdee.BOS;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -13,25 +12,33 @@ namespace Enterprise.Tests
             return Path.Combine(AppContext.BaseDirectory, "data", "PurCheckPriceSourceNewValidator", file);
         }
 
+        private static string[] Run(string file)
+        {
+            StringWriter output = new StringWriter();
+            Assert.Equal(0, Enterprise.Example.Scenario.Run(Scenario(file), output));
+            return output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
         [Fact]
         public void LinesWithoutPriceListThatAForcingRuleMatchesRaiseTheInteraction()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Enterprise.Example.Scenario.Run(Scenario("PurCheckPriceSourceNewValidator.json"), output);
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-            Assert.Equal(new[] { "interaction: Kingdee.K3.SCM.App.Validator.PurCheckPriceSourceNewValidator_PUR_PurchaseOrder: 单据不符合采购价格来源检查策略的控制要求！" }, lines);
+            Assert.Equal(new[] { "interaction: Kingdee.K3.SCM.App.Validator.PurCheckPriceSourceNewValidator_PUR_PurchaseOrder: 单据不符合采购价格来源检查策略的控制要求！" },
+                Run("PurCheckPriceSourceNewValidator.json"));
         }
 
         [Fact]
         public void WithRewriteAForcingFindingStopsWithEachFlaggedLine()
         {
             // Line 1 of PO001 (its organization's FORTHFROMPRICRLIST rule) and line 1 of PO003 (the default rule of organization 0).
-            KDException ex = Assert.Throws<KDException>(() => Enterprise.Example.Scenario.Run(Scenario("PurCheckPriceSourceNewValidator.REWRITE.json"), new StringWriter()));
-            Assert.Equal(new[] { "单据第1行不符合采购价格来源检查策略的控制要求！", "单据第1行不符合采购价格来源检查策略的控制要求！" },
-                ex.Message.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+            Assert.Equal(new[] { "exception: 单据第1行不符合采购价格来源检查策略的控制要求！", "exception: 单据第1行不符合采购价格来源检查策略的控制要求！" },
+                Run("PurCheckPriceSourceNewValidator.REWRITE.json"));
+        }
+
+        [Fact]
+        public void ABadFilterExpressionStopsWithTheParsersMessage()
+        {
+            Exception ex = Assert.Throws<Exception>(() => Enterprise.Example.Scenario.Run(Scenario("PurCheckPriceSourceNewValidator.BadFilter.json"), new StringWriter()));
+            Assert.Equal("采购管理系统参数价格来源检查条件设置有误，请检查！详细：Syntax error: Missing operand after '<' operator.", ex.Message);
         }
     }
 }

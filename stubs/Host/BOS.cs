@@ -143,6 +143,7 @@ namespace Kingdee.BOS
 
     public enum DatabaseType
     {
-        MS_SQL_Server
+        MS_SQL_Server,
+        Oracle
     }
 }

@@ -1,11 +1,13 @@
 // Stand-in for the host platform: only the members the project calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.Expression.FuncDefine;
 using Kingdee.BOS.Core.Metadata.FormElement;
+using Kingdee.BOS.Orm.DataEntity;
 
 namespace Kingdee.BOS.Core.Bill
 {
@@ -56,14 +58,31 @@ namespace Kingdee.BOS.Core.Bill
             this.OperationResult = operationResult;
         }
 
+        // The entity the service names, else the head.
         public virtual Entity GetLoopEntity(BusinessInfo businessInfo, FormBusinessService service)
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrEmpty(service.EntityKey))
+            {
+                return StandIn.FormFiles.HeadOf(businessInfo);
+            }
+            return businessInfo.GetEntity(service.EntityKey)
+                ?? throw new InvalidOperationException("Form " + businessInfo.GetForm().Id + " has no entity " + service.EntityKey + " for the service " + service.ActionId + ".");
         }
 
+        // No condition holds; a condition holds when a row of the loop entity in the result (with its bill head) meets it.
         public virtual bool ValidateExpression(PushBusinessServiceArgs e)
         {
-            throw new NotImplementedException();
+            string condition = e.FormBusinessService.Condition;
+            if (string.IsNullOrWhiteSpace(condition))
+            {
+                return true;
+            }
+            string expression = StandIn.Expressions.Prepare(condition);
+            return e.Result.FindByEntityKey(e.LoopEntity.Key).Any(row =>
+            {
+                DynamicObject head = Kingdee.BOS.App.Core.DynamicFormModelHelper.GetHeadDataObject(row.DataEntity);
+                return StandIn.Expressions.Verify(e.TargetBusinessInfo, head, row.DataEntity == head ? null : row.DataEntity, expression);
+            });
         }
 
         public abstract void DoAction(PushBusinessServiceArgs e);

@@ -20,6 +20,8 @@ namespace Kingdee.BOS.Core.Metadata.ConvertElement
     // Not among the declared types: the type of InitVariableEventArgs.Rule, whose Policies the files search.
     public class ConvertRuleElement
     {
+        public string Id { get; set; }
+
         public List<ConvertPolicyElement> Policies { get; set; } = new List<ConvertPolicyElement>();
     }
 

@@ -14,6 +14,11 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
 
         public string PushClassName { get; set; }
 
+        // The stand-in's own data for a push service: the entity whose rows it runs for and its condition.
+        public string EntityKey { get; set; }
+
+        public string Condition { get; set; }
+
         public bool TryGetCacheData<T>(string key, out T value)
         {
             if (this.cacheData.TryGetValue(key, out object data) && data is T typed)

@@ -26,10 +26,12 @@ namespace Kingdee.BOS.Orm
             {
                 try
                 {
-                    value = ObjectUtils.ConvertTo<T>(stored);
+                    // A value given as JSON (e.g. a dictionary from a scenario) is read as the type asked for.
+                    value = stored is System.Text.Json.JsonElement ? (T)StandIn.ValidationHost.ToType(stored, typeof(T)) : ObjectUtils.ConvertTo<T>(stored);
                     return true;
                 }
-                catch (Exception ex) when (ex is InvalidCastException || ex is FormatException || ex is OverflowException || ex is ArgumentException)
+                catch (Exception ex) when (ex is InvalidCastException || ex is FormatException || ex is OverflowException || ex is ArgumentException
+                    || ex is System.Text.Json.JsonException)
                 {
                 }
             }

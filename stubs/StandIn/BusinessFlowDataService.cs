@@ -46,9 +46,34 @@ namespace StandIn
             return result;
         }
 
+        // The instances the given documents belong to: every document linked to them over any number
+        // of hops, either way (session table TmpTableMasterIds: FTABLENAME, FID), and all their links
+        // (TmpTableEntry: FSTABLENAME, FSID, FTTABLENAME, FTID). Table names match ignoring case.
         public ReadInstDatasWithHisResult LoadInstDatasWithHis(Context ctx, ReadInstDatasWithHisArgs args)
         {
-            throw new NotImplementedException();
+            ReadInstDatasWithHisResult result = new ReadInstDatasWithHisResult();
+            result.TmpTableMasterIds = DBUtils.CreateSessionTemplateTable(ctx, "TM_BF_INSTMASTER", "(FTABLENAME VARCHAR(30), FID BIGINT)");
+            result.TmpTableEntry = DBUtils.CreateSessionTemplateTable(ctx, "TM_BF_INSTENTRY",
+                "(FSTABLENAME VARCHAR(30), FSID BIGINT, FTTABLENAME VARCHAR(30), FTID BIGINT)");
+            if (args == null || string.IsNullOrWhiteSpace(args.TableName) || args.Ids == null || args.Ids.Length == 0)
+            {
+                return result;
+            }
+            // UNION drops documents already reached, so the walk ends on cycles too.
+            string nodes = "INSERT INTO " + result.TmpTableMasterIds + " (FTABLENAME, FID) WITH RECURSIVE N(FTABLENAME, FID) AS ("
+                + " SELECT UPPER(@TableName), FID FROM table(fn_StrSplit(@Ids, ',', 1)) b"
+                + " UNION SELECT CASE WHEN UPPER(E.FSTABLENAME) = N.FTABLENAME AND E.FSID = N.FID THEN UPPER(E.FTTABLENAME) ELSE UPPER(E.FSTABLENAME) END,"
+                + " CASE WHEN UPPER(E.FSTABLENAME) = N.FTABLENAME AND E.FSID = N.FID THEN E.FTID ELSE E.FSID END"
+                + " FROM T_BF_INSTANCEENTRY E INNER JOIN N ON (UPPER(E.FSTABLENAME) = N.FTABLENAME AND E.FSID = N.FID)"
+                + " OR (UPPER(E.FTTABLENAME) = N.FTABLENAME AND E.FTID = N.FID))"
+                + " SELECT FTABLENAME, FID FROM N";
+            Database.Execute(ctx, nodes, new[] { new SqlParam("@TableName", KDDbType.String, args.TableName),
+                new SqlParam("@Ids", KDDbType.udt_inttable, args.Ids) });
+            string links = "INSERT INTO " + result.TmpTableEntry + " (FSTABLENAME, FSID, FTTABLENAME, FTID)"
+                + " SELECT DISTINCT E.FSTABLENAME, E.FSID, E.FTTABLENAME, E.FTID FROM T_BF_INSTANCEENTRY E"
+                + " WHERE EXISTS (SELECT 1 FROM " + result.TmpTableMasterIds + " M WHERE M.FTABLENAME = UPPER(E.FSTABLENAME) AND M.FID = E.FSID)";
+            Database.Execute(ctx, links, null);
+            return result;
         }
     }
 }

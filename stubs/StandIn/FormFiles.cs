@@ -507,7 +507,9 @@ namespace StandIn
             DynamicObjectType refType = ReferencedType(baseData);
             baseData.RefFormDynamicObjectType = refType;
             DynamicProperty reference = new DynamicProperty(field.PropertyName, typeof(DynamicObject), refType);
-            DynamicProperty id = new DynamicProperty(field.PropertyName + "_Id", field is AssistantField ? typeof(string) : typeof(long));
+            // The id takes the referenced form's key type (text for a form keyed by text).
+            bool textKey = field is AssistantField || (refType != null && refType.Properties.ContainsKey("Id") && refType.Properties["Id"].PropertyType == typeof(string));
+            DynamicProperty id = new DynamicProperty(field.PropertyName + "_Id", textKey ? typeof(string) : typeof(long));
             baseData.RefIDDynamicProperty = id;
             if (field is MulBaseDataField || field is MulAssistantField)
             {

@@ -121,6 +121,12 @@ namespace StandIn
                 Type pkType = entity is HeadEntity && entity.DynamicObjectType != null ? entity.DynamicObjectType.Properties["Id"].PropertyType : typeof(long);
                 this.Add(entity.EntryPkFieldName, entity, entity.EntryPkFieldName, pkType);
                 this.Add(entity.SeqFieldKey, entity, Database.SeqColumn(entity), typeof(int));
+                // The conversion's flat source rows name an entry's pk and seq "<entity key>_<name>".
+                if (!(entity is HeadEntity))
+                {
+                    this.Add(entity.Key + "_" + entity.EntryPkFieldName, entity, entity.EntryPkFieldName, pkType);
+                    this.Add(string.IsNullOrEmpty(entity.SeqFieldKey) ? null : entity.Key + "_" + entity.SeqFieldKey, entity, Database.SeqColumn(entity), typeof(int));
+                }
                 foreach (Field field in entity.Fields.Where(f => !string.IsNullOrEmpty(f.FieldName)))
                 {
                     this.Add(field.Key, entity, field.FieldName, ValueType(field));

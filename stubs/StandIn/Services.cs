@@ -22,6 +22,7 @@ namespace StandIn
             { typeof(IQueryService), typeof(QueryService) },
             { typeof(IDBService), typeof(DBService) },
             { typeof(IMetaDataService), typeof(MetaDataService) },
+            { typeof(ISysReportService), typeof(SysReportService) },
             { typeof(IFunctionService), typeof(Kingdee.BOS.App.Core.FunctionService) }
         });
 

@@ -11,7 +11,6 @@ using Kingdee.BOS;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
-using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Orm;
@@ -65,20 +64,7 @@ namespace StandIn
                 }
                 return result.ValidationErrors;
             }
-            AbstractValidator validator = (AbstractValidator)instance;
-            if (string.IsNullOrEmpty(validator.EntityKey))
-            {
-                HeadEntity head = info.Entrys.OfType<HeadEntity>().FirstOrDefault();
-                validator.EntityKey = head != null ? head.Key : "FBillHead";
-            }
-
-            ExtendedDataEntitySet set = new ExtendedDataEntitySet();
-            set.Parse(bills, info);
-            ExtendedDataEntity[] rows = set.FindByEntityKey(validator.EntityKey);
-            ValidateContext validateContext = new ValidateContext(Enum_TimingPoint.Submit, info, option, operationNumber, bills.Length > 1);
-            validator.Initialize(rows, validateContext, ctx);
-            validator.Validate(rows, validateContext, ctx);
-            return validateContext.Error();
+            return ValidatorRunner.Run(ctx, info, bills, new[] { (AbstractValidator)instance }, operationNumber, option);
         }
 
         private class OperationResult : IOperationResult
