@@ -58,7 +58,7 @@ namespace Enterprise.Example
             }).ToList();
             JsonElement? draw = Property(root, "Draw");
             JsonElement? drawTarget = Property(root, "Target");
-            DynamicObject target = drawTarget == null ? null : BillReader.Read(ctx, LoadForm(rule.TargetFormId), drawTarget.Value);
+            DynamicObject target = drawTarget == null ? null : BillReader.Read(ctx, FormFiles.LoadRequired(rule.TargetFormId), drawTarget.Value);
 
             ConversionResult result = Conversion.Run(ctx, rule, rows, draw != null && draw.Value.ValueKind == JsonValueKind.True, target);
             if (result.FieldMappingEvents)
@@ -74,10 +74,7 @@ namespace Enterprise.Example
             {
                 output.WriteLine("no errors");
             }
-            foreach (ValidationErrorInfo error in errors)
-            {
-                output.WriteLine("{0} {1} bill {2} row {3}: {4}", error.Code, error.Level, error.PkValue, error.RowIndex, error.Message);
-            }
+            WriteErrors(output, errors);
             return 0;
         }
 

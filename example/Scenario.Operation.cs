@@ -8,7 +8,6 @@ using System.Text.Json;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core.Metadata;
-using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Orm.DataEntity;
 using StandIn;
 
@@ -21,7 +20,7 @@ namespace Enterprise.Example
         // Prints each error, "exception: <message>" for a KDException, else "<operation> bill <Id>" per bill left.
         private static int RunOperation(Context ctx, JsonElement root, TextWriter output)
         {
-            BusinessInfo info = LoadForm(Required(root, "FormId"));
+            BusinessInfo info = FormFiles.LoadRequired(Required(root, "FormId"));
             string operation = Text(root, "OperationNumber");
             string query = Text(root, "Query");
             string runsText = Text(root, "Runs");
@@ -46,10 +45,7 @@ namespace Enterprise.Example
                 }
                 if (outcome != null)
                 {
-                    foreach (ValidationErrorInfo error in outcome.Errors)
-                    {
-                        output.WriteLine("{0} {1} bill {2} row {3}: {4}", error.Code, error.Level, error.PkValue, error.RowIndex, error.Message);
-                    }
+                    WriteErrors(output, outcome.Errors);
                     foreach (DynamicObject bill in outcome.Bills)
                     {
                         output.WriteLine("{0} bill {1}", operation, bill["Id"]);

@@ -17,7 +17,7 @@ namespace Enterprise.Example
             WarnMessage message;
             try
             {
-                message = WarnHost.Run(ctx, LoadForm(formId), Required(root, "PlugIn"), Values(Property(root, "Properties")), Text(root, "Filter"));
+                message = WarnHost.Run(ctx, FormFiles.LoadRequired(formId), Required(root, "PlugIn"), Values(Property(root, "Properties")), Text(root, "Filter"));
             }
             catch (KDException ex)
             {

@@ -72,7 +72,7 @@ namespace Enterprise.Example
 
         private static int RunValidator(Context ctx, JsonElement root, TextWriter output)
         {
-            BusinessInfo info = LoadForm(Required(root, "FormId"));
+            BusinessInfo info = FormFiles.LoadRequired(Required(root, "FormId"));
             DynamicObject[] bills = Items(Property(root, "Bills")).Select(b => BillReader.Read(ctx, info, b)).ToArray();
             List<ValidationErrorInfo> errors;
             OperateOption option = CreateOption(Property(root, "Option"));
@@ -99,10 +99,7 @@ namespace Enterprise.Example
             {
                 output.WriteLine("no errors");
             }
-            foreach (ValidationErrorInfo error in errors)
-            {
-                output.WriteLine("{0} {1} bill {2} row {3}: {4}", error.Code, error.Level, error.PkValue, error.RowIndex, error.Message);
-            }
+            WriteErrors(output, errors);
             // An error code that the option now carries as an interaction flag: the host asks the user about it.
             foreach (string code in errors.Select(e => e.Code).Where(c => !string.IsNullOrEmpty(c)).Distinct())
             {
@@ -112,6 +109,15 @@ namespace Enterprise.Example
                 }
             }
             return 0;
+        }
+
+        // "<Code> <Level> bill <PkValue> row <RowIndex>: <Message>" for each error.
+        private static void WriteErrors(TextWriter output, IEnumerable<ValidationErrorInfo> errors)
+        {
+            foreach (ValidationErrorInfo error in errors)
+            {
+                output.WriteLine("{0} {1} bill {2} row {3}: {4}", error.Code, error.Level, error.PkValue, error.RowIndex, error.Message);
+            }
         }
 
         // "interaction: <flag>: <line>" for the short message (or the dialog's title) and each line of the dialog.
@@ -137,16 +143,6 @@ namespace Enterprise.Example
             {
                 output.WriteLine("interaction: {0}: {1}", interaction.InteractionFlag, line);
             }
-        }
-
-        private static BusinessInfo LoadForm(string formId)
-        {
-            FormMetadata metadata = FormFiles.Load(formId);
-            if (metadata == null)
-            {
-                throw new InvalidDataException("No form file " + formId + ".json in " + FormFiles.Folder + ".");
-            }
-            return metadata.BusinessInfo;
         }
 
         // DBId defaults to the scenario's name, UserLocale (an LCID or a culture name) to 2052;

@@ -30,13 +30,11 @@ namespace StandIn
 
         private class Reader
         {
-            private readonly Context ctx;
-
-            private readonly Dictionary<Tuple<DynamicObjectType, string>, DynamicObject> loaded = new Dictionary<Tuple<DynamicObjectType, string>, DynamicObject>();
+            private readonly References references;
 
             public Reader(Context ctx)
             {
-                this.ctx = ctx;
+                this.references = new References(ctx);
             }
 
             public void ReadRow(BusinessInfo info, Entity entity, DynamicObject row, JsonElement json)
@@ -144,27 +142,10 @@ namespace StandIn
                 else
                 {
                     id = Value(json, idType);
-                    if (!IsEmptyId(id))
-                    {
-                        value = this.Load(refType, id);
-                    }
+                    value = this.references.Load(refType, id);
                 }
                 property.SetValue(row, value);
                 field.RefIDDynamicProperty.SetValue(row, id ?? (idType == typeof(string) ? null : Activator.CreateInstance(idType)));
-            }
-
-            private DynamicObject Load(DynamicObjectType type, object id)
-            {
-                Tuple<DynamicObjectType, string> key = Tuple.Create(type, Convert.ToString(id, CultureInfo.InvariantCulture));
-                DynamicObject value;
-                if (!this.loaded.TryGetValue(key, out value))
-                {
-                    IViewService service = ServiceFactory.GetService<IViewService>(this.ctx);
-                    DynamicObject[] found = service.Load(this.ctx, new object[] { id }, type);
-                    value = found == null ? null : found.FirstOrDefault();
-                    this.loaded[key] = value;
-                }
-                return value;
             }
         }
 
@@ -173,11 +154,6 @@ namespace StandIn
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static bool IsEmptyId(object id)
-        {
-            string text = Convert.ToString(id, CultureInfo.InvariantCulture);
-            return string.IsNullOrWhiteSpace(text) || text == "0";
-        }
 
         private static JsonElement? Member(JsonElement json, string name)
         {
@@ -219,6 +195,39 @@ namespace StandIn
                 return json.ValueKind == JsonValueKind.Number ? json.GetDecimal() : (object)text;
             }
             return Convert.ChangeType(decimal.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture), target, CultureInfo.InvariantCulture);
+        }
+    }
+
+    // The referenced objects loaded through IViewService, each once per form and id; an empty id (blank or 0)
+    // refers to none.
+    internal sealed class References
+    {
+        private readonly Context ctx;
+
+        private readonly Dictionary<Tuple<DynamicObjectType, string>, DynamicObject> loaded = new Dictionary<Tuple<DynamicObjectType, string>, DynamicObject>();
+
+        public References(Context ctx)
+        {
+            this.ctx = ctx;
+        }
+
+        public DynamicObject Load(DynamicObjectType type, object id)
+        {
+            string text = Convert.ToString(id, CultureInfo.InvariantCulture);
+            if (string.IsNullOrWhiteSpace(text) || text == "0")
+            {
+                return null;
+            }
+            Tuple<DynamicObjectType, string> key = Tuple.Create(type, text);
+            DynamicObject value;
+            if (!this.loaded.TryGetValue(key, out value))
+            {
+                IViewService service = ServiceFactory.GetService<IViewService>(this.ctx);
+                DynamicObject[] found = service.Load(this.ctx, new object[] { id }, type);
+                value = found == null ? null : found.FirstOrDefault();
+                this.loaded[key] = value;
+            }
+            return value;
         }
     }
 }

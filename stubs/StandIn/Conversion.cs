@@ -82,8 +82,8 @@ namespace StandIn
         // Draw: the rows go into drawTarget when given (the bill the user draws into), else into one new bill.
         public static ConversionResult Run(Context ctx, ConversionRule rule, IEnumerable<ListSelectedRow> selectedRows, bool draw, DynamicObject drawTarget = null)
         {
-            BusinessInfo source = Form(rule.SourceFormId);
-            BusinessInfo target = Form(rule.TargetFormId);
+            BusinessInfo source = FormFiles.LoadRequired(rule.SourceFormId);
+            BusinessInfo target = FormFiles.LoadRequired(rule.TargetFormId);
             OperationResult result = new OperationResult();
             ConversionResult conversion = new ConversionResult { TargetBusinessInfo = target, OperationResult = result };
             List<AbstractConvertPlugIn> plugIns = CreatePlugIns(ctx, rule, source, result, draw ? "Draw" : "Push");
@@ -193,27 +193,12 @@ namespace StandIn
             return conversion;
         }
 
-        private static BusinessInfo Form(string formId)
-        {
-            FormMetadata metadata = FormFiles.Load(formId);
-            if (metadata == null)
-            {
-                throw new InvalidDataException("No form file " + formId + ".json in " + FormFiles.Folder + ".");
-            }
-            return metadata.BusinessInfo;
-        }
-
         private static List<AbstractConvertPlugIn> CreatePlugIns(Context ctx, ConversionRule rule, BusinessInfo source, IOperationResult result, string operationNumber)
         {
             List<AbstractConvertPlugIn> plugIns = new List<AbstractConvertPlugIn>();
             foreach (KeyValuePair<string, IDictionary<string, object>> item in rule.PlugIns)
             {
-                Type type = ValidationHost.FindType(item.Key);
-                if (type == null || type.IsAbstract || !typeof(AbstractConvertPlugIn).IsAssignableFrom(type))
-                {
-                    throw new InvalidDataException("No convert plug-in class " + item.Key + " among the loaded assemblies.");
-                }
-                AbstractConvertPlugIn plugIn = (AbstractConvertPlugIn)Activator.CreateInstance(type);
+                AbstractConvertPlugIn plugIn = ValidationHost.CreatePlugIn<AbstractConvertPlugIn>(item.Key, "convert plug-in");
                 ValidationHost.SetProperties(plugIn, item.Value, source);
                 plugIn.Context = ctx;
                 plugIn.OperationResult = result;
@@ -370,22 +355,20 @@ namespace StandIn
         // Writes mapped source values into new target bills and entry rows; a reference is loaded by its id.
         private sealed class Mapper
         {
-            private readonly Context ctx;
-
             private readonly ConversionRule rule;
 
             private readonly BusinessInfo target;
 
             private readonly Entity targetEntry;
 
-            private readonly Dictionary<Tuple<string, string>, DynamicObject> loaded = new Dictionary<Tuple<string, string>, DynamicObject>();
+            private readonly References references;
 
             public Mapper(Context ctx, ConversionRule rule, BusinessInfo target, Entity targetEntry)
             {
-                this.ctx = ctx;
                 this.rule = rule;
                 this.target = target;
                 this.targetEntry = targetEntry;
+                this.references = new References(ctx);
             }
 
             // A new bill has one row in each sub-head.
@@ -467,7 +450,7 @@ namespace StandIn
                     return;
                 }
                 object id = ValidationHost.ToType(value, baseData.RefIDDynamicProperty.PropertyType);
-                DynamicObject reference = this.Load(field, id);
+                DynamicObject reference = this.references.Load(field.DynamicProperty.ComplexPropertyType, id);
                 field.DynamicProperty.SetValue(data, reference);
                 baseData.RefIDDynamicProperty.SetValue(data, id);
                 LotField lot = field as LotField;
@@ -475,24 +458,6 @@ namespace StandIn
                 {
                     lot.TextDynamicProperty.SetValue(data, reference == null || lot.NumberProperty == null ? null : lot.GetRefPropertyValue(reference, lot.NumberProperty.Key));
                 }
-            }
-
-            private DynamicObject Load(Field field, object id)
-            {
-                string text = Convert.ToString(id, CultureInfo.InvariantCulture);
-                if (string.IsNullOrWhiteSpace(text) || text == "0")
-                {
-                    return null;
-                }
-                Tuple<string, string> key = Tuple.Create(field.Key, text);
-                DynamicObject value;
-                if (!loaded.TryGetValue(key, out value))
-                {
-                    DynamicObject[] found = ServiceFactory.GetService<IViewService>(ctx).Load(ctx, new[] { id }, field.DynamicProperty.ComplexPropertyType);
-                    value = found == null ? null : found.FirstOrDefault();
-                    loaded[key] = value;
-                }
-                return value;
             }
         }
     }

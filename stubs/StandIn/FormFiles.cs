@@ -81,6 +81,17 @@ namespace StandIn
             }
         }
 
+        // The form's BusinessInfo; a missing form file is an error in the scenario.
+        public static BusinessInfo LoadRequired(string formId)
+        {
+            FormMetadata metadata = Load(formId);
+            if (metadata == null)
+            {
+                throw new InvalidDataException("No form file " + formId + ".json in " + Folder + ".");
+            }
+            return metadata.BusinessInfo;
+        }
+
         public static List<string> FormIds()
         {
             if (string.IsNullOrEmpty(Folder) || !Directory.Exists(Folder))

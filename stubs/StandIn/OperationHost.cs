@@ -1,7 +1,6 @@
 // Stand-in for the host platform: runs an operation's service plug-in on bills the way the host's operation engine does.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.Core;
@@ -32,12 +31,7 @@ namespace StandIn
         public static OperationOutcome Run(Context ctx, BusinessInfo info, DynamicObject[] bills, string plugInClass,
             IDictionary<string, object> properties, string operationNumber, OperateOption option)
         {
-            Type type = ValidationHost.FindType(plugInClass);
-            if (type == null || type.IsAbstract || !typeof(AbstractOperationServicePlugIn).IsAssignableFrom(type))
-            {
-                throw new InvalidDataException("No operation service plug-in class " + plugInClass + " among the loaded assemblies.");
-            }
-            AbstractOperationServicePlugIn plugIn = (AbstractOperationServicePlugIn)Activator.CreateInstance(type);
+            AbstractOperationServicePlugIn plugIn = ValidationHost.CreatePlugIn<AbstractOperationServicePlugIn>(plugInClass, "operation service plug-in");
             plugIn.Context = ctx;
             plugIn.BusinessInfo = info;
             ValidationHost.SetProperties(plugIn, properties, info);

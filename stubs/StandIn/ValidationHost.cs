@@ -102,6 +102,17 @@ namespace StandIn
             return constructor.Invoke(arguments.ToArray());
         }
 
+        // A plug-in of the host's kind T created by its class name; what names no such class is an error in the scenario.
+        public static T CreatePlugIn<T>(string className, string kind)
+        {
+            Type type = FindType(className);
+            if (type == null || type.IsAbstract || !typeof(T).IsAssignableFrom(type))
+            {
+                throw new InvalidDataException("No " + kind + " class " + className + " among the loaded assemblies.");
+            }
+            return (T)Activator.CreateInstance(type);
+        }
+
         // A class by full name; the assemblies beside the program are loaded when none loaded has it.
         public static Type FindType(string className)
         {
@@ -179,12 +190,7 @@ namespace StandIn
             if (type == typeof(BusinessInfo))
             {
                 // A form given by its id.
-                FormMetadata metadata = FormFiles.Load(json.GetString());
-                if (metadata == null)
-                {
-                    throw new InvalidDataException("No form file " + json.GetString() + ".json in " + FormFiles.Folder + ".");
-                }
-                return metadata.BusinessInfo;
+                return FormFiles.LoadRequired(json.GetString());
             }
             if (typeof(Field).IsAssignableFrom(type))
             {

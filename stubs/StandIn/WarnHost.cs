@@ -22,12 +22,7 @@ namespace StandIn
         // given properties, and calls ExcuteWarnParse with the warning condition's filter.
         public static WarnMessage Run(Context ctx, BusinessInfo dataSource, string plugInClass, IDictionary<string, object> properties, string filterString)
         {
-            Type type = ValidationHost.FindType(plugInClass);
-            if (type == null || type.IsAbstract || !typeof(AbstractWarnServicePlugIn).IsAssignableFrom(type))
-            {
-                throw new InvalidDataException("No warning plug-in class " + plugInClass + " among the loaded assemblies.");
-            }
-            AbstractWarnServicePlugIn plugIn = (AbstractWarnServicePlugIn)Activator.CreateInstance(type);
+            AbstractWarnServicePlugIn plugIn = ValidationHost.CreatePlugIn<AbstractWarnServicePlugIn>(plugInClass, "warning plug-in");
             plugIn.Context = ctx;
             plugIn.WarnDataSourceBusinessInfo = dataSource;
             ValidationHost.SetProperties(plugIn, properties, dataSource);
