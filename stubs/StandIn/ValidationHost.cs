@@ -1,7 +1,6 @@
 // Stand-in for the host platform: runs one validator on bills the way the host's validation engine does.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -210,26 +209,10 @@ namespace StandIn
             return dictionary;
         }
 
+        // A JSON value, or a value of another type, converted as the database converts what it reads.
         public static object ToType(object value, Type type)
         {
-            if (value is JsonElement)
-            {
-                return FromJson((JsonElement)value, type);
-            }
-            Type target = Nullable.GetUnderlyingType(type) ?? type;
-            if (value == null || value is DBNull)
-            {
-                return type.IsValueType && target == type ? Activator.CreateInstance(type) : null;
-            }
-            if (type.IsInstanceOfType(value))
-            {
-                return value;
-            }
-            if (target.IsEnum)
-            {
-                return value is string ? Enum.Parse(target, (string)value, true) : Enum.ToObject(target, value);
-            }
-            return Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
+            return value is JsonElement ? FromJson((JsonElement)value, type) : Database.ToType(value, type);
         }
 
         private static object FromJson(JsonElement json, Type type)
