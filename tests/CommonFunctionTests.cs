@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
@@ -9,7 +7,6 @@ using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.SqlBuilder;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.K3.SCM.App.Utils;
-using StandIn;
 using Xunit;
 
 // GetReindexStat and GetAnalizeTableStat are marked obsolete but still called.
@@ -24,12 +21,10 @@ namespace Enterprise.Tests
         [Fact]
         public void StatementsRunByDatabaseTypeAndTempTablesHoldTheIds()
         {
-            FormFiles.Folder = Path.Combine(AppContext.BaseDirectory, "data", "CommonFunction", "forms");
-            Context ctx = new Context { DBId = "tests_CommonFunction", UserLocale = CultureInfo.GetCultureInfo(2052) };
-            Context oracle = new Context { DBId = ctx.DBId, DatabaseType = DatabaseType.Oracle };
-            try
+            using (TestDatabase database = new TestDatabase("CommonFunction"))
             {
-                Database.CreateTables(ctx);
+                Context ctx = database.Context;
+                Context oracle = new Context { DBId = ctx.DBId, DatabaseType = DatabaseType.Oracle };
                 DBUtils.Execute(ctx, "INSERT INTO T_MO_BILLTYPEPARAS (FBILLTYPEID, FCTRLQTY) VALUES ('bt1', 1), ('bt2', 0)");
 
                 CommonFunction.ExecuteSimpleDDLSql(ctx, "CREATE INDEX IDX_MOPARA_CTRL ON T_MO_BILLTYPEPARAS (FCTRLQTY)");
@@ -75,10 +70,6 @@ namespace Enterprise.Tests
                 DynamicObject para = CommonFunction.BusinessDataService().LoadBillTypePara(ctx, "MoBillTypeParaSetting", "bt2", true);
                 Assert.False((bool)para["CtrlQty"]);
                 Assert.Null(CommonFunction.BusinessDataService().LoadBillTypePara(ctx, "MoBillTypeParaSetting", "bt9", true));
-            }
-            finally
-            {
-                Database.Close(ctx);
             }
         }
 

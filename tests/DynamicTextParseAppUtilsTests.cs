@@ -1,6 +1,4 @@
 using System;
-using System.Globalization;
-using System.IO;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core.Metadata;
@@ -15,11 +13,9 @@ namespace Enterprise.Tests
         [Fact]
         public void TheTemplateIsFilledWithTheBillsValues()
         {
-            FormFiles.Folder = Path.Combine(AppContext.BaseDirectory, "data", "DynamicTextParseAppUtils", "forms");
-            Context ctx = new Context { DBId = "tests_DynamicTextParseAppUtils", UserLocale = CultureInfo.GetCultureInfo(2052) };
-            try
+            using (TestDatabase database = new TestDatabase("DynamicTextParseAppUtils"))
             {
-                Database.CreateTables(ctx);
+                Context ctx = database.Context;
                 DBUtils.Execute(ctx, "INSERT INTO T_BD_CUSTOMER (FCUSTID, FNAME) VALUES (7, 'Acme'), (8, 'Beta')");
                 DBUtils.Execute(ctx, "INSERT INTO T_SAL_ORDER (FID, FBILLNO, FCUSTID) VALUES (1, 'SO1', 7), (2, 'SO2', 8)");
                 DBUtils.Execute(ctx, "INSERT INTO T_SAL_ORDERENTRY (FENTRYID, FID, FMATERIALNAME, FQTY) VALUES (11, 1, 'Bolt', 2), (12, 1, 'Nut', 3.5), (21, 2, 'Screw', 1.23456)");
@@ -34,10 +30,6 @@ namespace Enterprise.Tests
                 Assert.Equal(string.Empty, utils.ConvetToRunTimeValueContent(ctx, info, " ", new[] { "1" }));
                 KDException mixed = Assert.Throws<KDException>(() => utils.ConvetToRunTimeValueContent(ctx, info, "{Material} {Plan note}", new[] { "1" }));
                 Assert.Equal("变量不是同一个单据体的字段！行号：2", mixed.Message.Trim());
-            }
-            finally
-            {
-                Database.Close(ctx);
             }
         }
     }

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.IO;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core.Metadata;
@@ -18,11 +16,9 @@ namespace Enterprise.Tests
         [Fact]
         public void ReferencesAreLoadedWithTheirIdsOrCleared()
         {
-            FormFiles.Folder = Path.Combine(AppContext.BaseDirectory, "data", "FieldUtils", "forms");
-            Context ctx = new Context { DBId = "tests_FieldUtils", UserLocale = CultureInfo.GetCultureInfo(2052) };
-            try
+            using (TestDatabase database = new TestDatabase("FieldUtils"))
             {
-                Database.CreateTables(ctx);
+                Context ctx = database.Context;
                 DBUtils.Execute(ctx, "INSERT INTO T_BD_MATERIAL (FMATERIALID, FNUMBER) VALUES (11, 'M11')");
                 DBUtils.Execute(ctx, "INSERT INTO T_BD_LOTMASTER (FLOTID, FNUMBER) VALUES (21, 'L2024')");
                 DBUtils.Execute(ctx, "INSERT INTO T_BD_FLEXSITEMDETAILV (FID, FF100001) VALUES (31, 'Red')");
@@ -66,10 +62,6 @@ namespace Enterprise.Tests
                 Assert.Equal("", row["Lot_Text"]);
                 Assert.Null(((DynamicObject)row["AuxPropId"])["F100001"]);
                 Assert.Null(row["Grade"]);
-            }
-            finally
-            {
-                Database.Close(ctx);
             }
         }
     }

@@ -1,6 +1,4 @@
 using System;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Kingdee.BOS;
@@ -19,11 +17,9 @@ namespace Enterprise.Tests
         [Fact]
         public void FieldsAreReadThroughTheirEntitiesAndAnUnknownKeyThrows()
         {
-            FormFiles.Folder = Path.Combine(AppContext.BaseDirectory, "data", "FormDataReadUtil", "forms");
-            Context ctx = new Context { DBId = "tests_FormDataReadUtil", UserLocale = CultureInfo.GetCultureInfo(2052) };
-            try
+            using (TestDatabase database = new TestDatabase("FormDataReadUtil"))
             {
-                Database.CreateTables(ctx);
+                Context ctx = database.Context;
                 DBUtils.Execute(ctx, "INSERT INTO T_BD_MATERIAL (FMATERIALID, FNUMBER) VALUES (11, 'M11'), (12, 'M12')");
                 BusinessInfo info = FormFiles.Load("STK_InStock").BusinessInfo;
                 string json = "{\"Id\": 5, \"BillNo\": \"IN5\", \"DocumentStatus\": \"A\", \"InStockEntry\": ["
@@ -57,10 +53,6 @@ namespace Enterprise.Tests
 
                 KDException unknown = Assert.Throws<KDException>(() => FormDataReadUtil.GetValue(info, "FNoSuchField", set));
                 Assert.Equal("找不到字段对应关系实体键", unknown.Message);
-            }
-            finally
-            {
-                Database.Close(ctx);
             }
         }
     }

@@ -8,7 +8,6 @@ using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.K3.Core.MFG.PRD.BackFlush;
 using Kingdee.K3.Core.MFG.PRD.PickedMtrl;
 using Kingdee.K3.SCM.App.Service;
-using StandIn;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -18,11 +17,9 @@ namespace Enterprise.Tests
         [Fact]
         public void TheWrappersReturnTheManufacturingServicesAnswers()
         {
-            FormFiles.Folder = null;
-            Context ctx = new Context { DBId = "tests_MFGService", UserLocale = CultureInfo.GetCultureInfo(2052) };
-            try
+            using (TestDatabase database = new TestDatabase("MFGService", false))
             {
-                Database.CreateTables(ctx);
+                Context ctx = database.Context;
                 DBUtils.Execute(ctx, "INSERT INTO T_SUB_REQORDERENTRY (FENTRYID, FID, FQTY, FSTOCKINQTY) VALUES (101, 1, 10, 4), (102, 1, 5, 0)");
                 DBUtils.Execute(ctx, "INSERT INTO T_SUB_PPBOM (FID, FBILLNO, FSUBREQENTRYID) VALUES (7, 'PP7', 101), (8, 'PP8', 102)");
                 DBUtils.Execute(ctx, "INSERT INTO T_SUB_PPBOMENTRY (FENTRYID, FID, FMUSTQTY, FPICKEDQTY) VALUES (71, 7, 20, 6), (72, 7, 30, 9), (81, 8, 5, 2)");
@@ -37,10 +34,6 @@ namespace Enterprise.Tests
                 Assert.Empty(MFGService.BackFlushMtrl(ctx, param).ValidationErrors);
                 IOperationResult again = MFGService.BackFlushMtrl(ctx, param);
                 Assert.Equal("MFG003", Assert.Single(again.ValidationErrors).Code);
-            }
-            finally
-            {
-                Database.Close(ctx);
             }
         }
     }

@@ -1,6 +1,4 @@
 using System;
-using System.Globalization;
-using System.IO;
 using Kingdee.BOS;
 using Kingdee.BOS.App;
 using Kingdee.BOS.App.Data;
@@ -18,11 +16,9 @@ namespace Enterprise.Tests
         [Fact]
         public void TheUsableDefaultBomWithTheLowestUseCodeWins()
         {
-            FormFiles.Folder = Path.Combine(AppContext.BaseDirectory, "data", "STKService", "forms");
-            Context ctx = new Context { DBId = "tests_STKService", UserLocale = CultureInfo.GetCultureInfo(2052) };
-            try
+            using (TestDatabase database = new TestDatabase("STKService"))
             {
-                Database.CreateTables(ctx);
+                Context ctx = database.Context;
                 DBUtils.Execute(ctx, "INSERT INTO T_BD_MATERIAL (FMATERIALID, FNUMBER) VALUES (11, 'M11'), (12, 'M12')");
                 DBUtils.Execute(ctx, "INSERT INTO T_BD_MATERIALBASE (FENTRYID, FMATERIALID, FERPCLSID) VALUES (1, 11, '2'), (2, 12, '2')");
                 // 31 shared use, 32 the material's own use (wins over 99); 33 another use, 34 not approved,
@@ -40,10 +36,6 @@ namespace Enterprise.Tests
                 Assert.Equal(37L, STKService.GetBomDefaultValueByMaterial(ctx, m11, 2));
                 Assert.Equal(0L, STKService.GetBomDefaultValueByMaterial(ctx, m12, 2));
                 Assert.Equal(0L, STKService.GetBomDefaultValueByMaterial(ctx, null, 1));
-            }
-            finally
-            {
-                Database.Close(ctx);
             }
         }
     }

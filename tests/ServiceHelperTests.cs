@@ -1,12 +1,10 @@
 using System.Data;
-using System.Globalization;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.K3.SCM.App;
 using Kingdee.K3.SCM.Contracts;
-using StandIn;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -16,11 +14,9 @@ namespace Enterprise.Tests
         [Fact]
         public void TheRegisteredScmServicesAndTheHostServicesAreFound()
         {
-            FormFiles.Folder = null;
-            Context ctx = new Context { DBId = "tests_ServiceHelper", UserLocale = CultureInfo.GetCultureInfo(2052) };
-            try
+            using (TestDatabase database = new TestDatabase("ServiceHelper", false))
             {
-                Database.CreateTables(ctx);
+                Context ctx = database.Context;
                 DBUtils.Execute(ctx, "INSERT INTO T_SCM_SYSPARAM (FORGID, FFORMID, FKEY, FVALUE) VALUES (1, 'STK_StockParameter', 'NegativeStock', 'ok'), (2, 'STK_StockParameter', 'NegativeStock', 'no')");
 
                 ICommonService common = ServiceHelper.GetService<ICommonService>();
@@ -35,10 +31,6 @@ namespace Enterprise.Tests
                 Assert.Equal("no", Assert.Single(rows)["FVALUE"]);
 
                 Assert.NotNull(ServiceHelper.GetUnitConvertService());
-            }
-            finally
-            {
-                Database.Close(ctx);
             }
         }
     }

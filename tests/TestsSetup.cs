@@ -5,6 +5,25 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
+    // A test's own database: the form files of tests/data/<name>/forms (none without forms), a context named
+    // by the test and its tables created; Dispose closes the database.
+    internal sealed class TestDatabase : System.IDisposable
+    {
+        public TestDatabase(string name, bool withForms = true)
+        {
+            StandIn.FormFiles.Folder = withForms ? System.IO.Path.Combine(System.AppContext.BaseDirectory, "data", name, "forms") : null;
+            this.Context = new Kingdee.BOS.Context { DBId = "tests_" + name, UserLocale = System.Globalization.CultureInfo.GetCultureInfo(2052) };
+            StandIn.Database.CreateTables(this.Context);
+        }
+
+        public Kingdee.BOS.Context Context { get; }
+
+        public void Dispose()
+        {
+            StandIn.Database.Close(this.Context);
+        }
+    }
+
     internal static class DateScenario
     {
         // Runs a scenario under tests/data with the invariant culture, since the date validators format

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.K3.SCM.App.Utils;
-using StandIn;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -16,11 +14,9 @@ namespace Enterprise.Tests
         [Fact]
         public void LinksAreFollowedOverSeveralHopsAndIdsMappedThroughThem()
         {
-            FormFiles.Folder = null;
-            Context ctx = new Context { DBId = "tests_TraceInstanceUtil", UserLocale = CultureInfo.GetCultureInfo(2052) };
-            try
+            using (TestDatabase database = new TestDatabase("TraceInstanceUtil", false))
             {
-                Database.CreateTables(ctx);
+                Context ctx = database.Context;
                 // A1 -> B2 -> C3, A6 -> B4 -> C3 and C5; A7 -> B8 is another instance.
                 DBUtils.Execute(ctx, "INSERT INTO T_BF_INSTANCEENTRY (FSTABLENAME, FSID, FTTABLENAME, FTID) VALUES "
                     + "('T_A', 1, 'T_B', 2), ('T_B', 2, 'T_C', 3), ('T_A', 6, 'T_B', 4), ('T_B', 4, 'T_C', 3), ('T_B', 4, 'T_C', 5), ('T_A', 7, 'T_B', 8)");
@@ -41,10 +37,6 @@ namespace Enterprise.Tests
                 Assert.Empty(TraceInstanceUtil.GetInstanceEntryBySrc(ctx, new long[0], "T_A", "T_C"));
                 // The session tables of the flow service and of each hop are gone afterwards.
                 Assert.Equal(0L, DBUtils.ExecuteScalar<long>(ctx, "SELECT COUNT(*) FROM sqlite_master WHERE name LIKE 'TM_%'", -1L));
-            }
-            finally
-            {
-                Database.Close(ctx);
             }
         }
 
