@@ -35,7 +35,7 @@ namespace Enterprise.Tests
         [Fact]
         public void EachServiceRunsOncePerRowOfItsLoopEntityWhenItsConditionHoldsUntilOneCannotBeCreated()
         {
-            string[] lines = DateScenario.Run("AbstractSCMConvertPlugIn");
+            string[] lines = TestScenario.Run("AbstractSCMConvertPlugIn");
 
             Assert.Equal(new[]
             {

@@ -38,7 +38,7 @@ namespace Enterprise.Tests
             {
                 "Kingdee.K3.SCM.App.Validator.AbstractServiceValidator SerioursError bill 21 row 0: Production order MO002 Audit (bill 2): 暂存,审核; 未作废,已作废",
                 "Kingdee.K3.SCM.App.Validator.AbstractServiceValidator SerioursError bill 22 row 1: Production order MO002 Audit (bill 2): 暂存,审核; 未作废,已作废"
-            }, DateScenario.Run("AbstractServiceValidator"));
+            }, TestScenario.Run("AbstractServiceValidator"));
         }
     }
 }

@@ -1,7 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
-using Enterprise.Example;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.List;
@@ -57,7 +54,7 @@ namespace Enterprise.Tests
         [Fact]
         public void PushValidatorsCheckOnlyTheSelectedEntryRowsAndTheirErrorsStopTheConversion()
         {
-            string[] lines = DateScenario.Run("BaseBillConvertServicePlugIn");
+            string[] lines = TestScenario.Run("BaseBillConvertServicePlugIn");
 
             Assert.Equal(new[] { "BOM001 Error bill 2 row 2: Sales orderDetails第2行物料【M11】【Bike】的BOM版本维度不能为空" }, lines);
         }
@@ -65,11 +62,7 @@ namespace Enterprise.Tests
         [Fact]
         public void TheSelectionFilterDropsEmptyRowsAndTheSwitchesOfMaterialAndStockClearTheirFields()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "BaseBillConvertServicePlugIn", "BaseBillConvertServicePlugIn.Clear.json"), output);
-
-            Assert.Equal(0, exitCode);
+            string[] lines = TestScenario.RunFile("BaseBillConvertServicePlugIn", "BaseBillConvertServicePlugIn.Clear.json");
             Assert.Equal(new[]
             {
                 "bill 1:",
@@ -78,7 +71,7 @@ namespace Enterprise.Tests
                 "  FEntity 2: FMaterialId=12 FRealQty=4 FStockId=2",
                 "    link 1002 5 T_SAL_ORDERENTRY",
                 "no errors"
-            }, output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+            }, lines);
         }
     }
 }

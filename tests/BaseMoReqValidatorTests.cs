@@ -59,7 +59,7 @@ namespace Enterprise.Tests
                 "Kingdee.K3.SCM.App.Validator.AbstractServiceValidator SerioursError bill 11 row 0: MO001 is not 审核",
                 "MOREQ Warning bill  row 0: 计划,下达: entries 11,21,31",
                 "MOREQ Warning bill  row 0: 非挂起: entries 11,21,31"
-            }, DateScenario.Run("BaseMoReqValidator"));
+            }, TestScenario.Run("BaseMoReqValidator"));
         }
     }
 }

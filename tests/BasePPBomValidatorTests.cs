@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Orm.DataEntity;
@@ -25,9 +24,7 @@ namespace Enterprise.Tests
     {
         private static string[] Run(string file)
         {
-            StringWriter output = new StringWriter();
-            Assert.Equal(0, Enterprise.Example.Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "BasePPBomValidator", file), output));
-            return output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            return TestScenario.RunFile("BasePPBomValidator", file);
         }
 
         [Fact]

@@ -7,7 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void TurnsOnTheFieldMappingEventsAndLeavesTheMappedBillsAsTheyAre()
         {
-            string[] lines = DateScenario.Run("ConvertBomDefaultValueService");
+            string[] lines = TestScenario.Run("ConvertBomDefaultValueService");
 
             Assert.Equal(new[]
             {

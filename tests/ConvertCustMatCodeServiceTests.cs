@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -37,9 +34,7 @@ namespace Enterprise.Tests
 
         private static string[] Lines(string file)
         {
-            StringWriter output = new StringWriter();
-            Assert.Equal(0, Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "ConvertCustMatCodeService", file), output));
-            return output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            return TestScenario.RunFile("ConvertCustMatCodeService", file);
         }
     }
 }

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -26,17 +23,13 @@ namespace Enterprise.Tests
                 "  FEntity 1: FQty=3 FOutOrgId=6",
                 "    link 1002 3 T_SAL_ORDERENTRY",
                 "no errors"
-            }, DateScenario.Run("ConvertOrgDefaultService"));
+            }, TestScenario.Run("ConvertOrgDefaultService"));
         }
 
         [Fact]
         public void SingleOrgPutsTheCurrentOrgIntoEveryOrgField()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "ConvertOrgDefaultService", "ConvertOrgDefaultServiceSingleOrg.json"), output);
-
-            Assert.Equal(0, exitCode);
+            string[] lines = TestScenario.RunFile("ConvertOrgDefaultService", "ConvertOrgDefaultServiceSingleOrg.json");
             Assert.Equal(new[]
             {
                 "bill 1: FSaleOrgId=1 FStockOrgId=1",
@@ -44,7 +37,7 @@ namespace Enterprise.Tests
                 "  FEntity 1: FQty=5 FOutOrgId=1",
                 "    link 1001 1 T_SAL_ORDERENTRY",
                 "no errors"
-            }, output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+            }, lines);
         }
     }
 }

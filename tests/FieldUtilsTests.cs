@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;

@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using Enterprise.Example;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn;
 using Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn.Args;
@@ -67,9 +65,7 @@ namespace Enterprise.Tests
 
         private static string[] Lines(string file)
         {
-            StringWriter output = new StringWriter();
-            Assert.Equal(0, Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "GetExchangeRateByBillConvert", file), output));
-            return output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            return TestScenario.RunFile("GetExchangeRateByBillConvert", file);
         }
     }
 }

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -10,12 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void OnlyTheBillWhoseVoucherBlocksUnAuditHasAnError()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "HasVoucherValidator", "HasVoucherValidator.json"), output);
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = TestScenario.RunFile("HasVoucherValidator", "HasVoucherValidator.json");
             Assert.Equal(new[] { "SCMValid019 SerioursError bill 701 row 0: 单据“XSCKD001”已生成凭证，不允许反审核！" }, lines);
         }
     }

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -10,12 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void OneWarningNamesTheOrganizationsWithoutACustomerOrSupplier()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "IOSCustomerSuppilerValidator", "IOSCustomerSuppilerValidator.json"), output);
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = TestScenario.RunFile("IOSCustomerSuppilerValidator", "IOSCustomerSuppilerValidator.json");
             Assert.Equal(new[]
             {
                 "IOSCustomerSuppilerValidator001 Warning bill 1001 row 0: 【Org C】组织下找不到对应组织是【Org A】的任何客户资料（未设置或未分配），如果不正确设置相关基础资料继续保存，后续组织间结算创建结算清单时将不会成功。",
@@ -27,12 +19,7 @@ namespace Enterprise.Tests
         [Fact]
         public void SharedCustomersGiveTheOverallMessageOnlyWhenNoneIsFound()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "IOSCustomerSuppilerValidator", "IOSCustomerSuppilerValidatorShared.json"), output);
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = TestScenario.RunFile("IOSCustomerSuppilerValidator", "IOSCustomerSuppilerValidatorShared.json");
             Assert.Equal(new[]
             {
                 "IOSCustomerSuppilerValidator001 Warning bill 1002 row 0: 找不到对应组织是【Org A】的任何客户资料，如果不正确设置相关基础资料继续保存，后续组织间结算创建结算清单时将不会成功。",

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -10,12 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void BillsWithDownstreamLinksOutsideTheSettlementFormsHaveAnError()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "IsPushValidator", "IsPushValidator.json"), output);
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = TestScenario.RunFile("IsPushValidator", "IsPushValidator.json");
             Assert.Equal(new[]
             {
                 "SCMValid011 Error bill 1103 row 0: 该单据已经下推了其他单据！",
@@ -26,12 +18,7 @@ namespace Enterprise.Tests
         [Fact]
         public void APurchaseReturnThatASalesReturnLinksToHasAnError()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "IsPushValidator", "IsPushValidatorMrb.json"), output);
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = TestScenario.RunFile("IsPushValidator", "IsPushValidatorMrb.json");
             Assert.Equal(new[]
             {
                 "SCMValid011 Error bill 1201 row 0: 单据编号为【CGTL201】的订单已有下游关联的单据，不允许反审核！"

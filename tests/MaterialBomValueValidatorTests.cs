@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -10,12 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void OnlyTheRowWhoseMaterialNeedsABomAndHasNoneHasAnError()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "MaterialBomValueValidator", "MaterialBomValueValidator.json"), output);
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = TestScenario.RunFile("MaterialBomValueValidator", "MaterialBomValueValidator.json");
             Assert.Equal(new[] { "BOM001 Error bill 2 row 1: 其他入库单Details第2行物料【M11】【Bike】的BOM版本维度不能为空" }, lines);
         }
     }

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -10,12 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void SeveralOwnersOrAnotherOwnerOrAnotherOwnerTypeOnTheLinesAreErrors()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "OwnerValueValidator", "OwnerValueValidator.json"), output);
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = TestScenario.RunFile("OwnerValueValidator", "OwnerValueValidator.json");
             Assert.Equal(new[]
             {
                 "StockOwner001 Error bill 1001 row 0: 货主类型=业务组织时，表头和表体的货主需要相同，否则不允许保存。",

@@ -7,16 +7,9 @@ namespace Enterprise.Tests
 {
     public class PurCheckPriceSourceNewValidatorTests
     {
-        private static string Scenario(string file)
-        {
-            return Path.Combine(AppContext.BaseDirectory, "data", "PurCheckPriceSourceNewValidator", file);
-        }
-
         private static string[] Run(string file)
         {
-            StringWriter output = new StringWriter();
-            Assert.Equal(0, Enterprise.Example.Scenario.Run(Scenario(file), output));
-            return output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            return TestScenario.RunFile("PurCheckPriceSourceNewValidator", file);
         }
 
         [Fact]
@@ -37,7 +30,7 @@ namespace Enterprise.Tests
         [Fact]
         public void ABadFilterExpressionStopsWithTheParsersMessage()
         {
-            Exception ex = Assert.Throws<Exception>(() => Enterprise.Example.Scenario.Run(Scenario("PurCheckPriceSourceNewValidator.BadFilter.json"), new StringWriter()));
+            Exception ex = Assert.Throws<Exception>(() => Scenario.Run(TestScenario.Path("PurCheckPriceSourceNewValidator", "PurCheckPriceSourceNewValidator.BadFilter.json"), new StringWriter()));
             Assert.Equal("采购管理系统参数价格来源检查条件设置有误，请检查！详细：Syntax error: Missing operand after '<' operator.", ex.Message);
         }
     }

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -9,10 +6,7 @@ namespace Enterprise.Tests
     {
         private static string[] Run(string file)
         {
-            StringWriter output = new StringWriter();
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "PurCheckPriceSourceValidator", file), output);
-            Assert.Equal(0, exitCode);
-            return output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            return TestScenario.RunFile("PurCheckPriceSourceValidator", file);
         }
 
         [Fact]

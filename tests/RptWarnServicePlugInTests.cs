@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -15,13 +12,11 @@ namespace Enterprise.Tests
                 "report STK_SafeStockRpt: 2 rows",
                 "row: FMaterialName=Bolt, FQty=5, FSafeQty=20",
                 "row: FMaterialName=Washer, FQty=0, FSafeQty=10"
-            }, DateScenario.Run("RptWarnServicePlugIn"));
+            }, TestScenario.Run("RptWarnServicePlugIn"));
 
             // A move report (sub-type 902) with a filter form of its own.
-            StringWriter output = new StringWriter();
-            Assert.Equal(0, Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "RptWarnServicePlugIn", "RptWarnServicePlugIn.Move.json"), output));
             Assert.Equal(new[] { "report STK_StockMoveRpt: 1 rows", "row: FMaterialName=Bolt, FOutQty=120" },
-                output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+                TestScenario.RunFile("RptWarnServicePlugIn", "RptWarnServicePlugIn.Move.json"));
         }
     }
 }

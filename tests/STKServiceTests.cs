@@ -1,4 +1,3 @@
-using System;
 using Kingdee.BOS;
 using Kingdee.BOS.App;
 using Kingdee.BOS.App.Data;

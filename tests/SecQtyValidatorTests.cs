@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -10,12 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void TheLineWithASecondaryUnitAndZeroSecondaryQtyIsListedInTheInteraction()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "SecQtyValidator", "SecQtyValidator.json"), output);
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = TestScenario.RunFile("SecQtyValidator", "SecQtyValidator.json");
             Assert.Equal(new[]
             {
                 "interaction: Kingdee.K3.SCM.App.Validator.SecQtyValidator;Kingdee.K3.SCM.App.Validator: Other issue部分分录辅助单位数量为0。",

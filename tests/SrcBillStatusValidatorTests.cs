@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -10,12 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void OnlyTheBillLinkedToAnUnauditedSourceHasAnError()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "SrcBillStatusValidator", "SrcBillStatusValidator.json"), output);
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = TestScenario.RunFile("SrcBillStatusValidator", "SrcBillStatusValidator.json");
             Assert.Equal(new[]
             {
                 "SCMValid031 Error bill 1202 row 0: 上游单据存在未审核状态，当前单据（下游）不允许执行操作！"

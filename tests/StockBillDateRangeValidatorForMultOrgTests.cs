@@ -7,7 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void ADateOutsideTheRangeOfEitherControllingOrganizationOrAMissingDateHasAnError()
         {
-            string[] lines = DateScenario.Run("StockBillDateRangeValidatorForMultOrg");
+            string[] lines = TestScenario.Run("StockBillDateRangeValidatorForMultOrg");
             // Both organizations of TD001-TD003 control dates (the tighter limits win: 2 days after, 3 before); TD004's
             // organizations control none; TD007 and TD008 take the limits of their one controlling organization.
             Assert.Equal(new[]

@@ -7,7 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void EachDateRuleGivesItsCodeAndALaterDateNone()
         {
-            string[] lines = DateScenario.Run("StockBillDateValidatorForSal");
+            string[] lines = TestScenario.Run("StockBillDateValidatorForSal");
             // OS002 is later than every date; OS006 and OS007 are stored audited bills whose date was changed on save.
             Assert.Equal(new[]
             {

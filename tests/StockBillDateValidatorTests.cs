@@ -7,7 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void ADateOnOrBeforeTheLatestCloseOrWithoutAStartDateHasAnError()
         {
-            string[] lines = DateScenario.Run("StockBillDateValidator");
+            string[] lines = TestScenario.Run("StockBillDateValidator");
             // MD001: the owner's accounting close (03-31) is the latest; MD003: the owner is no organization, so the
             // close under way (03-15) is; MD002 and MD004 are later; organization 3 of MD005 has no start date;
             // MD006 is before its start date (allowed on it), MD007 on its stock close.

@@ -7,7 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void ADateOnOrBeforeTheAccountingCloseOfTheSettlementOrOwnerOrganizationHasAnError()
         {
-            string[] lines = DateScenario.Run("StockHSBillDateValidator");
+            string[] lines = TestScenario.Run("StockHSBillDateValidator");
             // IN001 fails the settlement organization's close only, IN002 both; IN003 is later; IN004's settlement
             // organization has only a stock close and its owner is no organization.
             Assert.Equal(new[]

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -10,12 +7,7 @@ namespace Enterprise.Tests
         [Fact]
         public void RowsOnAStockWithLocationsNameTheMissingDimensions()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "StockLocValueValidator", "StockLocValueValidator.json"), output);
-
-            Assert.Equal(0, exitCode);
-            string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = TestScenario.RunFile("StockLocValueValidator", "StockLocValueValidator.json");
             Assert.Equal(new[]
             {
                 "StockLoc001 SysError bill 1 row 0: Details第1行物料【M11】【Cable】的仓位维度【Rack】【Bin】不能为空",

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using Enterprise.Example;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -28,24 +25,20 @@ namespace Enterprise.Tests
                 "  FEntity 2: FRowType=Son FParentRowId=r1 FMaterial=M2 FStock=B FRealQty=4",
                 "    link 1001 3 T_SAL_ORDERENTRY",
                 "no errors"
-            }, DateScenario.Run("SuiteCommonConvertService"));
+            }, TestScenario.Run("SuiteCommonConvertService"));
         }
 
         [Fact]
         public void WithoutBringParentWhenOutStockTheSonsGoAlone()
         {
-            StringWriter output = new StringWriter();
-
-            int exitCode = Scenario.Run(Path.Combine(AppContext.BaseDirectory, "data", "SuiteCommonConvertService", "SuiteCommonConvertServiceOff.json"), output);
-
-            Assert.Equal(0, exitCode);
+            string[] lines = TestScenario.RunFile("SuiteCommonConvertService", "SuiteCommonConvertServiceOff.json");
             Assert.Equal(new[]
             {
                 "bill 1:",
                 "  FEntity 1: FRowType=Son FParentRowId=r1 FMaterial=M1 FRealQty=2",
                 "    link 1001 2 T_SAL_ORDERENTRY",
                 "no errors"
-            }, output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+            }, lines);
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Threading;
 using Kingdee.BOS;
 using Kingdee.K3.SCM.App.Parallel;

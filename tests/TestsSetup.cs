@@ -24,11 +24,17 @@ namespace Enterprise.Tests
         }
     }
 
-    internal static class DateScenario
+    internal static class TestScenario
     {
-        // Runs a scenario under tests/data with the invariant culture, since the date validators format
-        // dates with ToShortDateString, and returns its output lines.
+        // Runs the scenario tests/data/<name>/<name>.json.
         public static string[] Run(string name)
+        {
+            return RunFile(name, name + ".json");
+        }
+
+        // Runs the scenario at the path under tests/data with the invariant culture, since the date validators
+        // format dates with ToShortDateString, and returns its output lines.
+        public static string[] RunFile(params string[] path)
         {
             System.IO.StringWriter output = new System.IO.StringWriter();
             System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
@@ -36,7 +42,7 @@ namespace Enterprise.Tests
             try
             {
                 System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
-                exitCode = Enterprise.Example.Scenario.Run(System.IO.Path.Combine(System.AppContext.BaseDirectory, "data", name, name + ".json"), output);
+                exitCode = Enterprise.Example.Scenario.Run(Path(path), output);
             }
             finally
             {
@@ -44,6 +50,11 @@ namespace Enterprise.Tests
             }
             Assert.Equal(0, exitCode);
             return output.ToString().Split(new[] { System.Environment.NewLine }, System.StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        public static string Path(params string[] path)
+        {
+            return System.IO.Path.Combine(System.AppContext.BaseDirectory, "data", System.IO.Path.Combine(path));
         }
     }
 }

@@ -17,7 +17,7 @@ namespace Enterprise.Tests
         [Fact]
         public void TheBlockedBillIsStoppedAndTheOthersLoseTheirVoucherLinks()
         {
-            string[] lines = DateScenario.Run("UnAuditVoucherControl");
+            string[] lines = TestScenario.Run("UnAuditVoucherControl");
 
             Assert.Equal(new[]
             {
@@ -32,7 +32,7 @@ namespace Enterprise.Tests
         [Fact]
         public void ABlockedBillInTheTransactionStopsTheBatchAndKeepsEveryLink()
         {
-            string[] lines = DateScenario.Run("UnAuditVoucherControl.Transaction");
+            string[] lines = TestScenario.Run("UnAuditVoucherControl.Transaction");
 
             Assert.Equal(new[]
             {
