@@ -6,6 +6,7 @@ using Kingdee.BOS;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
+using Kingdee.BOS.Core.Interaction;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Validation;
@@ -75,7 +76,7 @@ namespace StandIn
 
     // Runs validators the way the host's validation engine does: the bills parsed into rows once, then for each
     // validator Initialize and Validate on the rows of its EntityKey (the head when it names none), all
-    // errors in one validate context.
+    // errors in one validate context. An interactive question whose flag the option holds counts as answered yes.
     internal static class ValidatorRunner
     {
         internal static List<ValidationErrorInfo> Run(Context ctx, BusinessInfo info, DynamicObject[] bills,
@@ -93,7 +94,14 @@ namespace StandIn
                 }
                 ExtendedDataEntity[] rows = set.FindByEntityKey(validator.EntityKey);
                 validator.Initialize(rows, validateContext, ctx);
-                validator.Validate(rows, validateContext, ctx);
+                try
+                {
+                    validator.Validate(rows, validateContext, ctx);
+                }
+                catch (KDInteractionException ex) when (ex.InteractionContext.IsInteractive && option.HasInteractionFlag(ex.InteractionContext.InteractionFlag))
+                {
+                    // The user already answered yes to this question (the option carries its flag): the run goes on.
+                }
             }
             return validateContext.Error();
         }

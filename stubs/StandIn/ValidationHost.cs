@@ -28,7 +28,7 @@ namespace StandIn
 
         // Parses the bills into rows, creates the validator by class name, sets its properties, then
         // Initialize and Validate on the rows of its EntityKey (a plain check class: its Validate on the bills,
-        // returning the errors of the operation result). A KDInteractionException goes to the caller.
+        // returning the errors of the operation result). A KDInteractionException goes to the caller unless the option answered it.
         public static List<ValidationErrorInfo> Run(Context ctx, BusinessInfo info, DynamicObject[] bills, string validatorClass,
             IDictionary<string, object> properties, string operationNumber, OperateOption option)
         {
