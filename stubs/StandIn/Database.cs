@@ -40,7 +40,6 @@ namespace StandIn
                     };
                     connection = new SqliteConnection(builder.ToString());
                     connection.Open();
-                    SqlTranslator.RegisterFunctions(connection);
                     Connections[id] = connection;
                 }
                 return connection;
@@ -183,9 +182,10 @@ namespace StandIn
         // adds its missing columns instead.
         private static void RunSchema(Context ctx, string text)
         {
-            foreach (string statement in SqlTranslator.SplitTopLevel(text, ';'))
+            // The comments go first: an apostrophe in one would read as a quote when the text is split.
+            foreach (string statement in SqlTranslator.SplitTopLevel(Regex.Replace(text, @"--[^\n]*", string.Empty), ';'))
             {
-                string sql = Regex.Replace(statement, @"--[^\n]*", string.Empty).Trim();
+                string sql = statement.Trim();
                 if (sql.Length == 0)
                 {
                     continue;
