@@ -145,9 +145,10 @@ namespace StandIn
             // after OnFieldMapping, so rows a plug-in adds there (with their own ConvertSource) are mapped too.
             Mapper mapper = new Mapper(ctx, rule, target, targetEntry);
             Dictionary<DynamicObject, List<DynamicObject>> sources = new Dictionary<DynamicObject, List<DynamicObject>>();
+            DynamicObject drawBill = draw ? drawTarget ?? mapper.NewBill() : null;
             foreach (List<DynamicObject> group in bills)
             {
-                DynamicObject bill = draw && drawTarget != null ? drawTarget : mapper.NewBill();
+                DynamicObject bill = drawBill ?? mapper.NewBill();
                 if (!conversion.Bills.Contains(bill))
                 {
                     conversion.Bills.Add(bill);
