@@ -1,21 +1,7 @@
 // Stand-in for the host platform and the other modules.
 // Namespaces the files import that hold none of the members they call.
 
-namespace Kingdee.BOS.App.Core.Utils
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
 namespace Kingdee.BOS.App.Core.Utils.Session
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace Kingdee.BOS.BusinessEntity
 {
     internal static class NamespaceMarker
     {
@@ -30,13 +16,6 @@ namespace Kingdee.BOS.Contracts.Serialization
 }
 
 namespace Kingdee.BOS.Core.Bill.PlugIn
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace Kingdee.BOS.Core.BusinessFlow
 {
     internal static class NamespaceMarker
     {
@@ -120,21 +99,7 @@ namespace Kingdee.BOS.Core.Util
     }
 }
 
-namespace Kingdee.BOS.Core.Warn
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
 namespace Kingdee.BOS.KDThread
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace Kingdee.BOS.Orm.Metadata
 {
     internal static class NamespaceMarker
     {
@@ -156,13 +121,6 @@ namespace Kingdee.BOS.ServiceHelper
 }
 
 namespace Kingdee.K3.BD.ServiceHelper
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace Kingdee.K3.Core.BD
 {
     internal static class NamespaceMarker
     {

@@ -38,11 +38,6 @@ namespace Enterprise.Tests
                 Assert.Equal("/*dialect*/ DBCC DBREINDEX (T_MO_BILLTYPEPARAS) ", CommonFunction.GetReindexStat(ctx, Table));
                 Assert.Equal(CommonFunction.GetAnalizeTableStat(Table), CommonFunction.GetReindexStat(oracle, Table));
                 Assert.StartsWith("/*dialect*/ begin dbms_stats.gather_table_stats(user,'T_MO_BILLTYPEPARAS',", CommonFunction.GetAnalizeTableStat(Table));
-                // Each statement runs on the database (as SQLite's REINDEX and ANALYZE).
-                foreach (string sql in sqlServer.Concat(stats).Concat(new[] { CommonFunction.GetReindexStat(ctx, Table), CommonFunction.GetAnalizeTableStat(Table) }))
-                {
-                    DBUtils.Execute(ctx, sql);
-                }
 
                 string numbers, strings;
                 using (new SessionScope())

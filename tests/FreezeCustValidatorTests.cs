@@ -7,8 +7,9 @@ namespace Enterprise.Tests
         [Fact]
         public void OnlyTheDraftBillOfTheFrozenCustomerHasAnError()
         {
-            string[] lines = TestScenario.RunFile("FreezeCustValidator.json");
-            Assert.Equal(new[] { "ScmFreezeCustValidator SerioursError bill 502 row 0: 客户已被冻结，不能操作！" }, lines);
+            // The shipped example's scenario.
+            string[] lines = TestScenario.RunFile("example", "scenarios", "FreezeCustValidator.json");
+            Assert.Equal(new[] { "ScmFreezeCustValidator SerioursError bill 100001 row 0: 客户已被冻结，不能操作！" }, lines);
         }
     }
 }

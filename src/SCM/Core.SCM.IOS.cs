@@ -7,8 +7,6 @@ namespace Kingdee.K3.Core.SCM.IOS
     {
         public long Id { get; set; }
 
-        public string FormId { get; set; }
-
         public List<ConfigEntity> ConfigEntityList { get; set; } = new List<ConfigEntity>();
     }
 

@@ -6,10 +6,3 @@ namespace Kingdee.K3.Core.SCM.PUR.Parameter
     {
     }
 }
-
-namespace Kingdee.K3.SCM.Core
-{
-    internal static class NamespaceMarker
-    {
-    }
-}

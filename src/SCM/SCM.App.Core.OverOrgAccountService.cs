@@ -16,7 +16,7 @@ namespace Kingdee.K3.SCM.App.Core
         public List<SettlementConfig> GetSpeicalConfig(Context ctx, string filterWhereSql)
         {
             string filter = string.IsNullOrWhiteSpace(filterWhereSql) ? "1 = 1" : filterWhereSql;
-            string sql = "SELECT h.FID, h.FFORMID, e.FTSFROMID FROM T_SCM_SETTLECONFIG h"
+            string sql = "SELECT h.FID, e.FTSFROMID FROM T_SCM_SETTLECONFIG h"
                 + " LEFT JOIN T_SCM_SETTLECONFIGENTRY e ON e.FID = h.FID"
                 + " WHERE h.FID IN (SELECT FID FROM T_SCM_SETTLECONFIG WHERE " + filter + ")"
                 + " ORDER BY h.FID, e.FENTRYID";
@@ -28,7 +28,7 @@ namespace Kingdee.K3.SCM.App.Core
                 long id = Convert.ToInt64(row["FID"]);
                 if (current == null || current.Id != id)
                 {
-                    current = new SettlementConfig { Id = id, FormId = Convert.ToString(row["FFORMID"]) };
+                    current = new SettlementConfig { Id = id };
                     configs.Add(current);
                 }
                 if (!ScmData.IsEmpty(row["FTSFROMID"]))

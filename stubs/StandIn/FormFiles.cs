@@ -108,12 +108,6 @@ namespace StandIn
             return type != null && Owners.TryGetValue(type, out owner) ? owner.Item1 : null;
         }
 
-        public static Entity EntityOf(DynamicObjectType type)
-        {
-            Tuple<BusinessInfo, Entity> owner;
-            return type != null && Owners.TryGetValue(type, out owner) ? owner.Item2 : null;
-        }
-
         public static HeadEntity HeadOf(BusinessInfo info)
         {
             return info.Entrys.OfType<HeadEntity>().First();

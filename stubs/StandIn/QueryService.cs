@@ -48,8 +48,7 @@ namespace StandIn
                     outputs.Add(output);
                 }
             }
-            int limit = para.TopRowCount > 0 ? para.TopRowCount : para.Limit;
-            string sql = view.Sql(outputs, para.FilterClauseWihtKey, para.OrderByClauseWihtKey, limit, para.Limit > 0 ? para.StartRow : 0);
+            string sql = view.Sql(outputs, para.FilterClauseWihtKey, para.OrderByClauseWihtKey);
             DataTable table = Database.Query(ctx, sql, paramList);
 
             DynamicObjectType type = new DynamicObjectType(info.GetForm().Id);
@@ -175,7 +174,7 @@ namespace StandIn
             return new Output { Name = key.Replace('.', '_'), Column = name, Type = column.Type };
         }
 
-        public string Sql(IEnumerable<Output> outputs, string filter, string orderBy, int limit, int offset)
+        public string Sql(IEnumerable<Output> outputs, string filter, string orderBy)
         {
             string where = this.Use(filter);
             string order = this.Use(orderBy);
@@ -189,10 +188,6 @@ namespace StandIn
             if (!string.IsNullOrWhiteSpace(order))
             {
                 sql.Append(" ORDER BY ").Append(order);
-            }
-            if (limit > 0)
-            {
-                sql.Append(" LIMIT ").Append(limit).Append(" OFFSET ").Append(Math.Max(offset, 0));
             }
             return sql.ToString();
         }

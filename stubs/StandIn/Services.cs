@@ -28,11 +28,6 @@ namespace StandIn
 
         private static readonly ConcurrentDictionary<Type, Lazy<object>> Instances = new ConcurrentDictionary<Type, Lazy<object>>();
 
-        public static void Register(Type serviceType, Type implementationType)
-        {
-            Registered[serviceType] = implementationType;
-        }
-
         public static T Get<T>()
         {
             return (T)Get(typeof(T));
@@ -67,7 +62,7 @@ namespace StandIn
             if (candidates.Count > 1)
             {
                 throw new InvalidOperationException("Several stand-in classes implement " + serviceType.FullName + ": "
-                    + string.Join(", ", candidates.Select(t => t.FullName)) + "; register one with StandIn.Services.Register.");
+                    + string.Join(", ", candidates.Select(t => t.FullName)) + ".");
             }
             return candidates.FirstOrDefault();
         }

@@ -15,15 +15,8 @@ namespace StandIn
     {
         private static readonly Regex Dialect = new Regex(@"^\s*/\*\s*dialect\s*\*/\s*", RegexOptions.IgnoreCase);
 
-        private static readonly Regex Reindex = new Regex(@"^DBCC\s+DBREINDEX\s*\(\s*['\[""]?(\w+)['\]""]?[^)]*\)\s*;?\s*$", RegexOptions.IgnoreCase);
-
-        private static readonly Regex GatherStats = new Regex(@"^begin\s+dbms_stats\.gather_table_stats\s*\(\s*\w+\s*,\s*'(\w+)'.*end\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-
         // table(fn_StrSplit(@P, ',', n)): the rows of a table-valued id parameter, in a column FID.
         private static readonly Regex StrSplit = new Regex(@"\btable\s*\(\s*fn_StrSplit\s*\(\s*([@:$]\w+)\s*,\s*'[^']*'\s*,\s*\d+\s*\)\s*\)", RegexOptions.IgnoreCase);
-
-        // ISNULL is an operator keyword in SQLite, so ISNULL(a, b) cannot be a function there.
-        private static readonly Regex IsNull = new Regex(@"\bISNULL\s*\(", RegexOptions.IgnoreCase);
 
         public static string Translate(string sql)
         {
@@ -31,24 +24,7 @@ namespace StandIn
             {
                 return sql;
             }
-            Match dialect = Dialect.Match(sql);
-            if (dialect.Success)
-            {
-                // Native statements: the index rebuild and the statistics gathering have SQLite twins.
-                string native = sql.Substring(dialect.Length).Trim();
-                Match match = Reindex.Match(native);
-                if (match.Success)
-                {
-                    return "REINDEX " + Database.Quote(match.Groups[1].Value);
-                }
-                match = GatherStats.Match(native);
-                if (match.Success)
-                {
-                    return "ANALYZE " + Database.Quote(match.Groups[1].Value);
-                }
-                sql = native;
-            }
-            sql = IsNull.Replace(sql, "IFNULL(");
+            sql = Dialect.Replace(sql, string.Empty);
             return StrSplit.Replace(sql, m => "(SELECT value AS FID FROM json_each(" + m.Groups[1].Value + "))");
         }
 
@@ -138,12 +114,6 @@ namespace StandIn
                 return Convert.ToInt64(value, CultureInfo.InvariantCulture);
             }
             return value;
-        }
-
-        // Functions of the host's database that given SQL may use and SQLite does not have.
-        public static void RegisterFunctions(SqliteConnection connection)
-        {
-            connection.CreateFunction("GETDATE", () => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), false);
         }
 
         // Splits SQL text at a separator outside quotes and brackets.

@@ -78,7 +78,7 @@ namespace StandIn
             FormView view = new FormView(info);
             FormView.Output pk = view.Select(FormFiles.HeadOf(info).EntryPkFieldName);
             List<string> parts = filters.Where(f => !string.IsNullOrWhiteSpace(f)).Select(f => "(" + f + ")").ToList();
-            DataTable table = Database.Query(ctx, view.Sql(new[] { pk }, string.Join(" AND ", parts), orderBy, 0, 0), null);
+            DataTable table = Database.Query(ctx, view.Sql(new[] { pk }, string.Join(" AND ", parts), orderBy), null);
             return table.Rows.Cast<DataRow>().Select(r => r[0]).Where(v => v != null).Distinct().ToArray();
         }
 

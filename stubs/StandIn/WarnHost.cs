@@ -33,7 +33,7 @@ namespace StandIn
     }
 
     // The report's rows from the table of its head entity, one column per head field named by the field's key,
-    // under the filter (SQL over the table's columns) and sort of the parameters.
+    // under the filter of the parameters (SQL over the table's columns).
     public class SysReportService : ISysReportService
     {
         public DataTable GetData(Context ctx, BusinessInfo info, RptParams rptParams, bool loadAll)
@@ -54,25 +54,11 @@ namespace StandIn
             string columns = fields.Count == 0 ? "*" : string.Join(", ", fields.Select(f => Database.Quote(f.FieldName) + " AS " + Database.Quote(f.Key)));
             string sql = "SELECT " + columns + " FROM " + Database.Quote(head.TableName);
             string filter = rptParams.FilterParameter == null ? null : rptParams.FilterParameter.FilterString;
-            string sort = rptParams.FilterParameter == null ? null : rptParams.FilterParameter.SortString;
             if (!string.IsNullOrWhiteSpace(filter))
             {
                 sql += " WHERE " + filter;
             }
-            string pk = head.EntryPkFieldName ?? form.PkFieldName;
-            if (!string.IsNullOrWhiteSpace(sort) || !string.IsNullOrEmpty(pk))
-            {
-                sql += " ORDER BY " + (string.IsNullOrWhiteSpace(sort) ? Database.Quote(pk) : sort);
-            }
-            List<SqlParam> parameters = new List<SqlParam>();
-            // One page (rows StartRow to EndRow, from 0) unless all rows are asked for.
-            if (!loadAll && rptParams.EndRow >= rptParams.StartRow)
-            {
-                sql += " LIMIT @Count OFFSET @Start";
-                parameters.Add(new SqlParam("@Count", KDDbType.Int32, rptParams.EndRow - rptParams.StartRow + 1));
-                parameters.Add(new SqlParam("@Start", KDDbType.Int32, rptParams.StartRow));
-            }
-            DataTable table = Database.Query(ctx, sql, parameters);
+            DataTable table = Database.Query(ctx, sql, null);
             table.TableName = form.Id;
             return table;
         }
