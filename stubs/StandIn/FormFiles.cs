@@ -22,7 +22,7 @@ namespace StandIn
 
         private static readonly Dictionary<string, FormMetadata> Cache = new Dictionary<string, FormMetadata>(StringComparer.OrdinalIgnoreCase);
 
-        private static readonly ConditionalWeakTable<DynamicObjectType, Tuple<BusinessInfo, Entity>> Owners = new ConditionalWeakTable<DynamicObjectType, Tuple<BusinessInfo, Entity>>();
+        private static readonly ConditionalWeakTable<DynamicObjectType, BusinessInfo> Owners = new ConditionalWeakTable<DynamicObjectType, BusinessInfo>();
 
         // Field types that have no class of their own: the plain Field with this value type.
         private static readonly Dictionary<string, Type> PlainTypes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
@@ -101,11 +101,11 @@ namespace StandIn
             return Directory.GetFiles(Folder, "*.json").Select(Path.GetFileNameWithoutExtension).OrderBy(id => id, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
-        // The form metadata and entity a type was built for (null for a type not built from a form file).
+        // The form metadata a type was built for (null for a type not built from a form file).
         public static BusinessInfo BusinessInfoOf(DynamicObjectType type)
         {
-            Tuple<BusinessInfo, Entity> owner;
-            return type != null && Owners.TryGetValue(type, out owner) ? owner.Item1 : null;
+            BusinessInfo owner;
+            return type != null && Owners.TryGetValue(type, out owner) ? owner : null;
         }
 
         public static HeadEntity HeadOf(BusinessInfo info)
@@ -467,7 +467,7 @@ namespace StandIn
                 type.Properties.Add(new DynamicProperty("Id", idType));
                 entity.DynamicObjectType = type;
                 entity.DynamicProperty = null;
-                Owners.AddOrUpdate(type, Tuple.Create(info, entity));
+                Owners.AddOrUpdate(type, info);
             }
             foreach (Entity entity in info.Entrys)
             {
