@@ -218,15 +218,15 @@ namespace Kingdee.K3.SCM.App
             string pkFieldName = busInfo.Entrys[0].EntryPkFieldName;
             string formId = busInfo.GetForm().Id;
 
-            // Splitting on both '\r' and '\n' turns "\r\n" into a line followed by an empty entry.
-            // Empty entries then reach the output as blank lines.
-            string[] varLines = currentFormBeforeCfg.Split(new char[] { '\r', '\n' });
+            // "\r\n", '\r' and '\n' each end a line, so a template saved with either line ending
+            // gives the same lines.
+            string[] varLines = currentFormBeforeCfg.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
             StringBuilder returnContent = new StringBuilder(1024);
             StringBuilder body = new StringBuilder(1024);
             bool bSingleLine = false;
 
             int currentLineIdx = 0;
-            int rowIdxInit = 1;
+            int rowIdxInit = 0;
             foreach (var line in varLines)
             {
                 currentLineIdx++;
@@ -256,9 +256,6 @@ namespace Kingdee.K3.SCM.App
                     else
                     {
                         bSingleLine = true;
-                        // The line number of the marker is kept so that error messages can point
-                        // to template lines after it.
-                        rowIdxInit = currentLineIdx;
                         var lineVarTuple = ParseDynamicText(body.ToString());
                         if (!CheckContentVars(lineVarTuple.Item1, lineVarTuple.Item2, rowIdxInit))
                         {
@@ -267,6 +264,9 @@ namespace Kingdee.K3.SCM.App
                         returnContent.Append(SetLineVars(ctx, formId, pkFieldName, ids, lineVarTuple.Item1, lineVarTuple.Item2));
                         body.Clear();
                     }
+                    // The line number of the marker is kept so that error messages can point to
+                    // template lines after it.
+                    rowIdxInit = currentLineIdx;
                     #endregion
                 }
                 else
@@ -480,8 +480,8 @@ namespace Kingdee.K3.SCM.App
                 var grps = listVars.Where(m => m.LineNo == index && m.Type == VarTypeBillEntry).GroupBy(m => m.TypeId);
                 if (grps.Count() > 1)
                 {
-                    // The reported number adds the group's starting line to the one-based index
-                    // inside the group.
+                    // The reported number adds the line of the marker before the group (0 for
+                    // the first group) to the one-based index inside the group.
                     sb.AppendLine($"{ResManager.LoadKDString("变量不是同一个单据体的字段！行号：", "002014000007558", SubSystemType.SCM)}{index + 1 + iLineInit}");
                 }
             }

@@ -33,7 +33,7 @@ namespace Enterprise.Tests
     public class AbstractSCMConvertPlugInTests
     {
         [Fact]
-        public void EachServiceRunsOncePerRowOfItsLoopEntityWhenItsConditionHoldsUntilOneCannotBeCreated()
+        public void EachServiceRunsOncePerRowOfItsLoopEntityWhenItsConditionHoldsAndOneWithoutRowsOrClassIsSkipped()
         {
             string[] lines = TestScenario.Run("AbstractSCMConvertPlugIn");
 
@@ -51,7 +51,9 @@ namespace Enterprise.Tests
                 "SVC Warning bill  row 0: Rows on FEntity of 3 rows, organization 7",
                 "SVC Warning bill  row 0: Rows on FEntity of 3 rows, organization 7",
                 "SVC Warning bill  row 0: Heads on FBillHead of 2 rows, organization 7",
-                "SVC Warning bill  row 0: Heads on FBillHead of 2 rows, organization 7"
+                "SVC Warning bill  row 0: Heads on FBillHead of 2 rows, organization 7",
+                "SVC Warning bill  row 0: Later on FBillHead of 2 rows, organization 7",
+                "SVC Warning bill  row 0: Later on FBillHead of 2 rows, organization 7"
             }, lines);
         }
     }

@@ -60,6 +60,8 @@ namespace Enterprise.Tests
                 "MOREQ Warning bill  row 0: 计划,下达: entries 11,21,31",
                 "MOREQ Warning bill  row 0: 非挂起: entries 11,21,31"
             }, TestScenario.Run("BaseMoReqValidator"));
+            // A caller that sets no Suspend leaves the suspend check off.
+            Assert.DoesNotContain(TestScenario.RunChanged("BaseMoReqValidator", "BaseMoReqValidator.json", ", \"Suspend\": 1", ""), l => l.Contains("挂起"));
         }
     }
 }

@@ -23,11 +23,14 @@ namespace Enterprise.Tests
         [Fact]
         public void TheReceivableFindsTheCodeThroughTheMaterialsMasterAndKeepsAnExistingCode()
         {
+            // Material 42 has no material record in organization 1 and row 4 has no material: neither gets a code.
             Assert.Equal(new[]
             {
                 "bill 1: FSALEORGID=1 FCUSTOMERID=7",
                 "  FEntityDetail 1: FMaterialId=41 FCustMatID=31&7&1",
                 "  FEntityDetail 2: FMaterialId=32 FCustMatID=32&8&1",
+                "  FEntityDetail 3: FMaterialId=42",
+                "  FEntityDetail 4:",
                 "no errors"
             }, Lines("ConvertCustMatCodeService.Receivable.json"));
         }

@@ -26,9 +26,13 @@ namespace Enterprise.Tests
                     "Order {Bill no} of {Customer} {Unknown}\n{Material}: {Qty}\n##\nEnd {Bill no}\n##", new[] { "1", "2", "3" });
                 Assert.Equal("Order SO1 of Acme {Unknown}Bolt: 2Nut: 3.5Order SO2 of Beta {Unknown}Screw: 1.235End SO1End SO2", text);
 
+                // A template saved with CRLF line endings pairs its head and entry lines the same way.
+                Assert.Equal("Order SO1Bolt: 2Nut: 3.5Order SO2Screw: 1.235",
+                    utils.ConvetToRunTimeValueContent(ctx, info, "Order {Bill no}\r\n{Material}: {Qty}", new[] { "1", "2" }));
+
                 Assert.Equal(string.Empty, utils.ConvetToRunTimeValueContent(ctx, info, " ", new[] { "1" }));
                 KDException mixed = Assert.Throws<KDException>(() => utils.ConvetToRunTimeValueContent(ctx, info, "{Material} {Plan note}", new[] { "1" }));
-                Assert.Equal("变量不是同一个单据体的字段！行号：2", mixed.Message.Trim());
+                Assert.Equal("变量不是同一个单据体的字段！行号：1", mixed.Message.Trim());
             }
         }
     }

@@ -17,6 +17,17 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void EntryKeysOnABillWithoutRowsFindNoOrganization()
+        {
+            string[] lines = TestScenario.RunChanged("IOSCustomerSuppilerValidator", "IOSCustomerSuppilerValidator.json",
+                "\"CustomerCorrOrg_Key\": \"StockOutOrgId\"", "\"CustomerCorrOrg_Key\": \"TransferDirectEntry;StockOrgId\"",
+                "\"SuppilerUseOrg_Key\": \"StockOutOrgId\"", "\"SuppilerUseOrg_Key\": \"TransferDirectEntry;StockOrgId\"",
+                "[ { \"Id\": 5, \"StockOrgId\": 3 } ]", "[]");
+            // The first rows hold the head's organizations, so the warning is the same; the bill without rows has none.
+            Assert.Equal(TestScenario.RunFile("IOSCustomerSuppilerValidator", "IOSCustomerSuppilerValidator.json"), lines);
+        }
+
+        [Fact]
         public void SharedCustomersGiveTheOverallMessageOnlyWhenNoneIsFound()
         {
             string[] lines = TestScenario.RunFile("IOSCustomerSuppilerValidator", "IOSCustomerSuppilerValidatorShared.json");

@@ -16,11 +16,9 @@ namespace Enterprise.Tests
         public void LinesWithoutPriceListThatAForcingRuleMatchesRaiseTheInteraction()
         {
             // PurCheckPriceSourceValidator's scenario, given this class.
-            string text = File.ReadAllText(TestScenario.Path("PurCheckPriceSourceValidator", "PurCheckPriceSourceValidator.json"))
-                .Replace("Validator.PurCheckPriceSourceValidator\"", "Validator.PurCheckPriceSourceNewValidator\"");
-            File.WriteAllText(TestScenario.Path("PurCheckPriceSourceValidator", "PurCheckPriceSourceNewValidator.json"), text);
             Assert.Equal(new[] { "interaction: Kingdee.K3.SCM.App.Validator.PurCheckPriceSourceNewValidator_PUR_PurchaseOrder: 单据不符合采购价格来源检查策略的控制要求！" },
-                TestScenario.RunFile("PurCheckPriceSourceValidator", "PurCheckPriceSourceNewValidator.json"));
+                TestScenario.RunChanged("PurCheckPriceSourceValidator", "PurCheckPriceSourceValidator.json",
+                    "Validator.PurCheckPriceSourceValidator\"", "Validator.PurCheckPriceSourceNewValidator\""));
         }
 
         [Fact]

@@ -52,6 +52,19 @@ namespace Enterprise.Tests
             return output.ToString().Split(new[] { System.Environment.NewLine }, System.StringSplitOptions.RemoveEmptyEntries);
         }
 
+        // Runs a copy of the scenario tests/data/<name>/<file> in which each text is replaced by the one after it.
+        public static string[] RunChanged(string name, string file, params string[] replacements)
+        {
+            string text = System.IO.File.ReadAllText(Path(name, file));
+            for (int i = 0; i < replacements.Length; i += 2)
+            {
+                Assert.Contains(replacements[i], text);
+                text = text.Replace(replacements[i], replacements[i + 1]);
+            }
+            System.IO.File.WriteAllText(Path(name, "Changed." + file), text);
+            return RunFile(name, "Changed." + file);
+        }
+
         public static string Path(params string[] path)
         {
             return System.IO.Path.Combine(System.AppContext.BaseDirectory, "data", System.IO.Path.Combine(path));

@@ -40,8 +40,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
         /// <param name="services">下推服务</param>
         protected void DoCustomBusinessService(AfterConvertEventArgs e, List<FormBusinessService> services)
         {
-            // Services run in list order, and the first one that cannot be resolved or has no
-            // matching rows ends the whole loop, so later services are skipped too.
+            // Services run in list order; one that cannot be resolved or has no matching rows is
+            // skipped, and the later services still run.
             foreach (FormBusinessService item in services)
             {
                 // An empty type list is passed, so a service without PushClassName is never
@@ -49,7 +49,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                 IPushFormBusinessService executeService = GetExecuteService(new List<FormBusinessServiceType>(), item);
                 if (executeService == null)
                 {
-                    return;
+                    continue;
                 }
                 Entity loopEntity = executeService.GetLoopEntity(e.TargetBusinessInfo, item);
                 // Only the rows of the service's loop entity in the conversion result are
@@ -57,7 +57,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                 ExtendedDataEntity[] array = e.Result.FindByEntityKey(loopEntity.Key);
                 if (array == null || array.Length == 0)
                 {
-                    return;
+                    continue;
                 }
                 FunctionManage value;
                 // The function library is loaded once per service definition and kept in its cache
@@ -84,8 +84,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
         }
 
         /// <summary>
-        /// Returns null when no class name can be found or the type cannot be loaded; callers treat
-        /// null as stop.
+        /// Returns null when no class name can be found or the type cannot be loaded; callers skip
+        /// such a service.
         /// </summary>
         private IPushFormBusinessService GetExecuteService(List<FormBusinessServiceType> allServiceType, FormBusinessService service)
         {

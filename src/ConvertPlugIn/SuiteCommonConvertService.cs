@@ -486,8 +486,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                                                 ett["ConvertSource"] = new List<DynamicObject>() { tmp };
                                                 //标记下为新增数据 ，后面插入关系时使用用这个标志，兼容
                                                 ett["_Convert_IsNewEntity_"] = true;
-                                                // addedIndex is the entry count of the previous
-                                                // bill, used as the offset into the flat list of all
+                                                // addedIndex is the entry count of the earlier
+                                                // bills, used as the offset into the flat list of all
                                                 // target entries.
                                                 lstTargetEntrys.Insert(addedIndex + j, ett);
                                                 lstSourceData.Insert(j, tmp);
@@ -521,7 +521,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                             }
                             // This offset is kept for the next bill's inserts into
                             // lstTargetEntrys.
-                            addedIndex = entry.Count;
+                            addedIndex += entry.Count;
                         }
                     }
                     // All existing entry items are removed and then the rebuilt list is added

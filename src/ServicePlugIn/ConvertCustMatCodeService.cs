@@ -222,9 +222,9 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
                                 foreach (long i2 in list)
                                 {
                                     // FirstOrDefault returns null when the master has no material
-                                    // in this organisation, and the next line then throws.
+                                    // in this organisation, which gives the id 0 and so no code.
                                     DynamicObject dynamicObject3 = materialByMainOrg.Where((DynamicObject n) => Convert.ToInt64(n["FMASTERID"]) == i2 && Convert.ToInt64(n["FUSEORGID"]) == orgId).FirstOrDefault<DynamicObject>();
-                                    list4.Add(Convert.ToInt64(dynamicObject3["FMATERIALID"]));
+                                    list4.Add(Convert.ToInt64(dynamicObject3?["FMATERIALID"]));
                                 }
                                 list3 = commonService.GetRelativeCodeByBatchMaterialAndCust(base.Context, list4, list2, orgId);
                                 foreach (DynamicObject dynamicObject4 in dynamicObjectCollection)
@@ -234,9 +234,9 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
                                     if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(dynamicObject4[text3 + "_Id"]))
                                     {
                                         DynamicObject dynamicObject5 = dynamicObject4["MaterialId"] as DynamicObject;
-                                        long masterId = Convert.ToInt64(dynamicObject5["msterID"]);
+                                        long masterId = Convert.ToInt64(dynamicObject5?["msterID"]);
                                         DynamicObject dynamicObject6 = materialByMainOrg.Where((DynamicObject n) => Convert.ToInt64(n["FMASTERID"]) == masterId && Convert.ToInt64(n["FUSEORGID"]) == orgId).FirstOrDefault<DynamicObject>();
-                                        long convertMId = Convert.ToInt64(dynamicObject6["FMATERIALID"]);
+                                        long convertMId = Convert.ToInt64(dynamicObject6?["FMATERIALID"]);
                                         List<CustomerMaterialResult> listCustomerMaterialResult = (from n in list3
                                                                                                    where n.FMaterialId == convertMId
                                                                                                    select n).ToList<CustomerMaterialResult>();
@@ -395,7 +395,7 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
                 if (StringUtils.EqualsIgnoreCase(billTypeId.ToUpperInvariant(), "AR_RECEIVABLE"))
                 {
                     DynamicObject dynamicObject2 = dynamicObject["MaterialId"] as DynamicObject;
-                    num = Convert.ToInt64(dynamicObject2["msterID"]);
+                    num = Convert.ToInt64(dynamicObject2?["msterID"]);
                 }
                 else if (dynamicObject.DynamicObjectType.Properties.Contains(materialPropName))
                 {

@@ -142,12 +142,12 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
                         || string.IsNullOrWhiteSpace(orgferld.OrgBizRel))
                         continue;
 
-                    // A destination on the same entity as the source, or on the bill head, is
-                    // written in the current row. Head fields therefore receive values from
-                    // whichever row resolves them first.
+                    // A destination on the same entity as the source is written in the current row,
+                    // one on the bill head in the head data. Head fields therefore receive values
+                    // from whichever row resolves them first.
                     if (srcOrgField.EntityKey.EqualsIgnoreCase(orgferld.EntityKey) || orgferld.Entity is HeadEntity)
                     {
-                        SetDestOrgValue(orgferld, orgId, dataitem, billheaddata);
+                        SetDestOrgValue(orgferld, orgId, orgferld.Entity is HeadEntity ? billheaddata : dataitem, billheaddata);
                     }
                     else if (orgferld.Entity is SubHeadEntity)
                     {
@@ -320,12 +320,14 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
             {
                 SubHeadEntity sub = (SubHeadEntity)submain;
                 DynamicObjectCollection subdata = sub.DynamicProperty.GetValue<DynamicObjectCollection>(headdata);
-                // FirstOrDefault yields null for an empty sub-head, and that null is then passed
-                // to SetSingleOrg.
+                // FirstOrDefault yields null for an empty sub-head, which has no row to fill.
                 DynamicObject subdynamic = subdata.FirstOrDefault();
                 foreach (OrgField item in _entityorgfields[entity.Key])
                 {
-                    SetSingleOrg(item, this.Context.CurrentOrganizationInfo.ID, subdynamic);
+                    if (subdynamic != null)
+                    {
+                        SetSingleOrg(item, this.Context.CurrentOrganizationInfo.ID, subdynamic);
+                    }
                 }
             }
             else if (entity is HeadEntity)

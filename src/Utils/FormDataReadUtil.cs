@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Kingdee.BOS;
@@ -167,10 +168,10 @@ namespace Kingdee.K3.SCM.App.Utils
 		}
 
 		/// <summary>
-		/// Cached per database id and never evicted; the dictionary is shared across calls with no
-		/// locking.
+		/// Cached per database id and never evicted; the dictionary is shared across calls, which may
+		/// come at the same time, so it is a concurrent one.
 		/// </summary>
-		static Dictionary<string, FunctionManage> _funcManageCache;
+		static ConcurrentDictionary<string, FunctionManage> _funcManageCache;
 		/// <summary>
 		/// 检查过滤单据数据的条件是否满足规则。
 		/// </summary>
@@ -198,7 +199,7 @@ namespace Kingdee.K3.SCM.App.Utils
 		{
 			if (_funcManageCache == null)
 			{
-				_funcManageCache = new Dictionary<string, FunctionManage>();
+				_funcManageCache = new ConcurrentDictionary<string, FunctionManage>();
 			}
 
 			FunctionManage funcManage = null;

@@ -50,7 +50,7 @@ namespace Kingdee.K3.SCM.App.Validator
         /// 挂起状态： 0：挂起, 1：非挂起
         /// 默认赋值-1用于内部校验判断
         /// </summary>
-        public int Suspend { get; set; }
+        public int Suspend { get; set; } = -1;
         /// <summary>
         /// MO单据状态消息
         /// </summary>

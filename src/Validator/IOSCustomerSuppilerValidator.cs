@@ -137,18 +137,18 @@ namespace Kingdee.K3.SCM.App.Validator
             arrKey = CustomerCorrOrg_Key.Split(';');
             dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
             // Only the first row supplies the corresponding organization, so every row is assumed
-            // to share it.
-            DynamicObject corresponOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic[0][arrKey[1]]) as DynamicObject;
+            // to share it; an entry with no rows supplies none.
+            DynamicObject corresponOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic.FirstOrDefault()?[arrKey[1]]) as DynamicObject;
 
             //权利/所有者
             arrKey = CustomerHiddenField_Key.Split(';');
             dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
-            DynamicObject ownerOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic[0][arrKey[1]]) as DynamicObject;
+            DynamicObject ownerOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic.FirstOrDefault()?[arrKey[1]]) as DynamicObject;
 
             //权利/所有者类型标记
             arrKey = OwnerTypeField_Key.Split(';');
             dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
-            string ownerType = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic[0][arrKey[1]]) as string;
+            string ownerType = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic.FirstOrDefault()?[arrKey[1]]) as string;
             
             if (corresponOrg != null)
             {
@@ -229,7 +229,7 @@ namespace Kingdee.K3.SCM.App.Validator
             arrKey = SuppilerUseOrg_Key.Split(';');
             DynamicObjectCollection dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
             // Only the first row supplies the settlement organization.
-            DynamicObject settleOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic[0][arrKey[1]]) as DynamicObject;
+            DynamicObject settleOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic.FirstOrDefault()?[arrKey[1]]) as DynamicObject;
 
             //对应组织
             arrKey = SuppilerCorrOrg_Key.Split(';');
@@ -252,12 +252,12 @@ namespace Kingdee.K3.SCM.App.Validator
             //权利/所有者
             arrKey = SuppilerHiddenField_Key.Split(';');
             dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
-            DynamicObject ownerOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic[0][arrKey[1]]) as DynamicObject;
+            DynamicObject ownerOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic.FirstOrDefault()?[arrKey[1]]) as DynamicObject;
 
             //权利/所有者类型标记
             arrKey = OwnerTypeField_Key.Split(';');
             dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
-            string ownerType = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic[0][arrKey[1]]) as string;
+            string ownerType = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic.FirstOrDefault()?[arrKey[1]]) as string;
 
             if (settleOrg != null)
             {

@@ -93,9 +93,9 @@ namespace Kingdee.K3.SCM.App.Validator
                 List<long> owenrs = entrys.Where(p => StringUtils.EqualsIgnoreCase(Convert.ToString(p[this.OwnerTypeId]), "BD_OwnerOrg")).Select(p => Convert.ToInt64(p[this.OwnerId + "_Id"])).Distinct().ToList();
                 // Two cases are rejected. In the first, lines of type BD_OwnerOrg carry more than
                 // one owner. In the second, the header type is BD_OwnerOrg and the first line
-                // owner differs from the header owner. With no BD_OwnerOrg lines, FirstOrDefault
-                // gives 0, so a header owner of, say, 100 still raises the error.
-                if ((owenrs != null && owenrs.Count > 1) || (StringUtils.EqualsIgnoreCase(type, "BD_OwnerOrg") && owenrs != null && owenrs.FirstOrDefault() != orgId))
+                // owner differs from the header owner. With no BD_OwnerOrg lines there is no line
+                // owner to differ.
+                if ((owenrs != null && owenrs.Count > 1) || (StringUtils.EqualsIgnoreCase(type, "BD_OwnerOrg") && owenrs != null && owenrs.Count > 0 && owenrs.FirstOrDefault() != orgId))
                 {
                     errMsg = ResManager.LoadKDString("货主类型=业务组织时，表头和表体的货主需要相同，否则不允许保存。", "004107000033549", SubSystemType.SCM);
                     // Row index and row id are both 0, so the error points at the document as a

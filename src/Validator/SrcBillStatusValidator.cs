@@ -53,13 +53,15 @@ namespace Kingdee.K3.SCM.App.Validator
             Entity srcBillEntity = sourceBillTypeField.Entity;
 
 
-            // cache is never cleared between bills. Source IDs from earlier bills stay in it, so a
-            // later bill's query also covers them.
+            // cache and srchead are cleared for each bill, so a bill's query covers only its own
+            // source IDs.
             List<Int64> cache = new List<Int64>();
             string srchead = "";
             long fid = 0;
             foreach (var dataEntity in dataEntities)
             {
+                cache.Clear();
+                srchead = "";
                 var value = dataEntity.DataEntity[srcBillEntity.DynamicProperty] as DynamicObjectCollection;
                 string fBillId = Convert.ToString(dataEntity["Id"]);
                 if (value != null && value.Count > 0)
@@ -93,9 +95,8 @@ namespace Kingdee.K3.SCM.App.Validator
                     //委外日计划反向生成采购申请单时，采购申请单的来源类型是特殊处理的
                     if(srchead.ToUpperInvariant()=="CRM_REPAIRORDER" || srchead.ToUpperInvariant() == "CRM_OPP_OPPORTUNITY" || srchead.ToUpperInvariant() == "CRM_CONTRACT" || srchead.ToUpperInvariant() == "CP_BBCRETURNREQ")
                     {
-                        // For these source types, break ends the whole loop, so no later bill in
-                        // the batch is checked either.
-                        break;
+                        // These source types are not checked; the later bills in the batch still are.
+                        continue;
                     }
                     
                     IMetaDataService service = ServiceHelper.GetService<IMetaDataService>();
@@ -109,9 +110,9 @@ namespace Kingdee.K3.SCM.App.Validator
                     }
                     if (srcStatusField == null)//采购申请没有单据状态，源头取为空
                     {
-                        // When the source form has neither status field, break likewise abandons
-                        // the remaining bills.
-                        break;
+                        // When the source form has neither status field, this bill is likewise
+                        // skipped.
+                        continue;
                     }
                     // IDs are passed as one table-valued parameter split on the server. The
                     // cardinality hint is set to the distinct ID count to help the query plan.

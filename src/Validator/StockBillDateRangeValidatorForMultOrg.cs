@@ -155,7 +155,7 @@ namespace Kingdee.K3.SCM.App.Validator
             {
                 // The tighter of the two limits is kept, and a value of -1 counts as unset. For
                 // example, 10 and 3 give 3; 10 and -1 give 10.
-                AllowBeforeDays = ((AllowBeforeDays >= 0 && AllowBeforeDays < OtherAllowBeforeDays) ? AllowBeforeDays : OtherAllowBeforeDays);
+                AllowBeforeDays = ((AllowBeforeDays >= 0 && (OtherAllowBeforeDays < 0 || AllowBeforeDays < OtherAllowBeforeDays)) ? AllowBeforeDays : OtherAllowBeforeDays);
             }
             if (FEnableDateControl && FOrgAllowAfterDays != null && Convert.ToInt64(FOrgAllowAfterDays) >= 0)
             {
@@ -172,7 +172,7 @@ namespace Kingdee.K3.SCM.App.Validator
                 // The after limit works the same way: for example, 7 and unset give 7. When only
                 // this organization has control, its own limit stays at -1 and the other
                 // organization's value is used.
-                AllowAfterDays = ((AllowAfterDays >= 0 && AllowAfterDays < OtherAllowAfterDays) ? AllowAfterDays : OtherAllowAfterDays);
+                AllowAfterDays = ((AllowAfterDays >= 0 && (OtherAllowAfterDays < 0 || AllowAfterDays < OtherAllowAfterDays)) ? AllowAfterDays : OtherAllowAfterDays);
             }
 
             //校验可录入期限

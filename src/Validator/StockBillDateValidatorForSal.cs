@@ -317,6 +317,15 @@ namespace Kingdee.K3.SCM.App.Validator
                     validateContext.AddError(head.DataEntity, error);
                 }
 
+                // The date of a stock closing that is running counts like the last close date.
+                if (!isPreperiodBill && billDate < orgStockCloseDate.AddDays(1))
+                {
+                    titlePara = ResManager.LoadKDString("库存组织正在进行的库存关账日期", "004075000022493", SubSystemType.SCM);
+                    titleKey = ResManager.LoadKDString("单据{0}日期{1}必须大于{2}{3}", "004075030003871", SubSystemType.SCM);
+                    msg = string.Format(titleKey, billNo, billDate.ToShortDateString(), titlePara, orgStockCloseDate.ToShortDateString());
+                    validateContext.AddError(head.DataEntity, new ValidationErrorInfo("", primaryKeyValue, head.DataEntityIndex, 0, "StockBillDateValidatorForSal002", msg, "", ErrorLevel.SuccessStopOp));
+                }
+
                 // The entry collection is found through the owner field's entity, so the owner
                 // checks always run over the rows of the owner's entry.
                 DynamicObjectCollection entryDyCol = head.DataEntity[((DynamicMetadata)needFields["FOwnerId"].Entity.DynamicProperty).Name] as DynamicObjectCollection;
