@@ -54,30 +54,29 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                 Entity loopEntity = executeService.GetLoopEntity(e.TargetBusinessInfo, item);
                 // Only the rows of the service's loop entity in the conversion result are
                 // considered; no rows means nothing to act on.
-                ExtendedDataEntity[] array = e.Result.FindByEntityKey(loopEntity.Key);
-                if (array == null || array.Length == 0)
+                ExtendedDataEntity[] loopRows = e.Result.FindByEntityKey(loopEntity.Key);
+                if (loopRows == null || loopRows.Length == 0)
                 {
                     continue;
                 }
-                FunctionManage value;
+                FunctionManage functionLib;
                 // The function library is loaded once per service definition and kept in its cache
                 // under "FunctionManage" for later conversions.
-                if (!item.TryGetCacheData("FunctionManage", out value))
+                if (!item.TryGetCacheData("FunctionManage", out functionLib))
                 {
                     FunctionService functionService = new FunctionService();
-                    value = functionService.GetFunctionLib(Context);
-                    item.SetCacheData("FunctionManage", value);
+                    functionLib = functionService.GetFunctionLib(Context);
+                    item.SetCacheData("FunctionManage", functionLib);
                 }
-                PushBusinessServiceArgs e2 = new PushBusinessServiceArgs(Context, e.TargetBusinessInfo, e.Result, loopEntity, item, value);
+                PushBusinessServiceArgs serviceArgs = new PushBusinessServiceArgs(Context, e.TargetBusinessInfo, e.Result, loopEntity, item, functionLib);
                 // The same args object is used on every pass and the row itself is not handed
                 // over, so the expression check and action run once per row count with identical
                 // input.
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < loopRows.Length; i++)
                 {
-                    _ = array[i];
-                    if (executeService.ValidateExpression(e2) && CanDoCustomBusinessService(e2))
+                    if (executeService.ValidateExpression(serviceArgs) && CanDoCustomBusinessService(serviceArgs))
                     {
-                        executeService.DoAction(e2);
+                        executeService.DoAction(serviceArgs);
                     }
                 }
             }
@@ -99,22 +98,22 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
             }
             if (!string.IsNullOrWhiteSpace(service.PushClassName))
             {
-                Type orRegister = Kingdee.BOS.TypesContainer.GetOrRegister(service.PushClassName);
-                if (orRegister == null)
+                Type serviceType = Kingdee.BOS.TypesContainer.GetOrRegister(service.PushClassName);
+                if (serviceType == null)
                 {
                     return null;
                 }
                 // The cast throws if the configured class does not derive from
                 // AbstractPushBusinessService.
-                AbstractPushBusinessService obj = (AbstractPushBusinessService)Activator.CreateInstance(orRegister);
+                AbstractPushBusinessService pushService = (AbstractPushBusinessService)Activator.CreateInstance(serviceType);
                 // SetContext is non-public, so it is reached by reflection to give the new service
                 // this plug-in's context and operation result.
                 MethodInfo method = typeof(AbstractPushBusinessService).GetMethod("SetContext", BindingFlags.Instance | BindingFlags.NonPublic);
                 if (method != null)
                 {
-                    method.Invoke(obj, new object[2] { Context, base.OperationResult });
+                    method.Invoke(pushService, new object[] { Context, base.OperationResult });
                 }
-                return obj;
+                return pushService;
             }
             return null;
         }
