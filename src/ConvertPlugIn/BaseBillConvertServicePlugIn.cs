@@ -47,17 +47,16 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
         private string GetEntityName(BusinessInfo subInfo)
         {
             // If more than one entry has EntityType 1, the last one wins; null when there is none.
-            string text = null;
-            foreach (object obj in subInfo.Entrys)
+            string entityName = null;
+            foreach (Entity entity in subInfo.Entrys)
             {
-                Entity entity = (Entity)obj;
-                if (entity.EntityType == 1)
+                if (entity.EntityType == EntityType.SubEntity)
                 {
-                    text = entity.EntryName;
+                    entityName = entity.EntryName;
                 }
             }
 
-            return text;
+            return entityName;
         }
 
         /// <summary>
@@ -104,17 +103,17 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                     // otherwise the form's metadata is loaded by id.
                     if (e.SourceBusinessInfo.GetForm().Id == sourceBillType)
                     {
-                        subInfo = e.SourceBusinessInfo.GetSubBusinessInfo(ctx.FieldKeys.ToList<string>());
+                        subInfo = e.SourceBusinessInfo.GetSubBusinessInfo(ctx.FieldKeys.ToList());
                     }
                     else
                     {
-                        IMetaDataService service = ServiceFactory.GetService<IMetaDataService>(e.Context);
-                        FormMetadata builtInFormMetaData = (FormMetadata)service.Load(e.Context, sourceBillType, true);
-                        subInfo = builtInFormMetaData.BusinessInfo.GetSubBusinessInfo(ctx.FieldKeys.ToList<string>());
+                        IMetaDataService metaDataService = ServiceFactory.GetService<IMetaDataService>(e.Context);
+                        FormMetadata builtInFormMetaData = (FormMetadata)metaDataService.Load(e.Context, sourceBillType, true);
+                        subInfo = builtInFormMetaData.BusinessInfo.GetSubBusinessInfo(ctx.FieldKeys.ToList());
                     }
 
-                    IViewService service2 = ServiceFactory.GetService<IViewService>(e.Context);
-                    DynamicObject[] array = service2.Load(e.Context, (from o in e.SelectedRows
+                    IViewService viewService = ServiceFactory.GetService<IViewService>(e.Context);
+                    DynamicObject[] sourceBills = viewService.Load(e.Context, (from o in e.SelectedRows
                         select o.PrimaryKeyValue).ToArray(), subInfo.GetDynamicObjectType());
                     // Validators run at the Submit timing point, so submit-style rules apply to
                     // the source rows.
@@ -135,11 +134,11 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                         // bill shares it.
                         int counter = 0;
                         List<ExtendedDataEntity> entities = new List<ExtendedDataEntity>();
-                        foreach (DynamicObject dataEntity in array)
+                        foreach (DynamicObject dataEntity in sourceBills)
                         {
-                            DynamicObjectCollection dynamicObjectItemValue =
+                            DynamicObjectCollection entryRows =
                                 dataEntity.GetDynamicObjectItemValue<DynamicObjectCollection>(entityName, null);
-                            if (dynamicObjectItemValue != null)
+                            if (entryRows != null)
                             {
                                 IEnumerable<ListSelectedRow> selectedRows = from o in e.SelectedRows
                                     where o.PrimaryKeyValue == dataEntity.GetDynamicObjectItemValue<long>("Id", 0L).ToString()
@@ -148,26 +147,22 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                                 // an entry key and the selection count differs from the entry
                                 // count. Example: 5 entries with rows 2 and 4 selected leaves
                                 // those 2 rows; selecting the whole bill keeps all 5.
-                                if (selectedRows.Count(delegate(ListSelectedRow o)
-                                    {
-                                        bool flag = string.IsNullOrWhiteSpace(o.EntryPrimaryKeyValue);
-                                        return flag;
-                                    }) <= 0 &&
-                                    selectedRows.Count<ListSelectedRow>() != dynamicObjectItemValue.Count())
+                                if (selectedRows.Count(o => string.IsNullOrWhiteSpace(o.EntryPrimaryKeyValue)) <= 0 &&
+                                    selectedRows.Count() != entryRows.Count())
                                 {
                                     // Collected into a list first because the entry collection
                                     // cannot be changed while it is being enumerated.
-                                    IEnumerable<long> pkids = from pk in dynamicObjectItemValue
+                                    IEnumerable<long> pkids = from pk in entryRows
                                         where selectedRows.FirstOrDefault(o => o.EntryPrimaryKeyValue ==
                                                   pk.GetDynamicObjectItemValue<long>("Id", 0L).ToString()) == null
                                         select pk.GetDynamicObjectItemValue<long>("Id", 0L);
-                                    List<long> delrows = pkids.ToList<long>();
+                                    List<long> delrows = pkids.ToList();
                                     foreach (long delrowsPk in delrows)
                                     {
-                                        dynamicObjectItemValue.Remove((from w in dynamicObjectItemValue
+                                        entryRows.Remove((from w in entryRows
                                             where delrowsPk ==
                                                   w.GetDynamicObjectItemValue<long>("Id", 0L)
-                                            select w).First<DynamicObject>());
+                                            select w).First());
                                     }
                                 }
                             }
@@ -175,13 +170,13 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                             // Entry-level validators get one data entity per remaining entry row,
                             // carrying its Seq and the parent's BillNo; header validators get the
                             // bill itself with row index 0.
-                            if (abstractValidator.EntityKey != "FBillHead" && dynamicObjectItemValue != null)
+                            if (abstractValidator.EntityKey != "FBillHead" && entryRows != null)
                             {
-                                foreach (DynamicObject dynamicObject in dynamicObjectItemValue)
+                                foreach (DynamicObject entryRow in entryRows)
                                 {
-                                    entities.Add(new ExtendedDataEntity(dynamicObject, counter,
-                                        dynamicObject.GetDynamicObjectItemValue<int>("Seq", 0),
-                                        ((DynamicObject) dynamicObject.Parent).GetDynamicObjectItemValue<string>("BillNo",
+                                    entities.Add(new ExtendedDataEntity(entryRow, counter,
+                                        entryRow.GetDynamicObjectItemValue<int>("Seq", 0),
+                                        ((DynamicObject) entryRow.Parent).GetDynamicObjectItemValue<string>("BillNo",
                                             null)));
                                 }
                             }
@@ -235,7 +230,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
         /// <returns>返回选中行第一个元素的单据编码</returns>
         protected string GetSourceBillType(IEnumerable<ListSelectedRow> selectedRows)
         {
-            ListSelectedRow listSelectedRow = selectedRows.FirstOrDefault<ListSelectedRow>();
+            ListSelectedRow listSelectedRow = selectedRows.FirstOrDefault();
             string result;
             // No selected rows gives null, which will not equal any form id in the caller.
             if (listSelectedRow == null)
@@ -265,7 +260,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
             // found; false only when bill ids were used instead.
             bool ret = true;
             lstKeyId = new List<long>();
-            if (selectedRows != null && selectedRows.Count<ListSelectedRow>() > 0)
+            if (selectedRows != null && selectedRows.Count() > 0)
             {
                 // Only positive numeric entry keys count; blank, zero or non-numeric keys are
                 // dropped. Duplicates are kept.
@@ -274,7 +269,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                         long entryId;
                         return long.TryParse(w.EntryPrimaryKeyValue, out entryId) && entryId > 0L;
                     })
-                    .Select(w => Convert.ToInt64(w.EntryPrimaryKeyValue)).ToList<long>();
+                    .Select(w => Convert.ToInt64(w.EntryPrimaryKeyValue)).ToList();
                 // Entry ids take priority; bill ids are tried only when no row has a usable entry
                 // key.
                 if (lstKeyId.Count <= 0)
@@ -284,7 +279,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                             long billId;
                             return long.TryParse(w.PrimaryKeyValue, out billId) && billId > 0L;
                         })
-                        .Select(w => Convert.ToInt64(w.PrimaryKeyValue)).ToList<long>();
+                        .Select(w => Convert.ToInt64(w.PrimaryKeyValue)).ToList();
                     if (lstKeyId.Count > 0)
                     {
                         ret = false;
@@ -326,14 +321,13 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
         {
             if (!string.IsNullOrWhiteSpace(materialPty))
             {
-                DynamicObject dynamicObject = entryData[materialPty] as DynamicObject;
+                DynamicObject material = entryData[materialPty] as DynamicObject;
                 // Only the first MaterialStock row is read; it holds the batch and shelf-life
                 // switches used below.
-                DynamicObject dynamicObject2 = (dynamicObject == null) ? null : ((DynamicObjectCollection)dynamicObject["MaterialStock"])[0];
-                bool flag = dynamicObject == null || dynamicObject2 == null;
+                DynamicObject materialStock = (material == null) ? null : ((DynamicObjectCollection)material["MaterialStock"])[0];
                 // With no material or no stock data, every material-dependent field is cleared,
                 // because none of them can apply.
-                if (flag)
+                if (material == null || materialStock == null)
                 {
                     if (!string.IsNullOrWhiteSpace(lotPty))
                     {
@@ -368,8 +362,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                 }
                 else
                 {
-                    bool flag2 = !string.IsNullOrWhiteSpace(lotPty) && !Convert.ToBoolean(dynamicObject2["IsBatchManage"]);
-                    if (flag2)
+                    if (!string.IsNullOrWhiteSpace(lotPty) && !Convert.ToBoolean(materialStock["IsBatchManage"]))
                     {
                         entryData[lotPty] = null;
                         entryData[lotPty + "_Id"] = 0;
@@ -377,24 +370,20 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                     }
 
                     // Production and expiry dates both depend on the same IsKFPeriod flag.
-                    bool flag3 = !string.IsNullOrWhiteSpace(produceDatePty) && !Convert.ToBoolean(dynamicObject2["IsKFPeriod"]);
-                    if (flag3)
+                    if (!string.IsNullOrWhiteSpace(produceDatePty) && !Convert.ToBoolean(materialStock["IsKFPeriod"]))
                     {
                         entryData[produceDatePty] = null;
                     }
 
-                    bool flag4 = !string.IsNullOrWhiteSpace(expiryDatePtr) && !Convert.ToBoolean(dynamicObject2["IsKFPeriod"]);
-                    if (flag4)
+                    if (!string.IsNullOrWhiteSpace(expiryDatePtr) && !Convert.ToBoolean(materialStock["IsKFPeriod"]))
                     {
                         entryData[expiryDatePtr] = null;
                     }
 
-                    bool flag5 = !string.IsNullOrWhiteSpace(bomPty);
-                    if (flag5)
+                    if (!string.IsNullOrWhiteSpace(bomPty))
                     {
-                        DynamicObjectCollection dynamicObjectCollection = dynamicObject["MaterialInvPty"] as DynamicObjectCollection;
-                        bool flag6 = dynamicObjectCollection == null || dynamicObjectCollection.Count<DynamicObject>() < 1;
-                        if (flag6)
+                        DynamicObjectCollection materialInvPty = material["MaterialInvPty"] as DynamicObjectCollection;
+                        if (materialInvPty == null || materialInvPty.Count() < 1)
                         {
                             entryData[bomPty] = null;
                             entryData[bomPty + "_Id"] = 0;
@@ -403,13 +392,12 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                         {
                             // SingleOrDefault throws if the material has more than one property
                             // row with id 10003.
-                            DynamicObject dynamicObject3 = (from p in dynamicObjectCollection
+                            DynamicObject bomInvPty = (from p in materialInvPty
                                                            where Convert.ToInt64(p["InvPtyId_Id"]) == 10003L
-                                                           select p).SingleOrDefault<DynamicObject>();
+                                                           select p).SingleOrDefault();
                             // The BOM is kept only when the material has the 10003 inventory
                             // property row and that row is enabled.
-                            bool flag7 = dynamicObject3 == null || !Convert.ToBoolean(dynamicObject3["IsEnable"]);
-                            if (flag7)
+                            if (bomInvPty == null || !Convert.ToBoolean(bomInvPty["IsEnable"]))
                             {
                                 entryData[bomPty] = null;
                                 entryData[bomPty + "_Id"] = 0;
@@ -417,12 +405,10 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                         }
                     }
 
-                    bool flag8 = !string.IsNullOrWhiteSpace(auxPropPty);
-                    if (flag8)
+                    if (!string.IsNullOrWhiteSpace(auxPropPty))
                     {
-                        DynamicObjectCollection dynamicObjectCollection2 = dynamicObject["MaterialAuxPty"] as DynamicObjectCollection;
-                        bool flag9 = dynamicObjectCollection2 == null || dynamicObjectCollection2.Count<DynamicObject>() < 1;
-                        if (flag9)
+                        DynamicObjectCollection materialAuxPty = material["MaterialAuxPty"] as DynamicObjectCollection;
+                        if (materialAuxPty == null || materialAuxPty.Count() < 1)
                         {
                             entryData[auxPropPty] = null;
                             entryData[auxPropPty + "_Id"] = 0;
@@ -431,10 +417,9 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                         {
                             // Auxiliary properties are kept when at least one of the material's
                             // auxiliary property rows is enabled.
-                            bool flag10 = (from p in dynamicObjectCollection2
+                            if ((from p in materialAuxPty
                                            where Convert.ToBoolean(p["IsEnable1"])
-                                           select p).Count<DynamicObject>() < 1;
-                            if (flag10)
+                                           select p).Count() < 1)
                             {
                                 entryData[auxPropPty] = null;
                                 entryData[auxPropPty + "_Id"] = 0;
@@ -446,14 +431,12 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
 
             // The stock location is checked even when no material field is given, but only when
             // both stock and location field names are supplied.
-            bool flag11 = !string.IsNullOrWhiteSpace(stockPty) && !string.IsNullOrWhiteSpace(stockLocPty);
-            if (flag11)
+            if (!string.IsNullOrWhiteSpace(stockPty) && !string.IsNullOrWhiteSpace(stockLocPty))
             {
-                DynamicObject dynamicObject4 = entryData[stockPty] as DynamicObject;
+                DynamicObject stock = entryData[stockPty] as DynamicObject;
                 // The location is cleared when there is no stock or the stock does not have
                 // location management turned on.
-                bool flag12 = dynamicObject4 == null || !Convert.ToBoolean(dynamicObject4["IsOpenLocation"]);
-                if (flag12)
+                if (stock == null || !Convert.ToBoolean(stock["IsOpenLocation"]))
                 {
                     entryData[stockLocPty] = null;
                     entryData[stockLocPty + "_Id"] = 0;
