@@ -73,8 +73,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                     // The finance collection is indexed without a null or empty check, unlike the
                     // entry and link collections checked before it, so the target bill must
                     // already carry one finance row.
-                    DynamicObject enty = targetFin[0];
-                    enty["ExchangeRate"] = exchangeRate;
+                    DynamicObject finRow = targetFin[0];
+                    finRow["ExchangeRate"] = exchangeRate;
                     break;
                 // 报价 -> 销售合同
                 case "QuotationToSaleContract":
@@ -97,8 +97,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                     // The contract stores its rate under FEXCHANGERATE rather than ExchangeRate,
                     // so the field name differs from the other cases.
                     targetFin = targetBill["CRM_ContractFIN"] as DynamicObjectCollection;
-                    enty = targetFin[0];
-                    enty["FEXCHANGERATE"] = exchangeRate;
+                    finRow = targetFin[0];
+                    finRow["FEXCHANGERATE"] = exchangeRate;
                     break;
                 // 销售订单 -> 销售发货通知单
                 case "SaleOrder-DeliveryNotice":
@@ -119,8 +119,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                     strSQL = string.Format("select FEXCHANGERATE from {0} where FID={1}", sBillTableName, sBillId);
                     exchangeRate = DBUtils.ExecuteScalar<decimal>(ctx, strSQL, 0m);
                     targetFin = targetBill["SAL_DELIVERYNOTICEFIN"] as DynamicObjectCollection;//销售发货通知单财务信息
-                    enty = targetFin[0];
-                    enty["ExchangeRate"] = exchangeRate;
+                    finRow = targetFin[0];
+                    finRow["ExchangeRate"] = exchangeRate;
                     break;
                 // 直接调拨 -> 销售出库单，销售发货通知单 -> 销售出库单，销售订单-> 销售出库单，寄售结算单 -> 销售出库单
                 case "TransferDirect-OUTSTOCK":
@@ -150,8 +150,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                     strSQL = string.Format("select FEXCHANGERATE from {0} where FID={1}", sBillTableName, sBillId);
                     exchangeRate = DBUtils.ExecuteScalar<decimal>(ctx, strSQL, 0m);
                     targetFin = targetBill["SAL_OUTSTOCKFIN"] as DynamicObjectCollection;//销售出库单财务信息
-                    enty = targetFin[0];
-                    enty["ExchangeRate"] = exchangeRate;
+                    finRow = targetFin[0];
+                    finRow["ExchangeRate"] = exchangeRate;
                     break;
                 // 销售订单 -> 销售退货通知单，销售出库单 -> 销售退货通知单
                 case "SalOrder-SalReturnNotice":
@@ -173,8 +173,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                     strSQL = string.Format("select FEXCHANGERATE from {0} where FID={1}", sBillTableName, sBillId);
                     exchangeRate = DBUtils.ExecuteScalar<decimal>(ctx, strSQL, 0m);
                     targetFin = targetBill["SAL_RETURNNOTICEFIN"] as DynamicObjectCollection;//销售退货通知单财务信息
-                    enty = targetFin[0];
-                    enty["ExchangeRate"] = exchangeRate;
+                    finRow = targetFin[0];
+                    finRow["ExchangeRate"] = exchangeRate;
                     break;
                 //销售订单 -> 销售退货单，销售出库单 -> 销售退货单，销售退货通知单 -> 销售退货单，寄售结算单 -> 销售退货单
                 case "SaleOrder-SalReturnStock":
@@ -202,8 +202,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                     strSQL = string.Format("select FEXCHANGERATE from {0} where FID={1}", sBillTableName, sBillId);
                     exchangeRate = DBUtils.ExecuteScalar<decimal>(ctx, strSQL, 0m);
                     targetFin = targetBill["SAL_RETURNSTOCKFIN"] as DynamicObjectCollection;//销售退货单财务信息
-                    enty = targetFin[0];
-                    enty["ExchangeRate"] = exchangeRate;
+                    finRow = targetFin[0];
+                    finRow["ExchangeRate"] = exchangeRate;
                     break;
                 //调拨直接调拨 -> 寄售转销售
                 case "TransferDirect-ConsignmentSettle":
@@ -229,8 +229,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                     var consignFin = targetBill["SaleCconsignSettleFinance"] as DynamicObjectCollection;
                     // The consignment settlement bill keeps its rate in its own finance
                     // collection, whose key differs from the other bill types.
-                    DynamicObject enty1 = consignFin[0];//寄售转销售财务信息
-                    enty1["ExchangeRate"] = exchangeRate;
+                    DynamicObject consignFinRow = consignFin[0];//寄售转销售财务信息
+                    consignFinRow["ExchangeRate"] = exchangeRate;
                     break;
                 //销售订单 -> 库存调拨单（直接调拨），销售发货通知单 -> 库存调拨单（直接调拨）
                 case "SaleOrder-StkTransferDirect":
