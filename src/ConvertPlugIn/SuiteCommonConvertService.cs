@@ -237,12 +237,12 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                 }
                 if (orgIds.Count > 0)
                 {
-                    ICommonService svr = ServiceHelper.GetService<ICommonService>();
+                    ICommonService commonService = ServiceHelper.GetService<ICommonService>();
                     // A missing setting reads as false.
-                    object sysValue = svr.GetSystemProfile(this.Context, orgIds[0], "SAL_SystemParameter", "UseSuiteProduct", false);
-                    para_UseSuiteProduct = sysValue != null && Convert.ToBoolean(sysValue);
-                    object sysValue2 = svr.GetSystemProfile(this.Context, orgIds[0], "SAL_SystemParameter", "BringParentWhenOutStock", false);
-                    parm_BringParentWhenOutStock = sysValue2 != null && Convert.ToBoolean(sysValue2);
+                    object useSuiteProduct = commonService.GetSystemProfile(this.Context, orgIds[0], "SAL_SystemParameter", "UseSuiteProduct", false);
+                    para_UseSuiteProduct = useSuiteProduct != null && Convert.ToBoolean(useSuiteProduct);
+                    object bringParentWhenOutStock = commonService.GetSystemProfile(this.Context, orgIds[0], "SAL_SystemParameter", "BringParentWhenOutStock", false);
+                    parm_BringParentWhenOutStock = bringParentWhenOutStock != null && Convert.ToBoolean(bringParentWhenOutStock);
                 }
             }
         }
@@ -274,8 +274,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
             try
             {
 
-                List<DynamicObject> parAppends = new List<DynamicObject>();
-                List<DynamicObject> sonAppends = new List<DynamicObject>();
+                List<DynamicObject> sonRows = new List<DynamicObject>();
+                List<DynamicObject> batchParents = new List<DynamicObject>();
                 Dictionary<long, List<long>> entryIds = new Dictionary<long, List<long>>();
                 List<int> delIndex = new List<int>();
 
@@ -287,7 +287,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
 
                     if (StringUtils.EqualsIgnoreCase(Convert.ToString(item["FRowType"]), "Son"))
                     {
-                        parAppends.Add(item);
+                        sonRows.Add(item);
 
                         if (!entryIds.ContainsKey(billId))
                         {
@@ -309,7 +309,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                         if (sourData.ToList().Exists(n => StringUtils.EqualsIgnoreCase(Convert.ToString(n["FRowType"]), "Son")
                         && StringUtils.EqualsIgnoreCase(Convert.ToString(n["FParentRowId"]), parentRowId)))
                         {
-                            sonAppends.Add(item);
+                            batchParents.Add(item);
                             delIndex.Add(sourData.IndexOf(item));
                             continue;
                         }
@@ -329,12 +329,12 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                 }
                
                 //此时是需要多新增的。
-                needAppedRows.AddRange(sonAppends);
-                // Sons whose parent is already held in sonAppends need no database query. Only
+                needAppedRows.AddRange(batchParents);
+                // Sons whose parent is already held in batchParents need no database query. Only
                 // sons with other parent ids end up in parentNeedAppendIds.
-                List<string> parentIds = sonAppends.Select(n => Convert.ToString(n["FRowId"])).ToList();
+                List<string> parentIds = batchParents.Select(n => Convert.ToString(n["FRowId"])).ToList();
                 //需要新增sourdata
-                var parentNeedAppendIds = parAppends.Where(n => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(n["FParentRowId"])
+                var parentNeedAppendIds = sonRows.Where(n => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(n["FParentRowId"])
                 && !parentIds.Contains(Convert.ToString(n["FParentRowId"]))).Select(n => "'" + Convert.ToString(n["FParentRowId"]).Replace("'", "''") + "'").ToList();
 
                 if (parentNeedAppendIds.Count > 0)
@@ -356,11 +356,11 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                         }
                     }
 
-                    var svr = Kingdee.BOS.Contracts.ServiceFactory.GetService<IQueryService>(context);
-                    DynamicObjectCollection querySon = svr.GetDynamicObjectCollection(context, queryBuilderParemeter, null);
-                    if ((querySon != null))
+                    var queryService = Kingdee.BOS.Contracts.ServiceFactory.GetService<IQueryService>(context);
+                    DynamicObjectCollection queriedParents = queryService.GetDynamicObjectCollection(context, queryBuilderParemeter, null);
+                    if ((queriedParents != null))
                     {
-                        needAppedRows.AddRange(querySon.Distinct().ToList());
+                        needAppedRows.AddRange(queriedParents.Distinct().ToList());
                     }
 
                     queryBuilderParemeter.FilterClauseWihtKey = oldCond;
@@ -374,7 +374,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
             }
         }
 
-        private DynamicObject SetZeroQtyField(BusinessInfo businessInfo, DynamicObject dynamicObject)
+        private DynamicObject SetZeroQtyField(BusinessInfo businessInfo, DynamicObject sourceRow)
         {
             List<Field> feildList = businessInfo.GetFieldList().Where(n => n is QtyField).ToList();
             if (feildList.Count > 0)
@@ -383,13 +383,13 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                 foreach (var item in feildList)
                 {
                     fieldKey = item.Key;
-                    if (dynamicObject.DynamicObjectType.Properties.Contains(fieldKey))
+                    if (sourceRow.DynamicObjectType.Properties.Contains(fieldKey))
                     {
-                        dynamicObject[fieldKey] = 0;
+                        sourceRow[fieldKey] = 0;
                     }
                 }
             }
-            return dynamicObject;
+            return sourceRow;
         }
         private ExtendedDataEntitySet CreateTargetBillData(ExtendedDataEntitySet targetExtendedDataEntities, BusinessInfo targetBusinessInfo)
         {
@@ -400,7 +400,7 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                     // Rows are keyed by FRowId. If two rows share an FRowId, ToDictionary throws
                     // ArgumentException.
                     Dictionary<string, DynamicObject> dicRow = needAppedRows.ToDictionary(k => Convert.ToString(k["FRowId"]), v => v);
-                    Kingdee.BOS.Core.ExtendedDataEntity[] targetEntrys = targetExtendedDataEntities.FindByEntityKey(targetBusinessInfo.GetEntity(0).Key);
+                    Kingdee.BOS.Core.ExtendedDataEntity[] targetBills = targetExtendedDataEntities.FindByEntityKey(targetBusinessInfo.GetEntity(0).Key);
 
                     // This list is edited alongside the entry collections and replaces the target
                     // entry set at the end, so its order must match the order of the entry rows.
@@ -408,22 +408,21 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                     List<string> parentRowids = new List<string>();
                     int addedIndex = 0;
                     var defParentFields = GetNeedSetToParentFields(this.SourceBussinessInfo, targetBusinessInfo);
-                    for (int i = 0; i < targetEntrys.Length; i++)
+                    for (int i = 0; i < targetBills.Length; i++)
                     {
                         //每个目标单分录，根据下游分录包含套件关系的数据，新加一个parent ，数量是
                         //FSourceParentRowId,上游要关联源单的最原始父项RowId；
                         //上游的parent合表会有一条最原始的母项记录，必定是第0个。（上游的源父项需要返回，并且作为新下游的源父项行）
                         //队列是parent   son  son  son  parent son son 
 
-                        var entry = targetEntrys[i][targertEntryEntity.EntryName] as DynamicObjectCollection;
+                        var entry = targetBills[i][targertEntryEntity.EntryName] as DynamicObjectCollection;
                         if (entry != null && entry.Count > 0)
                         {
                             // Parent ids are gathered separately for each target bill.
                             parentRowids.Clear();//每次清理掉
                             List<string> addedParents = new List<string>();
-                            List<string> curBillSonRows = new List<string>();
                             List<string> curBillParentRows = new List<string>();
-                            List<DynamicObject> lstSourceData = targetEntrys[i]["ConvertSource"] as List<DynamicObject>;
+                            List<DynamicObject> lstSourceData = targetBills[i]["ConvertSource"] as List<DynamicObject>;
                             if (lstSourceData != null)
                             {
                                 curBillParentRows.AddRange(lstSourceData.Where(n => StringUtils.EqualsIgnoreCase(Convert.ToString(n["FRowType"]), "Parent")).Select(n => Convert.ToString(n["FRowId"])));
@@ -473,24 +472,24 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                                                 // The parent row is inserted at the position of its
                                                 // first Son row, so it comes before its sons.
                                                 entry.Insert(pos, addedBilldata);//将Son下面插入Parent项;
-                                                ExtendedDataEntity ett = new ExtendedDataEntity(addedBilldata, i, j);
+                                                ExtendedDataEntity addedEntity = new ExtendedDataEntity(addedBilldata, i, j);
 
                                                 // The copy is taken before the quantities are zeroed
                                                 // below. For the first bill that uses this parent,
                                                 // the copy keeps the source quantities; later copies
                                                 // of the same parent get zeros.
-                                                var tmp = ObjectUtils.CreateCopy(dicRow[item]) as DynamicObject;
+                                                var parentSource = ObjectUtils.CreateCopy(dicRow[item]) as DynamicObject;
                                                 //主子项用户自定义的字段也映射过来
-                                                this.SetValueToParentSource(lstSourceData[j], tmp, defParentFields);
+                                                this.SetValueToParentSource(lstSourceData[j], parentSource, defParentFields);
                                                 //赋值给转换上下文
-                                                ett["ConvertSource"] = new List<DynamicObject>() { tmp };
+                                                addedEntity["ConvertSource"] = new List<DynamicObject>() { parentSource };
                                                 //标记下为新增数据 ，后面插入关系时使用用这个标志，兼容
-                                                ett["_Convert_IsNewEntity_"] = true;
+                                                addedEntity["_Convert_IsNewEntity_"] = true;
                                                 // addedIndex is the entry count of the earlier
                                                 // bills, used as the offset into the flat list of all
                                                 // target entries.
-                                                lstTargetEntrys.Insert(addedIndex + j, ett);
-                                                lstSourceData.Insert(j, tmp);
+                                                lstTargetEntrys.Insert(addedIndex + j, addedEntity);
+                                                lstSourceData.Insert(j, parentSource);
                                                 addedParents.Add(item);
                                                 //不改变transfer的数据策略，只把源单父项数据的数量置零。
                                                 dicRow[item] = SetZeroQtyField(this.SourceBussinessInfo, dicRow[item]);
