@@ -20,9 +20,8 @@ namespace Kingdee.K3.SCM.App
             {
                 Kingdee.K3.SCM.Contracts.ServiceFactory.RegisterService();
             }
-            string text = string.Empty;
             // Lookup is by the interface's assembly-qualified name with an empty second argument.
-            return new ServicesContainer().GetService<T>(typeof(T).AssemblyQualifiedName, text);
+            return new ServicesContainer().GetService<T>(typeof(T).AssemblyQualifiedName, string.Empty);
         }
 
         /// <summary>
