@@ -16,7 +16,7 @@ namespace Kingdee.K3.SCM.App.Parallel
             // All registered tasks run concurrently, with no ordering between them, and Do returns
             // only after every task finishes; an exception from any task surfaces as an
             // AggregateException.
-            System.Threading.Tasks.Parallel.ForEach<KeyValuePair<string, AbstractParallelTask>>(dctTasks, task =>
+            System.Threading.Tasks.Parallel.ForEach(dctTasks, task =>
             {
                 task.Value.Do();
             });
