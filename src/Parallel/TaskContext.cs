@@ -49,33 +49,33 @@ namespace Kingdee.K3.SCM.App.Parallel
         /// <returns></returns>
         public bool TryGetVariableValue<T>(string name, out T result)
         {
-            bool flag;
+            bool found;
             if (string.IsNullOrEmpty(name))
             {
                 // A null or empty name is treated as not found, not as an error.
                 result = default(T);
-                flag = false;
+                found = false;
             }
             else
             {
                 // Names are lower-cased on every access, so lookups ignore case; "Qty" and "qty"
                 // are the same variable.
                 name = name.ToLower();
-                object obj = null;
-                if (this._dict.TryGetValue(name, out obj))
+                object storedValue = null;
+                if (this._dict.TryGetValue(name, out storedValue))
                 {
                     // A stored value of another type throws InvalidCastException here rather than
                     // returning false.
-                    result = (T)obj;
-                    flag = true;
+                    result = (T)storedValue;
+                    found = true;
                 }
                 else
                 {
                     result = default(T);
-                    flag = false;
+                    found = false;
                 }
             }
-            return flag;
+            return found;
         }
 
         /// <summary>
@@ -102,18 +102,18 @@ namespace Kingdee.K3.SCM.App.Parallel
         /// <returns></returns>
         public bool RemoveVariable(string name)
         {
-            bool flag;
+            bool removed;
             // An empty name removes nothing and reports false.
             if (string.IsNullOrEmpty(name))
             {
-                flag = false;
+                removed = false;
             }
             else
             {
-                object obj = null;
-                flag =this._dict.TryRemove(name.ToLower(), out obj);
+                object removedValue = null;
+                removed =this._dict.TryRemove(name.ToLower(), out removedValue);
             }
-            return flag;
+            return removed;
         }
     }
 }
