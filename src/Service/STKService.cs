@@ -72,8 +72,7 @@ namespace Kingdee.K3.SCM.App.Service
                 IsShowUsed = true
             };
             IQueryService service = ServiceHelper.GetService<IQueryService>();
-            DynamicObjectCollection result = service.GetDynamicObjectCollection(ctx, queryParam, paramList);
-            return result;
+            return service.GetDynamicObjectCollection(ctx, queryParam, paramList);
         }
     }
 }
