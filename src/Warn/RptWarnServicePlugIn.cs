@@ -36,14 +36,14 @@ namespace Kingdee.K3.SCM.App.Warn
             rptParams.EndRow = -1;
             rptParams.StartRow = 0;
             rptParams.FilterParameter = new FilterParameter(filterString, null);
-            string text = info.GetForm().FilterObject;
+            string filterFormId = info.GetForm().FilterObject;
             // Reports without their own filter form fall back to the common filter form for
             // building the custom filter object.
-            if (StringUtils.IsEmpty(text))
+            if (StringUtils.IsEmpty(filterFormId))
             {
-                text = "BOS_CommonFilter";
+                filterFormId = "BOS_CommonFilter";
             }
-            rptParams.FilterParameter.CustomFilter = new DynamicObject(this.GetFormMetadata(text).BusinessInfo.GetDynamicObjectType());
+            rptParams.FilterParameter.CustomFilter = new DynamicObject(this.GetFormMetadata(filterFormId).BusinessInfo.GetDynamicObjectType());
             this.DealCustomerFiler(rptParams.FilterParameter.CustomFilter);
             ISysReportService service = ServiceHelper.GetService<ISysReportService>();
             return service.GetData(base.Context, info, rptParams, true);
@@ -60,14 +60,13 @@ namespace Kingdee.K3.SCM.App.Warn
         {
             // Sub-types 902 and 901 need the move and tree parameter types; every other value, 900
             // and 903 included, gets plain RptParams.
-            int num = modeTypeSubId;
-            if (num != 900 && num != 903)
+            if (modeTypeSubId != 900 && modeTypeSubId != 903)
             {
-                if (num == 902)
+                if (modeTypeSubId == 902)
                 {
                     return new MoveRptParams();
                 }
-                if (num != 901)
+                if (modeTypeSubId != 901)
                 {
                     return new RptParams();
                 }
