@@ -28,9 +28,9 @@ namespace Kingdee.K3.SCM.App
         {
             private DynamicObject dataEntity;
 
-            public DynamicDataRow(DynamicObject obj)
+            public DynamicDataRow(DynamicObject dataEntity)
             {
-                this.dataEntity = obj;
+                this.dataEntity = dataEntity;
             }
 
             public bool ColumnContains(string fieldName)
