@@ -34,140 +34,136 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
         public override void AfterConvert(AfterConvertEventArgs e)
         {
             ICommonService commonService = ServiceHelper.GetService<ICommonService>();
-            string text = "";
-            string text2 = "";
-            string text3 = "";
-            string text4 = "";
-            string text5 = "";
-            string text6 = "";
+            string entryKey = "";
+            string custMatFieldKey = "";
+            string custMatPropName = "";
+            string materialPropName = "";
+            string custPropName = "";
+            string orgPropName = "";
             string formId = e.TargetBusinessInfo.GetForm().Id;
             // Each supported target form maps to its entry key, the customer-material field key
-            // (text2), its property name (text3), and the material, customer and organisation
-            // property names; other forms leave these empty.
-            string text7 = formId.ToUpperInvariant();
-            switch (text7)
+            // (custMatFieldKey), its property name (custMatPropName), and the material, customer
+            // and organisation property names; other forms leave these empty.
+            switch (formId.ToUpperInvariant())
             {
                 case "SAL_SALEORDER":
-                    text = "SALEORDERENTRY";
-                    text2 = "FMapId";
-                    text3 = "MapId";
-                    text4 = "MaterialId_Id";
-                    text5 = "CustId_Id";
-                    text6 = "SaleOrgId_Id";
+                    entryKey = "SALEORDERENTRY";
+                    custMatFieldKey = "FMapId";
+                    custMatPropName = "MapId";
+                    materialPropName = "MaterialId_Id";
+                    custPropName = "CustId_Id";
+                    orgPropName = "SaleOrgId_Id";
                     break;
                 case "SAL_OUTSTOCK":
-                    text = "SAL_OUTSTOCKENTRY";
-                    text2 = "FCustMatID";
-                    text3 = "CustMatID";
-                    text4 = "MaterialId_Id";
-                    text5 = "CustomerId_Id";
-                    text6 = "StockOrgId_Id";
+                    entryKey = "SAL_OUTSTOCKENTRY";
+                    custMatFieldKey = "FCustMatID";
+                    custMatPropName = "CustMatID";
+                    materialPropName = "MaterialId_Id";
+                    custPropName = "CustomerId_Id";
+                    orgPropName = "StockOrgId_Id";
                     break;
                 case "SAL_DELIVERYNOTICE":
-                    text = "SAL_DELIVERYNOTICEENTRY";
-                    text2 = "FCustMatID";
-                    text3 = "CustMatID";
-                    text4 = "MaterialId_Id";
-                    text5 = "CustomerId_Id";
-                    text6 = "DeliveryOrgId_Id";
+                    entryKey = "SAL_DELIVERYNOTICEENTRY";
+                    custMatFieldKey = "FCustMatID";
+                    custMatPropName = "CustMatID";
+                    materialPropName = "MaterialId_Id";
+                    custPropName = "CustomerId_Id";
+                    orgPropName = "DeliveryOrgId_Id";
                     break;
                 case "SAL_RETURNSTOCK":
-                    text = "SAL_RETURNSTOCKENTRY";
-                    text2 = "FMapId";
-                    text3 = "MapId";
-                    text4 = "MaterialId_Id";
-                    text5 = "RetcustId_Id";
-                    text6 = "StockOrgId_Id";
+                    entryKey = "SAL_RETURNSTOCKENTRY";
+                    custMatFieldKey = "FMapId";
+                    custMatPropName = "MapId";
+                    materialPropName = "MaterialId_Id";
+                    custPropName = "RetcustId_Id";
+                    orgPropName = "StockOrgId_Id";
                     break;
                 case "SAL_RETURNNOTICE":
-                    text = "SAL_RETURNNOTICEENTRY";
-                    text2 = "FMapId";
-                    text3 = "MapId";
-                    text4 = "MaterialId_Id";
-                    text5 = "RetcustId_Id";
-                    text6 = "RetOrgId_Id";
+                    entryKey = "SAL_RETURNNOTICEENTRY";
+                    custMatFieldKey = "FMapId";
+                    custMatPropName = "MapId";
+                    materialPropName = "MaterialId_Id";
+                    custPropName = "RetcustId_Id";
+                    orgPropName = "RetOrgId_Id";
                     break;
                 case "STK_TRANSFERDIRECT":
-                    text = "TransferDirectEntry";
-                    text2 = "FCustMatId";
-                    text3 = "CustMatId";
-                    text4 = "MaterialId_Id";
-                    text5 = "KeeperTypeId_Id";
-                    text6 = "StockOutOrgId_Id";
+                    entryKey = "TransferDirectEntry";
+                    custMatFieldKey = "FCustMatId";
+                    custMatPropName = "CustMatId";
+                    materialPropName = "MaterialId_Id";
+                    custPropName = "KeeperTypeId_Id";
+                    orgPropName = "StockOutOrgId_Id";
                     break;
                 case "CRM_CONTRACT":
-                    text = "FCRMContractEntry";
-                    text2 = "FMapId";
-                    text3 = "MapId";
-                    text4 = "MaterialId_Id";
-                    text5 = "FCUSTID_Id";
-                    text6 = "FSALEORGID_Id";
+                    entryKey = "FCRMContractEntry";
+                    custMatFieldKey = "FMapId";
+                    custMatPropName = "MapId";
+                    materialPropName = "MaterialId_Id";
+                    custPropName = "FCUSTID_Id";
+                    orgPropName = "FSALEORGID_Id";
                     break;
                 case "AR_RECEIVABLE":
                     // The receivable form uses an entry key, and property and field names that
                     // differ in style from the other forms.
-                    text = "AP_PAYABLEENTRY";
-                    text2 = "FCustMatID";
-                    text3 = "FCustMatID";
-                    text4 = "MaterialId_Id";
-                    text5 = "CUSTOMERID_Id";
-                    text6 = "SALEORGID_Id";
+                    entryKey = "AP_PAYABLEENTRY";
+                    custMatFieldKey = "FCustMatID";
+                    custMatPropName = "FCustMatID";
+                    materialPropName = "MaterialId_Id";
+                    custPropName = "CUSTOMERID_Id";
+                    orgPropName = "SALEORGID_Id";
                     break;
                 case "SAL_CONSIGNMENTSETTLE":
-                    text = "SelBillEntity";
-                    text2 = "FMapIdRow";
-                    text3 = "MapId";
-                    text4 = "MaterialId_Id";
-                    text5 = "CustId_Id";
-                    text6 = "SaleOrgId_Id";
+                    entryKey = "SelBillEntity";
+                    custMatFieldKey = "FMapIdRow";
+                    custMatPropName = "MapId";
+                    materialPropName = "MaterialId_Id";
+                    custPropName = "CustId_Id";
+                    orgPropName = "SaleOrgId_Id";
                     break;
                 case "STK_MISDELIVERY":
-                    text = "BillEntry";
-                    text2 = "FCustMatID";
-                    text3 = "CustMatID";
-                    text4 = "MaterialId_Id";
-                    text5 = "CustId_Id";
-                    text6 = "StockOrgId_Id";
+                    entryKey = "BillEntry";
+                    custMatFieldKey = "FCustMatID";
+                    custMatPropName = "CustMatID";
+                    materialPropName = "MaterialId_Id";
+                    custPropName = "CustId_Id";
+                    orgPropName = "StockOrgId_Id";
                     break;
             }
-            DynamicObjectCollection dynamicObjectCollection = null;
-            long num = 0L;
+            DynamicObjectCollection entryRows = null;
+            long mainOrgId = 0L;
             if (e.Result.FindByEntityKey("FBillHead") != null)
             {
-                ExtendedDataEntity[] array = e.Result.FindByEntityKey("FBillHead");
-                for (int i = 0; i < array.Length; i++)
+                ExtendedDataEntity[] billHeads = e.Result.FindByEntityKey("FBillHead");
+                for (int i = 0; i < billHeads.Length; i++)
                 {
-                    ExtendedDataEntity extendedDataEntity = array[i];
+                    ExtendedDataEntity extendedDataEntity = billHeads[i];
                     // The main organisation of each target bill decides whether customer material
                     // mapping is enabled.
-                    num = Convert.ToInt64(extendedDataEntity.DataEntity[e.TargetBusinessInfo.MainOrgField.PropertyName + "_Id"]);
-                    bool flag = false;
-                    object obj;
+                    mainOrgId = Convert.ToInt64(extendedDataEntity.DataEntity[e.TargetBusinessInfo.MainOrgField.PropertyName + "_Id"]);
+                    object useMapping;
                     // Receivables read their own AR parameter; every other form reads the sales
                     // parameter.
                     if (StringUtils.EqualsIgnoreCase(formId, "AR_RECEIVABLE"))
                     {
-                        obj = commonService.GetSystemProfile(base.Context, num, "AR_SystemParameter", "FUseCustMatMapping", false);
+                        useMapping = commonService.GetSystemProfile(base.Context, mainOrgId, "AR_SystemParameter", "FUseCustMatMapping", false);
                     }
                     else
                     {
-                        obj = commonService.GetSystemProfile(base.Context, num, "SAL_SystemParameter", "UseCustMatMapping", false);
+                        useMapping = commonService.GetSystemProfile(base.Context, mainOrgId, "SAL_SystemParameter", "UseCustMatMapping", false);
                     }
                     // A missing parameter counts as disabled.
-                    flag = (obj != null && Convert.ToBoolean(obj));
-                    if (flag)
+                    if (useMapping != null && Convert.ToBoolean(useMapping))
                     {
-                        dynamicObjectCollection = (extendedDataEntity.DataEntity[text] as DynamicObjectCollection);
+                        entryRows = (extendedDataEntity.DataEntity[entryKey] as DynamicObjectCollection);
                         long orgId = 0L;
-                        long num2 = 0L;
+                        long custId = 0L;
                         // Bills without entry rows are skipped.
-                        if (dynamicObjectCollection != null && dynamicObjectCollection.Count > 0)
+                        if (entryRows != null && entryRows.Count > 0)
                         {
-                            orgId = Convert.ToInt64(extendedDataEntity.DataEntity[text6]);
-                            List<long> list = new List<long>();
-                            List<long> list2 = new List<long>();
-                            string text8 = formId.ToUpperInvariant();
-                            switch (text8)
+                            orgId = Convert.ToInt64(extendedDataEntity.DataEntity[orgPropName]);
+                            List<long> materialIds = new List<long>();
+                            List<long> custIds = new List<long>();
+                            switch (formId.ToUpperInvariant())
                             {
                                 case "SAL_SALEORDER":
                                 case "SAL_OUTSTOCK":
@@ -177,157 +173,156 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
                                 case "SAL_CONSIGNMENTSETTLE":
                                 case "AR_RECEIVABLE":
                                 case "STK_MISDELIVERY":
-                                    orgId = Convert.ToInt64(extendedDataEntity.DataEntity[text6]);
-                                    num2 = Convert.ToInt64(extendedDataEntity.DataEntity[text5]);
-                                    list2.Add(num2);
-                                    list = this.GetAllMaterialAndCust(dynamicObjectCollection, formId, text4);
+                                    orgId = Convert.ToInt64(extendedDataEntity.DataEntity[orgPropName]);
+                                    custId = Convert.ToInt64(extendedDataEntity.DataEntity[custPropName]);
+                                    custIds.Add(custId);
+                                    materialIds = this.GetAllMaterialAndCust(entryRows, formId, materialPropName);
                                     break;
                                 case "CRM_CONTRACT":
                                     {
-                                        orgId = Convert.ToInt64(extendedDataEntity.DataEntity[text6]);
-                                        DynamicObject dynamicObject = extendedDataEntity.DataEntity["FCUSTID"] as DynamicObject;
-                                        DynamicObject dynamicObject2 = extendedDataEntity.DataEntity["FBDCUSTID"] as DynamicObject;
+                                        orgId = Convert.ToInt64(extendedDataEntity.DataEntity[orgPropName]);
+                                        DynamicObject fCust = extendedDataEntity.DataEntity["FCUSTID"] as DynamicObject;
+                                        DynamicObject fBdCust = extendedDataEntity.DataEntity["FBDCUSTID"] as DynamicObject;
                                         // The contract prefers FBDCUSTID and falls back to FCUSTID
                                         // when that is absent; 0 when both are missing.
-                                        long num3 = (dynamicObject2 != null) ? Convert.ToInt64(dynamicObject2["Id"].ToString()) : 0L;
-                                        num2 = num3;
-                                        long num4 = (dynamicObject == null) ? 0L : Convert.ToInt64(dynamicObject["Id"].ToString());
-                                        num2 = ((num2 == 0L) ? num4 : num2);
-                                        list2.Add(num2);
-                                        list = this.GetAllMaterialAndCust(dynamicObjectCollection, formId, text4);
+                                        custId = (fBdCust != null) ? Convert.ToInt64(fBdCust["Id"].ToString()) : 0L;
+                                        long fCustId = (fCust == null) ? 0L : Convert.ToInt64(fCust["Id"].ToString());
+                                        custId = ((custId == 0L) ? fCustId : custId);
+                                        custIds.Add(custId);
+                                        materialIds = this.GetAllMaterialAndCust(entryRows, formId, materialPropName);
                                         break;
                                     }
                                 case "STK_TRANSFERDIRECT":
                                     {
-                                        orgId = Convert.ToInt64(extendedDataEntity.DataEntity[text6]);
+                                        orgId = Convert.ToInt64(extendedDataEntity.DataEntity[orgPropName]);
                                         // Transfers take customers from each row's keeper, so the
                                         // customer list may hold several ids, including 0 for rows
                                         // whose keeper is not a customer.
-                                        Tuple<List<long>, List<long>> allMaterialAndCust = this.GetAllMaterialAndCust(dynamicObjectCollection);
-                                        list = allMaterialAndCust.Item1;
-                                        list2 = allMaterialAndCust.Item2;
+                                        Tuple<List<long>, List<long>> allMaterialAndCust = this.GetAllMaterialAndCust(entryRows);
+                                        materialIds = allMaterialAndCust.Item1;
+                                        custIds = allMaterialAndCust.Item2;
                                         break;
                                     }
                                 default:
                                     break;
                             }
-                            List<CustomerMaterialResult> list3 = new List<CustomerMaterialResult>();
+                            List<CustomerMaterialResult> custMatResults = new List<CustomerMaterialResult>();
                             if (StringUtils.EqualsIgnoreCase(formId, "AR_RECEIVABLE"))
                             {
                                 // Receivable rows carry material master ids, so each is converted
                                 // to the material record used by this organisation before codes
                                 // are looked up.
-                                DynamicObjectCollection materialByMainOrg = this.GetMaterialByMainOrg(base.Context, list);
-                                List<long> list4 = new List<long>();
-                                foreach (long i2 in list)
+                                DynamicObjectCollection materialByMainOrg = this.GetMaterialByMainOrg(base.Context, materialIds);
+                                List<long> orgMaterialIds = new List<long>();
+                                foreach (long masterId in materialIds)
                                 {
                                     // FirstOrDefault returns null when the master has no material
                                     // in this organisation, which gives the id 0 and so no code.
-                                    DynamicObject dynamicObject3 = materialByMainOrg.Where((DynamicObject n) => Convert.ToInt64(n["FMASTERID"]) == i2 && Convert.ToInt64(n["FUSEORGID"]) == orgId).FirstOrDefault<DynamicObject>();
-                                    list4.Add(Convert.ToInt64(dynamicObject3?["FMATERIALID"]));
+                                    DynamicObject orgMaterial = materialByMainOrg.Where((DynamicObject n) => Convert.ToInt64(n["FMASTERID"]) == masterId && Convert.ToInt64(n["FUSEORGID"]) == orgId).FirstOrDefault();
+                                    orgMaterialIds.Add(Convert.ToInt64(orgMaterial?["FMATERIALID"]));
                                 }
-                                list3 = commonService.GetRelativeCodeByBatchMaterialAndCust(base.Context, list4, list2, orgId);
-                                foreach (DynamicObject dynamicObject4 in dynamicObjectCollection)
+                                custMatResults = commonService.GetRelativeCodeByBatchMaterialAndCust(base.Context, orgMaterialIds, custIds, orgId);
+                                foreach (DynamicObject entryRow in entryRows)
                                 {
                                     // Receivable and transfer rows only get a code when the row
                                     // has none yet.
-                                    if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(dynamicObject4[text3 + "_Id"]))
+                                    if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(entryRow[custMatPropName + "_Id"]))
                                     {
-                                        DynamicObject dynamicObject5 = dynamicObject4["MaterialId"] as DynamicObject;
-                                        long masterId = Convert.ToInt64(dynamicObject5?["msterID"]);
-                                        DynamicObject dynamicObject6 = materialByMainOrg.Where((DynamicObject n) => Convert.ToInt64(n["FMASTERID"]) == masterId && Convert.ToInt64(n["FUSEORGID"]) == orgId).FirstOrDefault<DynamicObject>();
-                                        long convertMId = Convert.ToInt64(dynamicObject6?["FMATERIALID"]);
-                                        List<CustomerMaterialResult> listCustomerMaterialResult = (from n in list3
+                                        DynamicObject material = entryRow["MaterialId"] as DynamicObject;
+                                        long masterId = Convert.ToInt64(material?["msterID"]);
+                                        DynamicObject orgMaterial = materialByMainOrg.Where((DynamicObject n) => Convert.ToInt64(n["FMASTERID"]) == masterId && Convert.ToInt64(n["FUSEORGID"]) == orgId).FirstOrDefault();
+                                        long convertMId = Convert.ToInt64(orgMaterial?["FMATERIALID"]);
+                                        List<CustomerMaterialResult> listCustomerMaterialResult = (from n in custMatResults
                                                                                                    where n.FMaterialId == convertMId
-                                                                                                   select n).ToList<CustomerMaterialResult>();
-                                        this.SetDefaultCustMatCode(e, listCustomerMaterialResult, dynamicObject4, text2);
+                                                                                                   select n).ToList();
+                                        this.SetDefaultCustMatCode(e, listCustomerMaterialResult, entryRow, custMatFieldKey);
                                     }
                                 }
                             }
                             else if (StringUtils.EqualsIgnoreCase(formId, "STK_TRANSFERDIRECT"))
                             {
-                                list3 = commonService.GetRelativeCodeByBatchMaterialAndCust(base.Context, list, list2, orgId);
-                                foreach (DynamicObject dynamicObject7 in dynamicObjectCollection)
+                                custMatResults = commonService.GetRelativeCodeByBatchMaterialAndCust(base.Context, materialIds, custIds, orgId);
+                                foreach (DynamicObject entryRow in entryRows)
                                 {
-                                    if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(dynamicObject7[text3 + "_Id"]))
+                                    if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(entryRow[custMatPropName + "_Id"]))
                                     {
                                         // This converts the keeper id but does not use the result;
                                         // the customer used for lookup came from
                                         // GetAllMaterialAndCust.
-                                        string text9 = Convert.ToString(dynamicObject7["KeeperTypeId"]);
-                                        if (StringUtils.EqualsIgnoreCase(text9, "BD_Customer"))
+                                        string keeperType = Convert.ToString(entryRow["KeeperTypeId"]);
+                                        if (StringUtils.EqualsIgnoreCase(keeperType, "BD_Customer"))
                                         {
-                                            Convert.ToInt64(dynamicObject7["KeeperId_Id"]);
+                                            Convert.ToInt64(entryRow["KeeperId_Id"]);
                                         }
-                                        long materialId = Convert.ToInt64(dynamicObject7[text4]);
-                                        List<CustomerMaterialResult> listCustomerMaterialResult = (from n in list3
+                                        long materialId = Convert.ToInt64(entryRow[materialPropName]);
+                                        List<CustomerMaterialResult> listCustomerMaterialResult = (from n in custMatResults
                                                                                                    where n.FMaterialId == materialId
-                                                                                                   select n).ToList<CustomerMaterialResult>();
-                                        this.SetDefaultCustMatCode(e, listCustomerMaterialResult, dynamicObject7, text2);
+                                                                                                   select n).ToList();
+                                        this.SetDefaultCustMatCode(e, listCustomerMaterialResult, entryRow, custMatFieldKey);
                                     }
                                 }
                             }
                             else
                             {
-                                DynamicObject dynamicObject8 = null;
-                                string text10 = "";
-                                list3 = commonService.GetRelativeCodeByBatchMaterialAndCust(base.Context, list, list2, orgId);
-                                foreach (DynamicObject dynamicObject9 in dynamicObjectCollection)
+                                DynamicObject custMat = null;
+                                string custMatId = "";
+                                custMatResults = commonService.GetRelativeCodeByBatchMaterialAndCust(base.Context, materialIds, custIds, orgId);
+                                foreach (DynamicObject entryRow in entryRows)
                                 {
-                                    bool flag2 = false;
+                                    bool matched = false;
                                     // An existing code id is compared by its first two '&' parts,
                                     // and on a match it is rebuilt with the third part replaced by
                                     // this organisation.
-                                    dynamicObject8 = (dynamicObject9[text3] as DynamicObject);
-                                    text10 = ((dynamicObject8 == null) ? "" : Convert.ToString(dynamicObject8["Id"]));
-                                    DynamicObject dynamicObject10 = dynamicObject9["MaterialID"] as DynamicObject;
-                                    string text11 = (dynamicObject10 == null) ? "" : Convert.ToString(dynamicObject10["Id"]);
-                                    if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(text10))
+                                    custMat = (entryRow[custMatPropName] as DynamicObject);
+                                    custMatId = ((custMat == null) ? "" : Convert.ToString(custMat["Id"]));
+                                    DynamicObject material = entryRow["MaterialID"] as DynamicObject;
+                                    string materialIdText = (material == null) ? "" : Convert.ToString(material["Id"]);
+                                    if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(custMatId))
                                     {
                                         // Example: an existing id "5&9&100&X" matching a result
                                         // "5&9&200" becomes "5&9&<orgId>&X"; a three-part id
                                         // simply becomes "5&9&<orgId>".
-                                        string[] array2 = text10.Split(new char[]
+                                        string[] custMatIdParts = custMatId.Split(new char[]
                                         {
                                             '&'
                                         });
-                                        if (list3.Count > 0)
+                                        if (custMatResults.Count > 0)
                                         {
-                                            foreach (CustomerMaterialResult current in list3)
+                                            foreach (CustomerMaterialResult custMatResult in custMatResults)
                                             {
-                                                string text12 = current.Fid.ToString();
-                                                string[] array3 = text12.Split(new char[]
+                                                string resultId = custMatResult.Fid.ToString();
+                                                string[] resultIdParts = resultId.Split(new char[]
                                                 {
                                                     '&'
                                                 });
                                                 // Assumes both ids contain at least two
                                                 // '&'-separated parts; fewer throws
                                                 // IndexOutOfRangeException.
-                                                if (array3[0] == array2[0] && array3[1] == array2[1])
+                                                if (resultIdParts[0] == custMatIdParts[0] && resultIdParts[1] == custMatIdParts[1])
                                                 {
-                                                    text10 = array2[0] + "&" + array2[1] + "&" + orgId.ToString();
-                                                    if (array2.Length >= 4)
+                                                    custMatId = custMatIdParts[0] + "&" + custMatIdParts[1] + "&" + orgId.ToString();
+                                                    if (custMatIdParts.Length >= 4)
                                                     {
-                                                        for (int j = 3; j < array2.Length; j++)
+                                                        for (int j = 3; j < custMatIdParts.Length; j++)
                                                         {
-                                                            text10 = text10 + "&" + array2[j];
+                                                            custMatId = custMatId + "&" + custMatIdParts[j];
                                                         }
                                                     }
-                                                    dynamicObject9[text3 + "_Id"] = text10;
-                                                    flag2 = true;
+                                                    entryRow[custMatPropName + "_Id"] = custMatId;
+                                                    matched = true;
                                                 }
                                             }
                                         }
                                     }
                                     // Rows with no code, or whose code matched nothing, get a
                                     // default code for their material.
-                                    if (!flag2)
+                                    if (!matched)
                                     {
-                                        long materialId = Convert.ToInt64(dynamicObject9[text4]);
-                                        List<CustomerMaterialResult> listCustomerMaterialResult = (from n in list3
+                                        long materialId = Convert.ToInt64(entryRow[materialPropName]);
+                                        List<CustomerMaterialResult> listCustomerMaterialResult = (from n in custMatResults
                                                                                                    where n.FMaterialId == materialId
-                                                                                                   select n).ToList<CustomerMaterialResult>();
-                                        this.SetDefaultCustMatCode(e, listCustomerMaterialResult, dynamicObject9, text2);
+                                                                                                   select n).ToList();
+                                        this.SetDefaultCustMatCode(e, listCustomerMaterialResult, entryRow, custMatFieldKey);
                                     }
                                 }
                             }
@@ -343,9 +338,9 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
             {
                 // Preference order: a record flagged for default carry, then one bound to a
                 // customer (FCustId > 0), then the first record.
-                CustomerMaterialResult customerMaterialResult = listCustomerMaterialResult.FirstOrDefault((CustomerMaterialResult item) => item.FDefCarry);
-                CustomerMaterialResult customerMaterialResult2 = customerMaterialResult ?? listCustomerMaterialResult.FirstOrDefault((CustomerMaterialResult item) => item.FCustId > 0L);
-                string value = (customerMaterialResult2 == null) ? listCustomerMaterialResult[0].Fid : customerMaterialResult2.Fid;
+                CustomerMaterialResult defCarryResult = listCustomerMaterialResult.FirstOrDefault((CustomerMaterialResult item) => item.FDefCarry);
+                CustomerMaterialResult preferredResult = defCarryResult ?? listCustomerMaterialResult.FirstOrDefault((CustomerMaterialResult item) => item.FCustId > 0L);
+                string value = (preferredResult == null) ? listCustomerMaterialResult[0].Fid : preferredResult.Fid;
                 BaseDataField targetField = e.TargetBusinessInfo.GetField(custMapIdKey) as BaseDataField;
                 FieldUtils.SetBaseDataFieldValue(base.Context, targetField, dyRow, value);
             }
@@ -354,8 +349,8 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
         {
             // An empty list produces "IN ()", which is invalid SQL; the ids are numbers, so
             // joining them is enough to build the list.
-            string arg = string.Join<long>(",", listMasterIds);
-            string strSql = string.Format("SELECT FMATERIALID,FUSEORGID,FMASTERID FROM T_BD_MATERIAL WHERE FMASTERID IN ({0})", arg);
+            string masterIdList = string.Join(",", listMasterIds);
+            string strSql = string.Format("SELECT FMATERIALID,FUSEORGID,FMASTERID FROM T_BD_MATERIAL WHERE FMASTERID IN ({0})", masterIdList);
             return DBUtils.ExecuteDynamicObject(ctx, strSql, null, null, CommandType.Text, new SqlParam[0]);
         }
         /// <summary>
@@ -363,24 +358,22 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
         /// </summary>
         private Tuple<List<long>, List<long>> GetAllMaterialAndCust(DynamicObjectCollection dycEntryDatas)
         {
-            List<long> list = new List<long>();
-            List<long> list2 = new List<long>();
-            long num = 0L;
-            long num2 = 0L;
-            foreach (DynamicObject dynamicObject in dycEntryDatas)
+            List<long> materialIds = new List<long>();
+            List<long> custIds = new List<long>();
+            long custId = 0L;
+            foreach (DynamicObject entryRow in dycEntryDatas)
             {
-                string text = Convert.ToString(dynamicObject["KeeperTypeId"]);
-                if (StringUtils.EqualsIgnoreCase(text, "BD_Customer"))
+                string keeperType = Convert.ToString(entryRow["KeeperTypeId"]);
+                if (StringUtils.EqualsIgnoreCase(keeperType, "BD_Customer"))
                 {
-                    // num2 is not reset per row, so a non-customer row after a customer row
+                    // custId is not reset per row, so a non-customer row after a customer row
                     // repeats the previous customer id.
-                    num2 = Convert.ToInt64(dynamicObject["KeeperId_Id"]);
+                    custId = Convert.ToInt64(entryRow["KeeperId_Id"]);
                 }
-                num = Convert.ToInt64(dynamicObject["MaterialId_Id"]);
-                list.Add(num);
-                list2.Add(num2);
+                materialIds.Add(Convert.ToInt64(entryRow["MaterialId_Id"]));
+                custIds.Add(custId);
             }
-            return Tuple.Create<List<long>, List<long>>(list.Distinct<long>().ToList<long>(), list2.Distinct<long>().ToList<long>());
+            return Tuple.Create(materialIds.Distinct().ToList(), custIds.Distinct().ToList());
         }
         /// <summary>
         /// For receivables returns material master ids; for other forms, the material property
@@ -388,22 +381,22 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
         /// </summary>
         private List<long> GetAllMaterialAndCust(DynamicObjectCollection dycEntryDatas, string billTypeId, string materialPropName)
         {
-            List<long> list = new List<long>();
-            long num = 0L;
-            foreach (DynamicObject dynamicObject in dycEntryDatas)
+            List<long> materialIds = new List<long>();
+            long materialId = 0L;
+            foreach (DynamicObject entryRow in dycEntryDatas)
             {
                 if (StringUtils.EqualsIgnoreCase(billTypeId.ToUpperInvariant(), "AR_RECEIVABLE"))
                 {
-                    DynamicObject dynamicObject2 = dynamicObject["MaterialId"] as DynamicObject;
-                    num = Convert.ToInt64(dynamicObject2?["msterID"]);
+                    DynamicObject material = entryRow["MaterialId"] as DynamicObject;
+                    materialId = Convert.ToInt64(material?["msterID"]);
                 }
-                else if (dynamicObject.DynamicObjectType.Properties.Contains(materialPropName))
+                else if (entryRow.DynamicObjectType.Properties.Contains(materialPropName))
                 {
-                    num = Convert.ToInt64(dynamicObject[materialPropName]);
+                    materialId = Convert.ToInt64(entryRow[materialPropName]);
                 }
-                list.Add(num);
+                materialIds.Add(materialId);
             }
-            return list.Distinct<long>().ToList<long>();
+            return materialIds.Distinct().ToList();
         }
     }
 }
