@@ -285,7 +285,7 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
             }
             // The org is loaded with the field's own reference type, so the stored object matches
             // the field's metadata.
-            DynamicObjectType orgFieldDynamicObjectType = (DynamicObjectType)orgField.DynamicProperty.ComplexPropertyType;
+            DynamicObjectType orgFieldDynamicObjectType = orgField.DynamicProperty.ComplexPropertyType;
 
             IViewService viewService = ServiceHelper.GetService<IViewService>();
             DynamicObject extDy = viewService.LoadSingle(this.Context, orgId, orgFieldDynamicObjectType);
@@ -318,7 +318,7 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
         {
             if (entity is SubHeadEntity submain)
             {
-                SubHeadEntity sub = (SubHeadEntity)submain;
+                SubHeadEntity sub = submain;
                 DynamicObjectCollection subdata = sub.DynamicProperty.GetValue<DynamicObjectCollection>(headdata);
                 // FirstOrDefault yields null for an empty sub-head, which has no row to fill.
                 DynamicObject subdynamic = subdata.FirstOrDefault();
@@ -348,9 +348,9 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
                     DynamicObjectCollection subdatas = subentry.DynamicProperty.GetValue<DynamicObjectCollection>(item);
                     foreach (DynamicObject subdata in subdatas)
                     {
-                        foreach (OrgField item1 in _entityorgfields[entity.Key])
+                        foreach (OrgField orgField in _entityorgfields[entity.Key])
                         {
-                            SetSingleOrg(item1, this.Context.CurrentOrganizationInfo.ID, subdata);
+                            SetSingleOrg(orgField, this.Context.CurrentOrganizationInfo.ID, subdata);
                         }
                     }
                 }
@@ -361,16 +361,16 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
                 DynamicObjectCollection datas = entry.DynamicProperty.GetValue<DynamicObjectCollection>(headdata);
                 foreach (DynamicObject item in datas)
                 {
-                    foreach (OrgField item1 in _entityorgfields[entity.Key])
+                    foreach (OrgField orgField in _entityorgfields[entity.Key])
                     {
-                        SetSingleOrg(item1, this.Context.CurrentOrganizationInfo.ID, item);
+                        SetSingleOrg(orgField, this.Context.CurrentOrganizationInfo.ID, item);
                     }
                 }
             }
         }
         private void SetSingleOrg(OrgField orgField, long orgId, DynamicObject dataitem)
         {
-            DynamicObjectType orgFieldDynamicObjectType = (DynamicObjectType)orgField.DynamicProperty.ComplexPropertyType;
+            DynamicObjectType orgFieldDynamicObjectType = orgField.DynamicProperty.ComplexPropertyType;
             IViewService viewService = ServiceHelper.GetService<IViewService>();
             DynamicObject extDy = viewService.LoadSingle(this.Context, orgId, orgFieldDynamicObjectType);
             orgField.RefIDDynamicProperty.SetValue(dataitem, orgId);
@@ -380,13 +380,11 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
         //通用方法-检查组织是否有字段值
         private bool CheckOrgFieldValue(OrgField orgField, long orgId)
         {
-            bool result = true;
             Organization orgInfo = ReadOrgInfo(orgId);
             // ReadOrgInfo returns null when no org has this id, and this line then dereferences
             // it.
             string orgFunctionsInfo = orgInfo.OrgFunctions;
-            result = CheckContainsOrgFunsinfo(orgField.OrgFuncs, orgFunctionsInfo);
-            return result;
+            return CheckContainsOrgFunsinfo(orgField.OrgFuncs, orgFunctionsInfo);
         }
         private bool CheckContainsOrgFunsinfo(string strOrgFun, string strOrgFuncs)
         {
@@ -460,10 +458,10 @@ WHERE t2.FISDEFAULT = '1'";
             oQLFilterHeadEntityItem.FilterString = string.Format(" FOrgID={0}", orgId);
             oqlFilter.Add(oQLFilterHeadEntityItem);
             IViewService viewService = ServiceHelper.GetService<IViewService>();
-            DynamicObject[] users = viewService.Load(this.Context, "ORG_Organizations", selectorItemInfos, oqlFilter);
-            if (users.Count() > 0)
+            DynamicObject[] organizations = viewService.Load(this.Context, "ORG_Organizations", selectorItemInfos, oqlFilter);
+            if (organizations.Count() > 0)
             {
-                orgInfo = new Organization(users[0]);
+                orgInfo = new Organization(organizations[0]);
                 _dctOrganization.Add(orgId, orgInfo);
             }
             return orgInfo;
