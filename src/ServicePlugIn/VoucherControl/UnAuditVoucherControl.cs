@@ -44,9 +44,9 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn.VoucherControl
 
             List<long> ids = new List<long>(); // 单据id
             List<long> canAudits = new List<long>(); // 可以反审核的id
-            foreach (var obj in e.DataEntitys) // 获取单据的id
+            foreach (var dataEntity in e.DataEntitys) // 获取单据的id
             {
-                ids.Add(Convert.ToInt64(obj["Id"]));
+                ids.Add(Convert.ToInt64(dataEntity["Id"]));
             }
             List<string> showErrIds = new List<string>(); // 红字提示的id
             // 获取单编码这个字段的动态对象的属性值,因为有些单没有单编码字段，所以不能用这个来拼红字提示
