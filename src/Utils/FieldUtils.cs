@@ -47,9 +47,9 @@ namespace Kingdee.K3.SCM.App.Utils
             // loads, while "0" and "" clear the field, whose id is set to 0.
             if (value.ToString().Length > 1 || id > 0)
             {
-                var data2 = LoadReferenceData(ctx, field.RefFormDynamicObjectType, value);
+                var referenceData = LoadReferenceData(ctx, field.RefFormDynamicObjectType, value);
 
-                field.DynamicProperty.SetValue(data, data2);
+                field.DynamicProperty.SetValue(data, referenceData);
                 // The raw value is stored as the reference id even when the load found no record.
                 field.RefIDDynamicProperty.SetValue(data, value);
             }
@@ -71,10 +71,10 @@ namespace Kingdee.K3.SCM.App.Utils
         {
             if (value > 0)
             {
-                var data2 = LoadReferenceData(ctx, field.RefFormDynamicObjectType, value);
-                // Throws if no lot is found, since data2 is then null.
-                string number = (string)field.GetRefPropertyValue(data2, field.NumberProperty.Key);
-                field.DynamicProperty.SetValue(data, data2);
+                var referenceData = LoadReferenceData(ctx, field.RefFormDynamicObjectType, value);
+                // Throws if no lot is found, since referenceData is then null.
+                string number = (string)field.GetRefPropertyValue(referenceData, field.NumberProperty.Key);
+                field.DynamicProperty.SetValue(data, referenceData);
                 field.RefIDDynamicProperty.SetValue(data, value);
                 field.TextDynamicProperty.SetValue(data, number);
             }
@@ -96,12 +96,12 @@ namespace Kingdee.K3.SCM.App.Utils
         /// <param name="value"></param>
         public static void SetRelatedFieldValue(Context ctx, RelatedFlexGroupField field, DynamicObject data, long value)
         {
-            DynamicObjectType dtype = (DynamicObjectType)field.DynamicProperty.ComplexPropertyType;
+            DynamicObjectType dtype = field.DynamicProperty.ComplexPropertyType;
             if (value > 0)
             {
-                var data2 = LoadReferenceData(ctx, dtype, value);
+                var referenceData = LoadReferenceData(ctx, dtype, value);
 
-                field.DynamicProperty.SetValue(data, data2);
+                field.DynamicProperty.SetValue(data, referenceData);
                 field.RefIDDynamicProperty.SetValue(data, value);
             }
             else
@@ -126,9 +126,9 @@ namespace Kingdee.K3.SCM.App.Utils
             // an empty one.
             if (value.ToString().Length > 1)
             {
-                var data2 = LoadReferenceData(ctx, field.RefFormDynamicObjectType, value);
+                var referenceData = LoadReferenceData(ctx, field.RefFormDynamicObjectType, value);
 
-                field.DynamicProperty.SetValue(data, data2);
+                field.DynamicProperty.SetValue(data, referenceData);
                 field.RefIDDynamicProperty.SetValue(data, value);
             }
             else
