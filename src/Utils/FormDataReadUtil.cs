@@ -134,10 +134,10 @@ namespace Kingdee.K3.SCM.App.Utils
 		public static ExtendedDataEntitySet LoadExtendedData(BusinessInfo info, DynamicObject dataEntity)
 		{
 			ExtendedDataEntitySet extendedDataEntitySet = new ExtendedDataEntitySet();
-			DynamicObject[] arr = new DynamicObject[1] { dataEntity };
+			DynamicObject[] dataEntities = new DynamicObject[] { dataEntity };
 			// Parsing builds extended entities for every entity of the form, which is why this is
 			// costly for large documents.
-			extendedDataEntitySet.Parse(arr, info);
+			extendedDataEntitySet.Parse(dataEntities, info);
 			return extendedDataEntitySet;
 		}
 
@@ -176,17 +176,17 @@ namespace Kingdee.K3.SCM.App.Utils
 		/// 检查过滤单据数据的条件是否满足规则。
 		/// </summary>
 		/// <param name="ctx">上下文。</param>
-		/// <param name="dycol">dynamic实体。</param>
+		/// <param name="dataEntity">dynamic实体。</param>
 		/// <param name="sFormula">条件规则表达式（非关系符的参数必须用[]括起来）。</param>
 		/// <returns>满足过滤条件返回bool: true:满足，false:不满足。</returns>
-		public static bool ValidateFilterExpression(Context ctx, BusinessInfo info, DynamicObject dycol, string sFormula)
+		public static bool ValidateFilterExpression(Context ctx, BusinessInfo info, DynamicObject dataEntity, string sFormula)
 		{
 			bool result = false;
 			// An empty or null formula means no filter, so every document passes.
 			if (sFormula != null && sFormula.Length > 0)
 			{
 				FunctionManage funcManage = GetFunctionLib(ctx);
-				result = ConditionParser.VerifyExpression(dycol, info, ctx, sFormula, funcManage);
+				result = ConditionParser.VerifyExpression(dataEntity, info, ctx, sFormula, funcManage);
 			}
 			else
 			{
