@@ -208,23 +208,23 @@ AND FTTABLENAME=@TTABLENAME ";
 			}
 			using (new SessionScope())
 			{
-				// Despite the name, this holds the source ids the downstream search starts from.
-				long[] tIdArr = sIds.Distinct().ToArray();
-				ReadInstDatasWithHisArgs args = new ReadInstDatasWithHisArgs(sTable, tIdArr);
+				// This holds the source ids the downstream search starts from.
+				long[] sIdArr = sIds.Distinct().ToArray();
+				ReadInstDatasWithHisArgs args = new ReadInstDatasWithHisArgs(sTable, sIdArr);
 				args.IsGetAmount = false;
 				args.IsGetInst = false;
 				// 获取实例
 				IBusinessFlowDataService instSvc = ServiceHelper.GetService<IBusinessFlowDataService>();
 				ReadInstDatasWithHisResult rs = instSvc.LoadInstDatasWithHis(ctx, args);
 				string selStr = " DISTINCT T0.FSTABLENAME,T0.FSID,T0.FTTABLENAME,T0.FTID ";
-				string idWithSql = StringUtils.GetSqlWithCardinality(tIdArr.Length, "@SID", 1, true);
+				string idWithSql = StringUtils.GetSqlWithCardinality(sIdArr.Length, "@SID", 1, true);
 				string sql = $@" 
 SELECT {selStr}  
 FROM {rs.TmpTableEntry} T0 
 INNER JOIN {idWithSql} TT ON TT.FID=T0.FSID 
 AND FSTABLENAME=@STABLENAME ";
 				SqlParam[] paras = new SqlParam[] {
-					new SqlParam("@SID", KDDbType.udt_inttable, tIdArr),
+					new SqlParam("@SID", KDDbType.udt_inttable, sIdArr),
 					new SqlParam("@STABLENAME", KDDbType.String, sTable)
 				};
 				DynamicObjectCollection rows = DBUtils.ExecuteDynamicObject(ctx, sql, null, null, System.Data.CommandType.Text, paras);
