@@ -107,48 +107,48 @@ namespace Kingdee.K3.SCM.App.Validator
             string result = string.Empty;
             string[] arrKey = new String[2];
 
-            List<DynamicObject> totalCorresponOrgList = new List<DynamicObject>();
-            List<long> totalCorresponOrgIdList = new List<long>();
+            List<DynamicObject> totalUseOrgList = new List<DynamicObject>();
+            List<long> totalUseOrgIdList = new List<long>();
 
             // True when a customer strategy row of type 1 exists; this switches between
             // per-organization messages and a single overall message below.
-            bool flag = IsBaseDataShare(Context, "BD_Customer");
+            bool isBaseDataShare = IsBaseDataShare(Context, "BD_Customer");
             //使用组织
             arrKey = CustomerUseOrg_Key.Split(';');
             // With a single-part key this is null, and the loop bound below dereferences it, so
             // the customer use-org key must have the "entity;field" form.
-            DynamicObjectCollection dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
-            for (int i = 0; i < dynamic.Count; i++)
+            DynamicObjectCollection entryRows = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
+            for (int i = 0; i < entryRows.Count; i++)
             {
                 // Collects each distinct use organization across all rows; duplicates by Id are
                 // added once, and null rows are skipped.
-                DynamicObject useOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic[i][arrKey[1]]) as DynamicObject;
+                DynamicObject useOrg = (entryRows == null ? item.DataEntity[arrKey[0]] : entryRows[i][arrKey[1]]) as DynamicObject;
                 if (useOrg != null
                     &&
-                    totalCorresponOrgList.Where(x => Convert.ToInt64(x["Id"]) == Convert.ToInt64(useOrg["Id"])).Count() == 0
+                    totalUseOrgList.Where(x => Convert.ToInt64(x["Id"]) == Convert.ToInt64(useOrg["Id"])).Count() == 0
                     )
                 {
-                    totalCorresponOrgList.Add(useOrg);
-                    totalCorresponOrgIdList.Add(Convert.ToInt64(useOrg["Id"]));
+                    totalUseOrgList.Add(useOrg);
+                    totalUseOrgIdList.Add(Convert.ToInt64(useOrg["Id"]));
                 }
             }
 
             //对应组织
             arrKey = CustomerCorrOrg_Key.Split(';');
-            dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
+            entryRows = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
             // Only the first row supplies the corresponding organization, so every row is assumed
             // to share it; an entry with no rows supplies none.
-            DynamicObject corresponOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic.FirstOrDefault()?[arrKey[1]]) as DynamicObject;
+            DynamicObject corresponOrg = (entryRows == null ? item.DataEntity[arrKey[0]] : entryRows.FirstOrDefault()?[arrKey[1]]) as DynamicObject;
 
             //权利/所有者
             arrKey = CustomerHiddenField_Key.Split(';');
-            dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
-            DynamicObject ownerOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic.FirstOrDefault()?[arrKey[1]]) as DynamicObject;
+            entryRows = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
+            DynamicObject ownerOrg = (entryRows == null ? item.DataEntity[arrKey[0]] : entryRows.FirstOrDefault()?[arrKey[1]]) as DynamicObject;
 
             //权利/所有者类型标记
             arrKey = OwnerTypeField_Key.Split(';');
-            dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
-            string ownerType = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic.FirstOrDefault()?[arrKey[1]]) as string;
+            entryRows = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
+            string ownerType = (entryRows == null ? item.DataEntity[arrKey[0]] : entryRows.FirstOrDefault()?[arrKey[1]]) as string;
             
             if (corresponOrg != null)
             {
@@ -161,42 +161,42 @@ namespace Kingdee.K3.SCM.App.Validator
                     // An organization trading with itself needs no customer record, so the
                     // corresponding organization is dropped from the use-org set. Example: use
                     // orgs {101, 102} with corresponding org 101 leaves only {102} to check.
-                    if (totalCorresponOrgIdList.Contains(corresponOrgId))
+                    if (totalUseOrgIdList.Contains(corresponOrgId))
                     {
-                        totalCorresponOrgIdList.Remove(corresponOrgId);
-                        totalCorresponOrgList.Remove(totalCorresponOrgList.Where(x => Convert.ToInt64(x["Id"]) == corresponOrgId).FirstOrDefault());
+                        totalUseOrgIdList.Remove(corresponOrgId);
+                        totalUseOrgList.Remove(totalUseOrgList.Where(x => Convert.ToInt64(x["Id"]) == corresponOrgId).FirstOrDefault());
                     }
 
                     //只验证【对应组织】
-                    if (totalCorresponOrgIdList.Count > 0)
+                    if (totalUseOrgIdList.Count > 0)
                     {
                         // Looks up customers used by the remaining organizations whose
                         // corresponding organization is corresponOrgId.
-                        DynamicObjectCollection list = service.GetCustomOrSupplier(Context, totalCorresponOrgIdList, new List<long>() { corresponOrgId }, false);
-                        if (!flag)
+                        DynamicObjectCollection customers = service.GetCustomOrSupplier(Context, totalUseOrgIdList, new List<long>() { corresponOrgId }, false);
+                        if (!isBaseDataShare)
                         {
-                            if (list != null)
+                            if (customers != null)
                             {
                                 List<long> resultUseOrgId = new List<long>();
-                                foreach (DynamicObject item2 in list)
+                                foreach (DynamicObject customer in customers)
                                 {
-                                    resultUseOrgId.Add(Convert.ToInt64(item2["FUseOrgId"]));
+                                    resultUseOrgId.Add(Convert.ToInt64(customer["FUseOrgId"]));
                                 }
                                 // Reports each use organization that has no returned customer row,
                                 // one line per organization.
-                                foreach (DynamicObject item3 in totalCorresponOrgList.Where(x => !resultUseOrgId.Contains(Convert.ToInt64(x["Id"]))))
+                                foreach (DynamicObject useOrg in totalUseOrgList.Where(x => !resultUseOrgId.Contains(Convert.ToInt64(x["Id"]))))
                                 {
                                     string error = string.Format(
                            ResManager.LoadKDString("【{0}】组织下找不到对应组织是【{1}】的任何客户资料（未设置或未分配），如果不正确设置相关基础资料继续保存，后续组织间结算创建结算清单时将不会成功。"
                                                 , "004075030006524", SubSystemType.SCM)
-                           , item3["Name"], corresponOrg["Name"]);
+                           , useOrg["Name"], corresponOrg["Name"]);
 
                                     result = result.Length > 0 ? result + "\n" + error : error;
 
                                 }
                             }
                         }
-                        else if (ObjectUtils.IsNullOrEmpty(list) || list.Count == 0)
+                        else if (ObjectUtils.IsNullOrEmpty(customers) || customers.Count == 0)
                         {
                             result = string.Format(
                             ResManager.LoadKDString("找不到对应组织是【{0}】的任何客户资料，如果不正确设置相关基础资料继续保存，后续组织间结算创建结算清单时将不会成功。"
@@ -227,18 +227,18 @@ namespace Kingdee.K3.SCM.App.Validator
             List<DynamicObject> totalCorresponOrgList = new List<DynamicObject>();
             List<long> totalCorresponOrgIdList = new List<long>();
             arrKey = SuppilerUseOrg_Key.Split(';');
-            DynamicObjectCollection dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
+            DynamicObjectCollection entryRows = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
             // Only the first row supplies the settlement organization.
-            DynamicObject settleOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic.FirstOrDefault()?[arrKey[1]]) as DynamicObject;
+            DynamicObject settleOrg = (entryRows == null ? item.DataEntity[arrKey[0]] : entryRows.FirstOrDefault()?[arrKey[1]]) as DynamicObject;
 
             //对应组织
             arrKey = SuppilerCorrOrg_Key.Split(';');
-            dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
+            entryRows = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
             // Unlike the header case in the ternary below, this loop bound needs a collection, so
             // the supplier corresponding-org key must have the "entity;field" form.
-            for (int i = 0; i < dynamic.Count; i++)
+            for (int i = 0; i < entryRows.Count; i++)
             {
-                DynamicObject corresponOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic[i][arrKey[1]]) as DynamicObject;
+                DynamicObject corresponOrg = (entryRows == null ? item.DataEntity[arrKey[0]] : entryRows[i][arrKey[1]]) as DynamicObject;
                 if (corresponOrg != null
                     && totalCorresponOrgList.Where(x => Convert.ToInt64(x["Id"]) == Convert.ToInt64(corresponOrg["Id"])).Count() == 0
                     )
@@ -251,13 +251,13 @@ namespace Kingdee.K3.SCM.App.Validator
 
             //权利/所有者
             arrKey = SuppilerHiddenField_Key.Split(';');
-            dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
-            DynamicObject ownerOrg = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic.FirstOrDefault()?[arrKey[1]]) as DynamicObject;
+            entryRows = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
+            DynamicObject ownerOrg = (entryRows == null ? item.DataEntity[arrKey[0]] : entryRows.FirstOrDefault()?[arrKey[1]]) as DynamicObject;
 
             //权利/所有者类型标记
             arrKey = OwnerTypeField_Key.Split(';');
-            dynamic = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
-            string ownerType = (dynamic == null ? item.DataEntity[arrKey[0]] : dynamic.FirstOrDefault()?[arrKey[1]]) as string;
+            entryRows = (arrKey.Length > 1 ? item.DataEntity[arrKey[0]] : null) as DynamicObjectCollection;
+            string ownerType = (entryRows == null ? item.DataEntity[arrKey[0]] : entryRows.FirstOrDefault()?[arrKey[1]]) as string;
 
             if (settleOrg != null)
             {
@@ -280,25 +280,25 @@ namespace Kingdee.K3.SCM.App.Validator
                         // Suppliers are looked up under the single settlement organization across
                         // all remaining corresponding organizations; the last argument picks
                         // suppliers over customers.
-                        DynamicObjectCollection list = service.GetCustomOrSupplier(Context
+                        DynamicObjectCollection suppliers = service.GetCustomOrSupplier(Context
                             , new List<long>() { settleOrgID }
                             , totalCorresponOrgIdList, true
                             );
-                        if (list != null)
+                        if (suppliers != null)
                         {
                             List<long> resultcorresponOrgId = new List<long>();
-                            foreach (DynamicObject item2 in list)
+                            foreach (DynamicObject supplier in suppliers)
                             {
-                                resultcorresponOrgId.Add(Convert.ToInt64(item2["FCorrespondOrgId"]));
+                                resultcorresponOrgId.Add(Convert.ToInt64(supplier["FCorrespondOrgId"]));
                             }
                             // Each corresponding organization missing from FCorrespondOrgId in the
                             // results produces one message.
-                            foreach (DynamicObject item3 in totalCorresponOrgList.Where(x => !resultcorresponOrgId.Contains(Convert.ToInt64(x["Id"]))))
+                            foreach (DynamicObject corresponOrg in totalCorresponOrgList.Where(x => !resultcorresponOrgId.Contains(Convert.ToInt64(x["Id"]))))
                             {
                                 string error = string.Format(
                       ResManager.LoadKDString("【{0}】组织下找不到对应组织是【{1}】的任何供应商资料（未设置或未分配），如果不正确设置相关基础资料继续保存，后续组织间结算创建结算清单时将不会成功。"
                                           , "004075030006525", SubSystemType.SCM)
-                      , settleOrg["Name"], item3["Name"]);
+                      , settleOrg["Name"], corresponOrg["Name"]);
 
                                 result = result.Length > 0 ? result + "\n" + error : error;
 
