@@ -53,7 +53,7 @@ namespace Kingdee.K3.SCM.App.Validator
                     ExtendedDataEntity curEntity = GetDataEntity(dataEntities, pkID);//参数的一行数据
 
                     string msg = string.Format(ResManager.LoadKDString("单据“{0}”已生成凭证，不允许反审核！", "004075030003814", SubSystemType.SCM), curEntity.BillNo.ToString());
-                    ValidationErrorInfo errorInfo = new ValidationErrorInfo("", ((object)curEntity.DataEntity["Id"]).ToString(),
+                    ValidationErrorInfo errorInfo = new ValidationErrorInfo("", curEntity.DataEntity["Id"].ToString(),
                         curEntity.DataEntityIndex, curEntity.RowIndex, "SCMValid019", msg, " ", ErrorLevel.SerioursError); //破坏审核校验错误
                     validateContext.AddError(curEntity.DataEntity, errorInfo);//没有通过校验
                 }
