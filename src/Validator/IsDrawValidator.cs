@@ -48,7 +48,7 @@ namespace Kingdee.K3.SCM.App.Validator
 
             foreach (ExtendedDataEntity dataEntity in dataEntities)
             {
-                string billId = ((object)dataEntity["Id"]).ToString();
+                string billId = dataEntity["Id"].ToString();
                 // The bill type field must hold a reference; a null value fails on the Id read
                 // below.
                 DynamicObject billType = (DynamicObject)dataEntity[BillTypeIdPropName];
