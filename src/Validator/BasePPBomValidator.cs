@@ -100,7 +100,7 @@ namespace Kingdee.K3.SCM.App.Validator
             // empty dictionary.
             Dictionary<long, bool> dataDirtyTagList = null;
             if (this.Option != null)
-                this.Option.TryGetVariableValue<Dictionary<long, bool>>("DataDirtyTagList", out dataDirtyTagList);
+                this.Option.TryGetVariableValue("DataDirtyTagList", out dataDirtyTagList);
             if (dataDirtyTagList == null)
                 dataDirtyTagList = new Dictionary<long, bool>();
             return dataDirtyTagList;
