@@ -53,7 +53,7 @@ namespace Kingdee.K3.SCM.App.Validator
             // display name follow the form definition.
             Field secQtyField = meta.BusinessInfo.GetField(this.SecQtyKey);
 
-            List<string> lStrs = new List<string>();
+            List<string> messages = new List<string>();
             foreach (var dataEntity in dataEntities)
             {
                 var entity = dataEntity.DataEntity;
@@ -64,21 +64,21 @@ namespace Kingdee.K3.SCM.App.Validator
                     var materialEntity = entity[this.MaterialOrmName] as DynamicObject;
                     if (materialEntity != null)
                     {
-                        lStrs.Add(string.Format(ResManager.LoadKDString("单据{0}第{1}行分录，物料[{2}]{3}的{4}为0。",
+                        messages.Add(string.Format(ResManager.LoadKDString("单据{0}第{1}行分录，物料[{2}]{3}的{4}为0。",
                             "004075000012115", SubSystemType.SCM, new object[0])
                             , dataEntity.BillNo, dataEntity.RowIndex + 1, materialEntity["Number"], materialEntity["Name"], secQtyField.Name));
                     }
 
                 }
             }
-            if (lStrs.Count() > 0)
+            if (messages.Count() > 0)
             {
                 K3DisplayerModel model = K3DisplayerModel.Create(base.Context, ResManager.LoadKDString("异常说明", "004075030003835", SubSystemType.SCM, new object[0]));
                 model.Option.SetVariableValue("_FormTitle_", string.Format(ResManager.LoadKDString("{0}部分分录辅助单位数量为0，是否继续？", "004075000014338", SubSystemType.SCM, new object[0]), validateContext.BusinessInfo.GetForm().Name));
                 model.OKButton.Caption = new LocaleValue(ResManager.LoadKDString("是", "004075030003847", SubSystemType.SCM, new object[0]), base.Context.UserLocale.LCID);
                 model.CancelButton.Caption = new LocaleValue(ResManager.LoadKDString("否", "004075030003850", SubSystemType.SCM, new object[0]), base.Context.UserLocale.LCID);
 
-                lStrs.ForEach(p => model.AddMessage(p));
+                messages.ForEach(p => model.AddMessage(p));
                 // Throwing shows a Yes/No list of every offending row at once rather than stopping
                 // at the first one.
                 KDInteractionException exception = new KDInteractionException(this.Option, "Kingdee.K3.SCM.App.Validator.SecQtyValidator;Kingdee.K3.SCM.App.Validator");
