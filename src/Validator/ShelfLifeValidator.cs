@@ -43,22 +43,22 @@ namespace Kingdee.K3.SCM.App.Validator
             DateTime dtOnlineLife = DateTime.MaxValue;
             DateTime scDt;
             int onlineUseTime = 0;
-            DynamicObject dy;
-            DynamicObjectCollection dyc, exbodys;
+            DynamicObject dataEntity;
+            DynamicObjectCollection entries, materialStock;
             String Unit;
-            Field idField = (Field)validateContext.BusinessInfo.GetBillNoField();
+            Field billNoField = validateContext.BusinessInfo.GetBillNoField();
             string BillNo = string.Empty;
-            List<String> iList = new List<string>();
+            List<String> messages = new List<string>();
             bool forbid = false;
             var commonService = ServiceHelper.GetService<Kingdee.K3.SCM.Contracts.ICommonService>();
             for (int i = 0; i < dataEntities.Length; i++)
             {
-                dy = dataEntities[i].DataEntity;
+                dataEntity = dataEntities[i].DataEntity;
 
                 // The DateCheck profile is read per bill from its own organization. An empty or
                 // missing value counts as 2, which means warn only; 0 skips the bill; 1 blocks
                 // saving.
-                object dateCheck = commonService.GetSystemProfile(ctx, Convert.ToInt64(dy[FOrganizationId]),
+                object dateCheck = commonService.GetSystemProfile(ctx, Convert.ToInt64(dataEntity[FOrganizationId]),
                                                        "PUR_SystemParameter", "DateCheck");
                 short dateCheckstr = 0;
                 if (dateCheck == null || string.IsNullOrWhiteSpace(dateCheck as string))
@@ -70,33 +70,33 @@ namespace Kingdee.K3.SCM.App.Validator
                 {
                     //是否阻断提交
                     forbid = forbid || dateCheckstr == 1 ? true : false;
-                    BillNo = dy[idField.DynamicProperty] != null ? dy[idField.DynamicProperty].ToString() : string.Empty;
+                    BillNo = dataEntity[billNoField.DynamicProperty] != null ? dataEntity[billNoField.DynamicProperty].ToString() : string.Empty;
                     // Only the date part of the business date is compared, so the time of day
                     // never makes an entry fail.
-                    rkDt = DateTime.Parse(dy[FDate].ToString()).Date;
-                    dyc = dy[FEntys] as DynamicObjectCollection;
-                    for (int j = 0; j < dyc.Count; j++)
+                    rkDt = DateTime.Parse(dataEntity[FDate].ToString()).Date;
+                    entries = dataEntity[FEntys] as DynamicObjectCollection;
+                    for (int j = 0; j < entries.Count; j++)
                     {
-                        DynamicObject mate = dyc[j][FMaterial] as DynamicObject;
+                        DynamicObject mate = entries[j][FMaterial] as DynamicObject;
                         if (mate != null)
                         {
-                            exbodys = mate["MaterialStock"] as DynamicObjectCollection;
+                            materialStock = mate["MaterialStock"] as DynamicObjectCollection;
                             // Only the first MaterialStock row is consulted. Entries without a
                             // shelf-life flag or without an expiry date are skipped without a
                             // message.
-                            if (exbodys.Count > 0 && Convert.ToBoolean(exbodys[0]["IsKFPeriod"]) && dyc[j][FExpiryDate] != null)
+                            if (materialStock.Count > 0 && Convert.ToBoolean(materialStock[0]["IsKFPeriod"]) && entries[j][FExpiryDate] != null)
                             {
-                                scDt = DateTime.Parse(dyc[j][FExpiryDate].ToString());
-                                if (exbodys[0]["ExpUnit"] != null)
+                                scDt = DateTime.Parse(entries[j][FExpiryDate].ToString());
+                                if (materialStock[0]["ExpUnit"] != null)
                                 {
-                                    Unit = exbodys[0]["ExpUnit"].ToString();
-                                    if (exbodys[0]["OnlineLife"] != null)
+                                    Unit = materialStock[0]["ExpUnit"].ToString();
+                                    if (materialStock[0]["OnlineLife"] != null)
                                     {
                                         // OnlineLife is negated so the Add calls below step back
                                         // from the expiry date. For example, expiry 2024-06-30
                                         // with OnlineLife 3 and unit M gives a latest arrival of
                                         // 2024-03-30.
-                                        onlineUseTime = -Convert.ToInt32(exbodys[0]["OnlineLife"]);
+                                        onlineUseTime = -Convert.ToInt32(materialStock[0]["OnlineLife"]);
 
                                         // An unrecognised unit leaves dtOnlineLife unchanged from
                                         // the previous entry, or at DateTime.MaxValue if no entry
@@ -118,7 +118,7 @@ namespace Kingdee.K3.SCM.App.Validator
                                         // business date is reported.
                                         if (rkDt.CompareTo(dtOnlineLife) > 0)
                                         {
-                                            iList.Add(string.Format(ResManager.LoadKDString("第{0}条分录到货超出在架寿命期", "004075030003832", SubSystemType.SCM), dyc[j][FSEQ]));
+                                            messages.Add(string.Format(ResManager.LoadKDString("第{0}条分录到货超出在架寿命期", "004075030003832", SubSystemType.SCM), entries[j][FSEQ]));
                                         }
                                     }
                                 }
@@ -131,14 +131,14 @@ namespace Kingdee.K3.SCM.App.Validator
             // Throwing the interaction exception hands control to the displayer form. In warn mode
             // the user's confirmation lets the operation resume; in block mode only a close button
             // is offered.
-            if (iList.Count > 0) ThrowInterError(iList, forbid);
+            if (messages.Count > 0) ThrowInterError(messages, forbid);
         }
-        private void ThrowInterError(List<string> sList,bool forbid)
+        private void ThrowInterError(List<string> messages,bool forbid)
         {
             // The identity string is type name plus assembly name. It lets the framework match the
             // user's answer back to this validator when the operation is resubmitted.
             string identity = typeof(ShelfLifeValidator).ToString() + "," + typeof(ShelfLifeValidator).Assembly.GetName().Name;
-            if (sList.Count > 0)
+            if (messages.Count > 0)
             {
                 string cCaption = ResManager.LoadKDString("异常说明", "004075030003835", SubSystemType.SCM);
                 K3DisplayerModel model = K3DisplayerModel.Create(this.Context, cCaption);
@@ -156,7 +156,7 @@ namespace Kingdee.K3.SCM.App.Validator
                     model.OKButton.Caption = new LocaleValue(ResManager.LoadKDString("是", "004075030003847", SubSystemType.SCM), this.Context.UserLocale.LCID);
                     model.CancelButton.Caption = new LocaleValue(ResManager.LoadKDString("否", "004075030003850", SubSystemType.SCM), this.Context.UserLocale.LCID);
                 }
-                sList.ForEach(p => { model.AddMessage(p); });
+                messages.ForEach(p => { model.AddMessage(p); });
                 throw new KDInteractionException(identity)
                 {
                     InteractionContext =
