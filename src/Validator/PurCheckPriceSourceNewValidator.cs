@@ -121,22 +121,22 @@ namespace Kingdee.K3.SCM.App.Validator
             // Org 0 holds the shared rules, so it is always queried alongside the document
             // organisations; Distinct then removes repeats, for example [5,5,7] becomes [5,7,0].
             orgIds.Add(0L);
-            orgIds = orgIds.Distinct().ToList<Int64>();
+            orgIds = orgIds.Distinct().ToList();
 
             // The org ids are joined into the SQL text as numbers; only the form id is passed as a
             // parameter.
             string queSql = string.Format(@"select Distinct forgid,fpricechecksource,FFILTER from T_PUR_PRICESYSPARAM where fbillformid=@FBillFormId and forgid in ({0}) order by forgid desc ", string.Join(",", orgIds));
             Dictionary<Int64, List<PurCheckPriceSourceParam>> purCheckPriceSourceParams = new Dictionary<long, List<PurCheckPriceSourceParam>>();
-            using (IDataReader IDR = DBUtils.ExecuteReader(ctx, queSql, new SqlParam("@FBillFormId", KDDbType.String, BillFormId)))
+            using (IDataReader rdr = DBUtils.ExecuteReader(ctx, queSql, new SqlParam("@FBillFormId", KDDbType.String, BillFormId)))
             {
-                while (IDR.Read())
+                while (rdr.Read())
                 {
-                    Int64 forgid = Convert.ToInt64(IDR["forgid"]);
-                    string fpricechecksource = Convert.ToString(IDR["fpricechecksource"]);
-                    string fFilter = Convert.ToString(IDR["FFILTER"]);
+                    Int64 forgid = Convert.ToInt64(rdr["forgid"]);
+                    string fpricechecksource = Convert.ToString(rdr["fpricechecksource"]);
+                    string fFilter = Convert.ToString(rdr["FFILTER"]);
                     // Rules are grouped by organisation, and one organisation can hold several
                     // rows, for example a NONE rule and a forced rule each with its own filter.
-                    this.AddDictinaryListItem<Int64, Kingdee.K3.Core.SCM.PUR.PurCheckPriceSourceParam>(purCheckPriceSourceParams, forgid, new Kingdee.K3.Core.SCM.PUR.PurCheckPriceSourceParam()
+                    this.AddDictinaryListItem(purCheckPriceSourceParams, forgid, new Kingdee.K3.Core.SCM.PUR.PurCheckPriceSourceParam()
                     {
                         OrgId = forgid,
                         PriceCheckSourceType = fpricechecksource,
