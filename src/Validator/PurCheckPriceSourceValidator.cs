@@ -101,7 +101,7 @@ namespace Kingdee.K3.SCM.App.Validator
             // 接收了供应商回函冲突价格的控制
             bool base_IsReqSorM = false;
             // When the caller sets IsReqSorM, the whole price-source check is skipped.
-            base.Option.TryGetVariableValue<bool>("IsReqSorM", out base_IsReqSorM);
+            base.Option.TryGetVariableValue("IsReqSorM", out base_IsReqSorM);
             if (base_IsReqSorM)
             {
                 return;
@@ -162,9 +162,9 @@ namespace Kingdee.K3.SCM.App.Validator
             FunctionService funcProxy = new FunctionService();
             FunctionManage funcLib = funcProxy.GetFunctionLib(base.Context);
 
-            foreach (var objc in dataEntities)
+            foreach (var dataEntity in dataEntities)
             {
-                var pur_apply_Entry = objc.DataEntity[this.MainEntityProName] as DynamicObjectCollection;
+                var pur_apply_Entry = dataEntity.DataEntity[this.MainEntityProName] as DynamicObjectCollection;
                 if (pur_apply_Entry == null || pur_apply_Entry.Count == 0)
                 {
                     continue;
@@ -172,7 +172,7 @@ namespace Kingdee.K3.SCM.App.Validator
                 // 关联IOS的单据
                 if (this.IsRelatedIOSbill)
                 {
-                    var ios_entrys = objc.DataEntity[this.IOSFlag_Entity_Key] as DynamicObjectCollection;
+                    var ios_entrys = dataEntity.DataEntity[this.IOSFlag_Entity_Key] as DynamicObjectCollection;
                     // An IOS bill is skipped when it has no IOS rows or its first IOS row is
                     // already flagged as linked.
                     if (ios_entrys == null || ios_entrys.Count <= 0 || Convert.ToBoolean(ios_entrys[0][this.IOSFlag_Key]))
@@ -185,13 +185,13 @@ namespace Kingdee.K3.SCM.App.Validator
                 {
                     // With a header organisation, a bill whose organisation is 0 is skipped
                     // entirely rather than falling back to the defaults.
-                    mainOrgId = Convert.ToInt64(objc.DataEntity[this.MainOrgKey + "_id"]);
+                    mainOrgId = Convert.ToInt64(dataEntity.DataEntity[this.MainOrgKey + "_id"]);
                     if (mainOrgId == 0)
                     {
                         continue;
                     }
                 }
-                string billNo = Convert.ToString(objc.DataEntity[this.BillNoKey]);
+                string billNo = Convert.ToString(dataEntity.DataEntity[this.BillNoKey]);
                 foreach (DynamicObject entryItem in pur_apply_Entry)
                 {
                     if (!string.IsNullOrWhiteSpace(this.MainOrgEntityProKey)) // 单据体业务组织字段有值就覆盖
@@ -199,7 +199,7 @@ namespace Kingdee.K3.SCM.App.Validator
                         // With a per-row organisation, mainOrgId is overwritten on every row; a
                         // row with organisation 0 is skipped, not checked against the defaults.
                         mainOrgId = Convert.ToInt64(entryItem[this.MainOrgKey + "_id"]);
-                        if (mainOrgId == 0) continue; ;
+                        if (mainOrgId == 0) continue;
                     }
                     if (!string.IsNullOrWhiteSpace(this.IsFreeKey) && Convert.ToBoolean(entryItem[this.IsFreeKey]))
                     {
@@ -207,10 +207,10 @@ namespace Kingdee.K3.SCM.App.Validator
                     }
                     // 按照具体的单据体业务组织（没有业务组织的默认为0）去处理校验
                     bool hasRL = ProcessCheckItem(purCheckPriceSourceParams, checkPriceSourceResults, mainOrgId,
-                        objc, billNo, entryItem, exprParam, rowModel, funcLib);
+                        dataEntity, billNo, entryItem, exprParam, rowModel, funcLib);
                     // 如果是指定业务组织设置没有进行单据行价格校验策略设置则使用默认
                     if (!hasRL)
-                        ProcessCheckItem(purCheckPriceSourceParams, checkPriceSourceResults, 0, objc, billNo, entryItem, exprParam, rowModel, funcLib);
+                        ProcessCheckItem(purCheckPriceSourceParams, checkPriceSourceResults, 0, dataEntity, billNo, entryItem, exprParam, rowModel, funcLib);
                 }
             }
             if (checkPriceSourceResults == null || checkPriceSourceResults.Count < 1)
@@ -220,7 +220,7 @@ namespace Kingdee.K3.SCM.App.Validator
             string formTitle = ResManager.LoadKDString("单据不符合采购价格来源检查策略的控制要求！", "004001030030427", SubSystemType.SCM, new object[0]);
 
             bool base_IsQuota = false;
-            base.Option.TryGetVariableValue<bool>("IsQuota", out base_IsQuota);
+            base.Option.TryGetVariableValue("IsQuota", out base_IsQuota);
             // IsQuota turns every finding into an error telling the user the bill will be saved as
             // a draft, and no dialog is shown.
             if (base_IsQuota)
@@ -233,7 +233,7 @@ namespace Kingdee.K3.SCM.App.Validator
                 return;
             }
             bool base_REWRITE = false;
-            base.Option.TryGetVariableValue<bool>("REWRITE", out base_REWRITE);
+            base.Option.TryGetVariableValue("REWRITE", out base_REWRITE);
             // On REWRITE, errors are raised only if some finding uses the FORTHFROMPRICRLIST type;
             // otherwise the findings are dropped and the bill passes.
             if (base_REWRITE)
@@ -264,7 +264,7 @@ namespace Kingdee.K3.SCM.App.Validator
         /// </summary>
         private bool ProcessCheckItem(Dictionary<long, List<PurCheckPriceSourceParam>> purCheckPriceSourceParams,
             List<PurCheckPriceSourceResult> checkPriceSourceResults,
-            long mainOrgId, ExtendedDataEntity objc,
+            long mainOrgId, ExtendedDataEntity dataEntity,
             string billNo, DynamicObject entryItem,
             VerifyExpressionParameter verifyParam,
             DynamicRowModel rowModel,
@@ -310,7 +310,7 @@ namespace Kingdee.K3.SCM.App.Validator
                         verifyParam.ActiveRow = entryItem;
                         // The filter is evaluated against the current row plus the bill header, so
                         // filters may refer to fields of either.
-                        verifyParam.RowModel.Model.DataObject = DynamicFormModelHelper.GetHeadDataObject(objc.DataEntity);
+                        verifyParam.RowModel.Model.DataObject = DynamicFormModelHelper.GetHeadDataObject(dataEntity.DataEntity);
                         // 通过就直接校验通过
                         if (ConditionParser.VerifyExpression(verifyParam))
                         {
@@ -352,9 +352,9 @@ namespace Kingdee.K3.SCM.App.Validator
                             Row = row,
                             MaterialNumber = materialNumber,
                             MaterialName = materialName,
-                            DataEntity = objc.DataEntity,
-                            DataEntityIndex = objc.DataEntityIndex,
-                            RowIndex = objc.RowIndex
+                            DataEntity = dataEntity.DataEntity,
+                            DataEntityIndex = dataEntity.DataEntityIndex,
+                            RowIndex = dataEntity.RowIndex
                         });
                         break;
                     }
@@ -368,7 +368,7 @@ namespace Kingdee.K3.SCM.App.Validator
                         verifyParam = new VerifyExpressionParameter(rowModel, _express, funcLib);
                         verifyParam.RowModel = rowModel;
                         verifyParam.ActiveRow = entryItem;
-                        verifyParam.RowModel.Model.DataObject = DynamicFormModelHelper.GetHeadDataObject(objc.DataEntity);
+                        verifyParam.RowModel.Model.DataObject = DynamicFormModelHelper.GetHeadDataObject(dataEntity.DataEntity);
                         // 通过就校验
                         if (ConditionParser.VerifyExpression(verifyParam))
                         {
@@ -384,9 +384,9 @@ namespace Kingdee.K3.SCM.App.Validator
                                     Row = row,
                                     MaterialNumber = materialNumber,
                                     MaterialName = materialName,
-                                    DataEntity = objc.DataEntity,
-                                    DataEntityIndex = objc.DataEntityIndex,
-                                    RowIndex = objc.RowIndex
+                                    DataEntity = dataEntity.DataEntity,
+                                    DataEntityIndex = dataEntity.DataEntityIndex,
+                                    RowIndex = dataEntity.RowIndex
                                 });
                                 break;
                             }
