@@ -53,20 +53,20 @@ namespace Kingdee.K3.SCM.App.Validator
             Entity srcBillEntity = sourceBillTypeField.Entity;
 
 
-            // cache and srchead are cleared for each bill, so a bill's query covers only its own
+            // srcBillIds and srchead are cleared for each bill, so a bill's query covers only its own
             // source IDs.
-            List<Int64> cache = new List<Int64>();
+            List<Int64> srcBillIds = new List<Int64>();
             string srchead = "";
             long fid = 0;
             foreach (var dataEntity in dataEntities)
             {
-                cache.Clear();
+                srcBillIds.Clear();
                 srchead = "";
-                var value = dataEntity.DataEntity[srcBillEntity.DynamicProperty] as DynamicObjectCollection;
+                var entryRows = dataEntity.DataEntity[srcBillEntity.DynamicProperty] as DynamicObjectCollection;
                 string fBillId = Convert.ToString(dataEntity["Id"]);
-                if (value != null && value.Count > 0)
+                if (entryRows != null && entryRows.Count > 0)
                 { 
-                    foreach (var row in value)
+                    foreach (var row in entryRows)
                     {
                        
                         var linkEntity = row[linkTableKey] as DynamicObjectCollection;
@@ -81,16 +81,16 @@ namespace Kingdee.K3.SCM.App.Validator
                                 // A link row with no SBillId adds 0 to the list, which matches no
                                 // record.
                                 fid = rowLink["SBillId"] != null ? Convert.ToInt64(rowLink["SBillId"]) : 0;
-                                if (!cache.Contains(fid))
+                                if (!srcBillIds.Contains(fid))
                                 {
-                                    cache.Add(fid);
+                                    srcBillIds.Add(fid);
                                 }
                             }
                            
                         }
                     }
                 }
-                if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(srchead) && cache.Count > 0)
+                if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(srchead) && srcBillIds.Count > 0)
                 {
                     //委外日计划反向生成采购申请单时，采购申请单的来源类型是特殊处理的
                     if(srchead.ToUpperInvariant()=="CRM_REPAIRORDER" || srchead.ToUpperInvariant() == "CRM_OPP_OPPORTUNITY" || srchead.ToUpperInvariant() == "CRM_CONTRACT" || srchead.ToUpperInvariant() == "CP_BBCRETURNREQ")
@@ -116,13 +116,13 @@ namespace Kingdee.K3.SCM.App.Validator
                     }
                     // IDs are passed as one table-valued parameter split on the server. The
                     // cardinality hint is set to the distinct ID count to help the query plan.
-                    string sql = string.Format("select '1' from {0} where {1} in (SELECT /*+ cardinality(b {2})*/ FID FROM table(fn_StrSplit(@FID, ',',1))b) and {3} <> 'C'", srcStatusField.TableName, srcStatusField.Entity.EntryPkFieldName, cache.Distinct().Count(), srcStatusField.FieldName);
+                    string sql = string.Format("select '1' from {0} where {1} in (SELECT /*+ cardinality(b {2})*/ FID FROM table(fn_StrSplit(@FID, ',',1))b) and {3} <> 'C'", srcStatusField.TableName, srcStatusField.Entity.EntryPkFieldName, srcBillIds.Distinct().Count(), srcStatusField.FieldName);
                     List<SqlParam> param = new List<SqlParam>();
-                    param.Add(new SqlParam("@FID", KDDbType.udt_inttable, cache.Distinct().ToArray()));
+                    param.Add(new SqlParam("@FID", KDDbType.udt_inttable, srcBillIds.Distinct().ToArray()));
                     // Any matching row returns "1"; no row yields the default "0". The error is
                     // then attached to the current bill.
-                    string obj = DBUtils.ExecuteScalar<string>(this.Context, sql, "0", param.ToArray());
-                    if (obj == "1")
+                    string unauditedFlag = DBUtils.ExecuteScalar<string>(this.Context, sql, "0", param.ToArray());
+                    if (unauditedFlag == "1")
                     {
                         validateContext.AddError(null, new ValidationErrorInfo("", fBillId, dataEntity.DataEntityIndex, 0, "SCMValid031", ResManager.LoadKDString("上游单据存在未审核状态，当前单据（下游）不允许执行操作！", "004075000018451", SubSystemType.SCM), "", ErrorLevel.Error));
                     }
