@@ -113,9 +113,9 @@ namespace Kingdee.K3.SCM.App.Validator
             IStockCloseService closeService = ServiceFactory.GetStockCloseService(ctx);
             IEnumerable<KeyValuePair<long, DateTime>> markDates = closeService.GetOrgOperatingInfo(ctx, "STKCLOSING", orgIds);
 
-            IStartStockService statService = ServiceFactory.GetStartStockService(ctx);
+            IStartStockService startStockService = ServiceFactory.GetStartStockService(ctx);
             //查询初始化日期
-            Dictionary<string, Object> dicStartDate = statService.GetBatchStockDate(ctx, orgIds);
+            Dictionary<string, Object> dicStartDate = startStockService.GetBatchStockDate(ctx, orgIds);
 
             IEnumerable<KeyValuePair<long, DateTime>> lstOwnerLastClose = service.GetMaxCloseDateByOrgId(ctx, orgIds, "HS");
             #endregion
@@ -192,9 +192,9 @@ namespace Kingdee.K3.SCM.App.Validator
                     //库存组织为空的单据，无法匹配库存组织对应的启用日期，报库存组织还未设置启用日期
                     if (startStockDate == KDTimeZone.MinSystemDateTime)
                     {
-                        ValidationErrorInfo error1 = new ValidationErrorInfo("", item.DataEntity["Id"].ToString(), item.DataEntityIndex, 0, "StockBillTemplate000",
+                        ValidationErrorInfo error = new ValidationErrorInfo("", item.DataEntity["Id"].ToString(), item.DataEntityIndex, 0, "StockBillTemplate000",
                                                      ResManager.LoadKDString("库存组织还未设置启用日期", "004075030003859", Kingdee.BOS.Resource.SubSystemType.SCMC, new object[0]), "", ErrorLevel.Error);
-                        validateContext.AddError(item.DataEntity, error1);
+                        validateContext.AddError(item.DataEntity, error);
                     }
                     else
                     {
@@ -379,8 +379,8 @@ namespace Kingdee.K3.SCM.App.Validator
                 return null;
             }
            
-            var view = Kingdee.BOS.App.ServiceHelper.GetService<Kingdee.BOS.Contracts.IViewService>();
-            DynamicObject[] oldBaseInfos = view.Load(ctx, lstId.ToArray(), validateContext.BusinessInfo.GetSubBusinessInfo(selKeys).GetDynamicObjectType());
+            var viewService = Kingdee.BOS.App.ServiceHelper.GetService<Kingdee.BOS.Contracts.IViewService>();
+            DynamicObject[] oldBaseInfos = viewService.Load(ctx, lstId.ToArray(), validateContext.BusinessInfo.GetSubBusinessInfo(selKeys).GetDynamicObjectType());
             if (oldBaseInfos != null && oldBaseInfos.Length > 0)
             {
                 // Only approved bills ("C") are kept, so for bills not yet approved the date can
@@ -396,21 +396,21 @@ namespace Kingdee.K3.SCM.App.Validator
         /// </summary>
         private DateTime GetMaxDate(DateTime[] dates, out int index)
         {
-            List<KeyValuePair<DateTime, int>> lst = new List<KeyValuePair<DateTime, int>>();
+            List<KeyValuePair<DateTime, int>> sortDateList = new List<KeyValuePair<DateTime, int>>();
             int i = 0;
             foreach (DateTime item in dates)
             {
-                lst.Add(new KeyValuePair<DateTime, int>(item, i));
+                sortDateList.Add(new KeyValuePair<DateTime, int>(item, i));
                 i++;
             }
             // Sorts in descending order, so index 0 holds the latest date. The dates array must
             // not be empty.
-            lst.Sort((a, b) => b.Key.CompareTo(a.Key));
+            sortDateList.Sort((a, b) => b.Key.CompareTo(a.Key));
             // When dates are equal, List.Sort is not stable, so which index is reported for the
             // tie is not fixed. This affects whether the inclusive start-date rule or an exclusive
             // close-date rule applies.
-            index = lst[0].Value;
-            return lst[0].Key;
+            index = sortDateList[0].Value;
+            return sortDateList[0].Key;
         }
 
         /// <summary>
@@ -447,8 +447,8 @@ namespace Kingdee.K3.SCM.App.Validator
         /// <param name="orgId">库存组织FID</param>
         /// <param name="ownerId">业务数据所属组织FID</param>
         /// <param name="ownerType">货主类型</param>
-        /// <param name="obj"></param>
-        private void GetBillStockOrgAndOwner(ref Int64 orgId, ref Int64 ownerId, ref string ownerType, ExtendedDataEntity obj)
+        /// <param name="dataEntity"></param>
+        private void GetBillStockOrgAndOwner(ref Int64 orgId, ref Int64 ownerId, ref string ownerType, ExtendedDataEntity dataEntity)
         {
             #region 取库存组织ID
 
@@ -458,38 +458,38 @@ namespace Kingdee.K3.SCM.App.Validator
             {
                 // The "_Id" suffix reads the stored id of the referenced org rather than the org
                 // object itself. A null converts to 0.
-                orgId = Convert.ToInt64(obj.DataEntity[this.NeedFields["FStockOrgId"].PropertyName + "_Id"]);
+                orgId = Convert.ToInt64(dataEntity.DataEntity[this.NeedFields["FStockOrgId"].PropertyName + "_Id"]);
             }
             else
             {
-                orgId = Convert.ToInt64(((DynamicObject)obj.DataEntity.Parent)[this.NeedFields["FStockOrgId"].PropertyName + "_Id"]);
+                orgId = Convert.ToInt64(((DynamicObject)dataEntity.DataEntity.Parent)[this.NeedFields["FStockOrgId"].PropertyName + "_Id"]);
             }
             #endregion
 
             #region 取货主ID
             if (StringUtils.EqualsIgnoreCase(this.NeedFields["FOwnerIdHead"].EntityKey, this.NeedFields[keyFieldKey].EntityKey))
             {
-                ownerId = Convert.ToInt64(obj.DataEntity[this.NeedFields["FOwnerIdHead"].PropertyName + "_Id"]);
+                ownerId = Convert.ToInt64(dataEntity.DataEntity[this.NeedFields["FOwnerIdHead"].PropertyName + "_Id"]);
             }
             else
             {
-                ownerId = Convert.ToInt64(((DynamicObject)obj.DataEntity.Parent)[this.NeedFields["FOwnerIdHead"].PropertyName + "_Id"]);
+                ownerId = Convert.ToInt64(((DynamicObject)dataEntity.DataEntity.Parent)[this.NeedFields["FOwnerIdHead"].PropertyName + "_Id"]);
             }
             #endregion
 
             #region 取货主类型
             if (StringUtils.EqualsIgnoreCase(this.NeedFields["FOwnerTypeIdHead"].EntityKey, this.NeedFields[keyFieldKey].EntityKey))
             {
-                ownerType = obj.DataEntity[this.NeedFields["FOwnerTypeIdHead"].PropertyName] == null ? "" : obj.DataEntity[this.NeedFields["FOwnerTypeIdHead"].PropertyName].ToString();
+                ownerType = dataEntity.DataEntity[this.NeedFields["FOwnerTypeIdHead"].PropertyName] == null ? "" : dataEntity.DataEntity[this.NeedFields["FOwnerTypeIdHead"].PropertyName].ToString();
             }
             else
             {
-                ownerType = ((DynamicObject)obj.DataEntity.Parent)[this.NeedFields["FOwnerTypeIdHead"].PropertyName] == null ? "" : ((DynamicObject)obj.DataEntity.Parent)[this.NeedFields["FOwnerTypeIdHead"].PropertyName].ToString();
+                ownerType = ((DynamicObject)dataEntity.DataEntity.Parent)[this.NeedFields["FOwnerTypeIdHead"].PropertyName] == null ? "" : ((DynamicObject)dataEntity.DataEntity.Parent)[this.NeedFields["FOwnerTypeIdHead"].PropertyName].ToString();
             }
             //单据体的库存组织都不存在，直接用表头的
             if (orgId < 0 && ownerId < 0)
             {
-                ownerType = ((DynamicObject)obj.DataEntity.Parent)[this.NeedFields["FOwnerTypeIdHead"].PropertyName] == null ? "" : ((DynamicObject)obj.DataEntity.Parent)[this.NeedFields["FOwnerTypeIdHead"].PropertyName].ToString();
+                ownerType = ((DynamicObject)dataEntity.DataEntity.Parent)[this.NeedFields["FOwnerTypeIdHead"].PropertyName] == null ? "" : ((DynamicObject)dataEntity.DataEntity.Parent)[this.NeedFields["FOwnerTypeIdHead"].PropertyName].ToString();
             }
             #endregion
         }
@@ -508,9 +508,9 @@ namespace Kingdee.K3.SCM.App.Validator
 
             // A null FORGFUNCTIONS value throws here. The value is split on ',' and matched
             // exactly, with no trimming.
-            string funTmp = dyOrg["FORGFUNCTIONS"].ToString();
-            string[] lst = funTmp.Split(',');
-            foreach (var item in lst)
+            string orgFunctions = dyOrg["FORGFUNCTIONS"].ToString();
+            string[] functionCodes = orgFunctions.Split(',');
+            foreach (var item in functionCodes)
             {
                 if (item == "103")
                 {
