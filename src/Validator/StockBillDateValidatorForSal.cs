@@ -153,8 +153,8 @@ namespace Kingdee.K3.SCM.App.Validator
             IStartStockService startStockService = Kingdee.K3.SCM.Contracts.ServiceFactory.GetStartStockService(ctx);
             Dictionary<string, object> orgdates = startStockService.GetBatchStockDate(ctx, orgIds);
             //获取库存组织正在执行库存关账的关账日期（按组织分组）
-            IStockCloseService sscs = Kingdee.K3.SCM.Contracts.ServiceFactory.GetStockCloseService(ctx);
-            IEnumerable<KeyValuePair<long, DateTime>> orgStockCloseDates = sscs.GetOrgOperatingInfo(ctx, "STKCLOSING", orgIds);
+            IStockCloseService stockCloseService = Kingdee.K3.SCM.Contracts.ServiceFactory.GetStockCloseService(ctx);
+            IEnumerable<KeyValuePair<long, DateTime>> orgStockCloseDates = stockCloseService.GetOrgOperatingInfo(ctx, "STKCLOSING", orgIds);
             //货主组织最大关账日期
             IEnumerable<KeyValuePair<long, DateTime>> ownerMaxCloseDates = commonService.GetMaxCloseDateByOrgId(ctx, orgIds, "HS");
             //单据原始记录集，用于检查是否为业务发生后的单据
@@ -328,7 +328,7 @@ namespace Kingdee.K3.SCM.App.Validator
 
                 // The entry collection is found through the owner field's entity, so the owner
                 // checks always run over the rows of the owner's entry.
-                DynamicObjectCollection entryDyCol = head.DataEntity[((DynamicMetadata)needFields["FOwnerId"].Entity.DynamicProperty).Name] as DynamicObjectCollection;
+                DynamicObjectCollection entryDyCol = head.DataEntity[needFields["FOwnerId"].Entity.DynamicProperty.Name] as DynamicObjectCollection;
                 int rowIndex = 0;
                 foreach (DynamicObject row in entryDyCol)
                 {
@@ -429,7 +429,7 @@ namespace Kingdee.K3.SCM.App.Validator
                 if (tmpOrgId > 0 && !orgIds.Contains(tmpOrgId))
                     orgIds.Add(tmpOrgId);
 
-                DynamicObjectCollection entryDyCol = head.DataEntity[((DynamicMetadata)needFields["FOwnerId"].Entity.DynamicProperty).Name] as DynamicObjectCollection;
+                DynamicObjectCollection entryDyCol = head.DataEntity[needFields["FOwnerId"].Entity.DynamicProperty.Name] as DynamicObjectCollection;
                 foreach (DynamicObject row in entryDyCol)
                 {
                     tmpOnwerId = Convert.ToInt64(row[needFields["FOwnerId"].PropertyName + "_Id"]);
@@ -445,14 +445,14 @@ namespace Kingdee.K3.SCM.App.Validator
         /// 获取单据库存组织ID
         /// </summary>
         /// <param name="orgId"></param>
-        /// <param name="obj"></param>
-        private void GetBillStockOrg(ref long orgId, ExtendedDataEntity obj)
+        /// <param name="dataEntity"></param>
+        private void GetBillStockOrg(ref long orgId, ExtendedDataEntity dataEntity)
         {
             //如果业务对象相等
             if (StringUtils.EqualsIgnoreCase(this.needFields["FStockOrgId"].EntityKey, this.needFields[keyFieldKey].EntityKey))
-                orgId = Convert.ToInt64(obj.DataEntity[needFields["FStockOrgId"].PropertyName + "_Id"]);
+                orgId = Convert.ToInt64(dataEntity.DataEntity[needFields["FStockOrgId"].PropertyName + "_Id"]);
             else
-                orgId = Convert.ToInt64(((DynamicObject)obj.DataEntity.Parent)[needFields["FStockOrgId"].PropertyName + "_Id"]);
+                orgId = Convert.ToInt64(((DynamicObject)dataEntity.DataEntity.Parent)[needFields["FStockOrgId"].PropertyName + "_Id"]);
         }
 
         /// <summary>
@@ -581,7 +581,7 @@ namespace Kingdee.K3.SCM.App.Validator
             if (loadedBillObj != null && loadedBillObj.Length > 0)
             {
                 //过滤业务发生后的单据
-                return loadedBillObj.Where(p => "C".Equals(p[((DynamicMetadata)needFields["FDocumentStatus"].DynamicProperty).Name].ToString())).ToArray();
+                return loadedBillObj.Where(p => "C".Equals(p[needFields["FDocumentStatus"].DynamicProperty.Name].ToString())).ToArray();
             }
             return null;
         }
