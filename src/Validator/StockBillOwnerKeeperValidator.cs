@@ -111,44 +111,44 @@ namespace Kingdee.K3.SCM.App.Validator
             string keeperTypeKey = this.needFields["FKeeperTypeId"].PropertyName;//保管者类型
             string keeperKey = this.needFields["FKeeperId"].PropertyName;//保管者
 
-            foreach (ExtendedDataEntity head in checkEntities)
+            foreach (ExtendedDataEntity entryRow in checkEntities)
             {
                 string headBillType = "";
                 // Bill type is read only when the parent has a BillTypeId property. Otherwise it
                 // stays empty and no bill type is exempted.
-                if (((KeyedCollectionBase<string, DynamicProperty>)((DynamicObject)head.DataEntity.Parent).DynamicObjectType.Properties).ContainsKey("BillTypeId"))
+                if (((DynamicObject)entryRow.DataEntity.Parent).DynamicObjectType.Properties.ContainsKey("BillTypeId"))
                 {
-                    headBillType = Convert.ToString(((DynamicObject)head.DataEntity.Parent)["BillTypeId_Id"]);
+                    headBillType = Convert.ToString(((DynamicObject)entryRow.DataEntity.Parent)["BillTypeId_Id"]);
                 }
                 long orgId = 0;
                 // With the owner as key field, these records are normally entry rows, so the stock
                 // organisation usually comes from the parent header.
                 if (StringUtils.EqualsIgnoreCase(stockOrgField.EntityKey, this.needFields[keyFieldKey].EntityKey))
                 {//如果业务对象相等
-                    orgId = Convert.ToInt64(head.DataEntity[stockOrgField.PropertyName + "_Id"]);
+                    orgId = Convert.ToInt64(entryRow.DataEntity[stockOrgField.PropertyName + "_Id"]);
                 }
                 else
                 {
-                    orgId = Convert.ToInt64(((DynamicObject)head.DataEntity.Parent)[stockOrgField.PropertyName + "_Id"]);
+                    orgId = Convert.ToInt64(((DynamicObject)entryRow.DataEntity.Parent)[stockOrgField.PropertyName + "_Id"]);
                 }
                 // The bill number is always read from the parent, which assumes the records are
                 // entry rows.
-                string billNo = ((DynamicObject)head.DataEntity.Parent)[billNoField] == null ? "" : ((DynamicObject)head.DataEntity.Parent)[billNoField].ToString();//单据号
-                object objTmpValue = head.DataEntity[ownerTypeIdField];
+                string billNo = ((DynamicObject)entryRow.DataEntity.Parent)[billNoField] == null ? "" : ((DynamicObject)entryRow.DataEntity.Parent)[billNoField].ToString();//单据号
+                object typeValue = entryRow.DataEntity[ownerTypeIdField];
                 string ownerTypeId = "";
-                if (objTmpValue != null)
+                if (typeValue != null)
                 {
-                    ownerTypeId = objTmpValue.ToString();
+                    ownerTypeId = typeValue.ToString();
                 }
-                long ownerId = Convert.ToInt64(head.DataEntity[ownerKey + "_Id"]);
+                long ownerId = Convert.ToInt64(entryRow.DataEntity[ownerKey + "_Id"]);
 
-                objTmpValue = head.DataEntity[keeperTypeKey];
+                typeValue = entryRow.DataEntity[keeperTypeKey];
                 string keeperTypeId = "";
-                if (objTmpValue != null)
+                if (typeValue != null)
                 {
-                    keeperTypeId = objTmpValue.ToString();
+                    keeperTypeId = typeValue.ToString();
                 }
-                long keeperTypeRefId = Convert.ToInt64(head.DataEntity[keeperKey + "_Id"]);
+                long keeperId = Convert.ToInt64(entryRow.DataEntity[keeperKey + "_Id"]);
 
                 ////在销售单、调拨单初始化库存单据头无序时货主和保管者改变，导致跳过货主、保管者必须有一个是库存组织检查。
                 ////因此，在以下这些业务单据初始化库存单据头无序时跳过货主和保管者检查
@@ -166,16 +166,16 @@ namespace Kingdee.K3.SCM.App.Validator
                 // organisation, or the keeper is an organisation equal to it. A row where both ids
                 // are zero fails unless the stock organisation id is also zero.
                 if (!(ownerTypeId.Equals("BD_OwnerOrg") && ownerId == orgId)
-                    && !(keeperTypeId.Equals("BD_KeeperOrg") && keeperTypeRefId == orgId))
+                    && !(keeperTypeId.Equals("BD_KeeperOrg") && keeperId == orgId))
                 {
                     // Unlike the date validator, the row index is passed here, so the error points
                     // at the failing entry row.
                     ValidationErrorInfo error = new ValidationErrorInfo(
                         "",
                         //唯一标识这个单据体数据的标识，方便处理提示信息
-                        head.DataEntity["Id"].ToString(),
-                        head.DataEntityIndex,
-                        head.RowIndex,
+                        entryRow.DataEntity["Id"].ToString(),
+                        entryRow.DataEntityIndex,
+                        entryRow.RowIndex,
 
                         "StockBillTemplate004",
                         string.Format(ResManager.LoadKDString("单据{0}货主和保管者必须至少有一项与库存组织一致", "004075030003880", SubSystemType.SCM), billNo),
@@ -184,7 +184,7 @@ namespace Kingdee.K3.SCM.App.Validator
                     //设置标识，阻断后面的操作，如果设置为ErrorLevel.SimpleMessage，则不阻断后面的操作
 
                     //添加单据体级别的错误
-                    validateContext.AddError(head.DataEntity, error);
+                    validateContext.AddError(entryRow.DataEntity, error);
                 }
             }
         }
