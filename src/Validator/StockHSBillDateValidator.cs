@@ -77,12 +77,11 @@ namespace Kingdee.K3.SCM.App.Validator
                 return;
             }
 
-            IEnumerable<ExtendedDataEntity> tmpBillDataEntities = dataEntities;
             DateTime allowDateMax = KDTimeZone.MinSystemDateTime;
             string billNo = "";
 
             //取得单据体中所有组织信息
-            List<long> orgIds = this.GetOrgIds(tmpBillDataEntities.ToArray());
+            List<long> orgIds = this.GetOrgIds(dataEntities.ToArray());
             // With no positive organization on any bill there is nothing to look up, so the
             // service call is skipped.
             if (orgIds.Count() <= 0)
@@ -128,7 +127,7 @@ namespace Kingdee.K3.SCM.App.Validator
                         }
                     }
 
-                    bool blnExsit = false;
+                    bool inClosedPeriod = false;
                     string message = string.Empty;
                     string strCheckDim = "";
                     // The same wording is used whichever organization field triggered the error.
@@ -136,13 +135,13 @@ namespace Kingdee.K3.SCM.App.Validator
                     // The date must fall on a later calendar day than the close: with a close on
                     // 31 Jan, allowDateMax+1 is 1 Feb 00:00, so 31 Jan 23:59 fails and 1 Feb
                     // passes, assuming the close date is stored without a time part.
-                    blnExsit = docDate < allowDateMax.AddDays(1);
+                    inClosedPeriod = docDate < allowDateMax.AddDays(1);
                     message = ResManager.LoadKDString("单据{0}日期{1}必须大于{2}{3}", "004075030003871", SubSystemType.SCM);
-                    if (blnExsit)
+                    if (inClosedPeriod)
                     {
                         ValidationErrorInfo error = new ValidationErrorInfo(
                             "",
-                            ((object)tmpBillDataEntity.DataEntity["Id"]).ToString(),
+                            tmpBillDataEntity.DataEntity["Id"].ToString(),
                             tmpBillDataEntity.DataEntityIndex,
                             0,
                             "StockBillTemplate002",
@@ -192,9 +191,9 @@ namespace Kingdee.K3.SCM.App.Validator
             string OwnerTypeID = "";
             Field fieldOwnerType;
             Field fieldOwnerId;
-            DynamicObject obj;
-            DynamicObject obj1;
-            DynamicObject obj2;
+            DynamicObject ownerTypeSubHeadRow;
+            DynamicObject orgSubHeadRow;
+            DynamicObject ownerSubHeadRow;
             foreach (OwnerOrgVal ownerOrgV in CheckOrgFieldKeyList)
             {
                 if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(ownerOrgV.OwnerIdFieldKey))
@@ -206,8 +205,8 @@ namespace Kingdee.K3.SCM.App.Validator
                         // from row 0; that row must exist.
                         if (fieldOwnerId.Entity is SubHeadEntity)
                         {
-                            obj1 = (billdata[fieldOwnerId.Entity.EntryName] as DynamicObjectCollection)[0];
-                            orgId = Convert.ToInt64(obj1[fieldOwnerId.PropertyName + "_Id"]);
+                            orgSubHeadRow = (billdata[fieldOwnerId.Entity.EntryName] as DynamicObjectCollection)[0];
+                            orgId = Convert.ToInt64(orgSubHeadRow[fieldOwnerId.PropertyName + "_Id"]);
                         }
                         else if (fieldOwnerId.Entity is HeadEntity)
                         {
@@ -224,8 +223,8 @@ namespace Kingdee.K3.SCM.App.Validator
                         fieldOwnerId = info.GetField(ownerOrgV.OwnerIdFieldKey);
                         if (fieldOwnerType.Entity is SubHeadEntity)
                         {
-                            obj = (billdata[fieldOwnerType.Entity.EntryName] as DynamicObjectCollection)[0];
-                            OwnerTypeID = Convert.ToString(obj[fieldOwnerType.PropertyName]);
+                            ownerTypeSubHeadRow = (billdata[fieldOwnerType.Entity.EntryName] as DynamicObjectCollection)[0];
+                            OwnerTypeID = Convert.ToString(ownerTypeSubHeadRow[fieldOwnerType.PropertyName]);
                         }
                         else if (fieldOwnerType.Entity is HeadEntity)
                         {
@@ -233,8 +232,8 @@ namespace Kingdee.K3.SCM.App.Validator
                         }
                         if (fieldOwnerId.Entity is SubHeadEntity)
                         {
-                            obj2 = (billdata[fieldOwnerId.Entity.EntryName] as DynamicObjectCollection)[0];
-                            orgId = Convert.ToInt64(obj2[fieldOwnerId.PropertyName + "_Id"]);
+                            ownerSubHeadRow = (billdata[fieldOwnerId.Entity.EntryName] as DynamicObjectCollection)[0];
+                            orgId = Convert.ToInt64(ownerSubHeadRow[fieldOwnerId.PropertyName + "_Id"]);
                         }
                         else if (fieldOwnerId.Entity is HeadEntity)
                         {
