@@ -48,10 +48,10 @@ namespace Kingdee.K3.SCM.App.Validator
         /// <param name="ctx">上下文</param>
         public override void Validate(ExtendedDataEntity[] dataEntities, ValidateContext validateContext, Context ctx)
         {
-            IEnumerable<ExtendedDataEntity> retDataEntities = dataEntities;
+            IEnumerable<ExtendedDataEntity> checkEntities = dataEntities;
             if (DataEntitiesFilter != null)
             {
-                retDataEntities = DataEntitiesFilter(dataEntities);
+                checkEntities = DataEntitiesFilter(dataEntities);
             }
 
             if (ObjectUtils.IsNullOrEmpty(dataEntities) || dataEntities.Length == 0)
@@ -66,8 +66,8 @@ namespace Kingdee.K3.SCM.App.Validator
 
             // StockLocKey names the storage-location dimension field; forms without it skip the
             // whole check.
-            Field fld = validateContext.BusinessInfo.GetField(StockLocKey);
-            if (fld == null)
+            Field stockLocField = validateContext.BusinessInfo.GetField(StockLocKey);
+            if (stockLocField == null)
                 return;
 
             // 获取维度类型实例
@@ -97,7 +97,7 @@ namespace Kingdee.K3.SCM.App.Validator
 
             string openBrackets = ResManager.LoadKDString("【", "004075030003823", SubSystemType.SCM);
             string closeBrackets = ResManager.LoadKDString("】", "004075030003826", SubSystemType.SCM);
-            string elementName = fld.Name.ToString();
+            string elementName = stockLocField.Name.ToString();
             //构造错误信息
             string strTip = ResManager.LoadKDString("{0}第{1}行物料【{2}】【{3}】的{4}维度{5}不能为空",
                             "004075000020782", SubSystemType.SCM);
@@ -105,7 +105,7 @@ namespace Kingdee.K3.SCM.App.Validator
             {
                 strTip = BillName + strTip;
             }
-            foreach (var item in retDataEntities)
+            foreach (var item in checkEntities)
             {
                 //物料
                 DynamicObject material = item[MaterialName] as DynamicObject;
@@ -122,20 +122,20 @@ namespace Kingdee.K3.SCM.App.Validator
                 }
 
                 DynamicObjectCollection stockFlexItem = stock["StockFlexItem"] as DynamicObjectCollection;
-                DynamicObject mapInfo = item[fld.PropertyName] as DynamicObject;
+                DynamicObject mapInfo = item[stockLocField.PropertyName] as DynamicObject;
 
                 StringBuilder sbEntryVal = new StringBuilder();
                 foreach (DynamicObject fItem in stockFlexItem)
                 {
-                    DynamicObject fDynObj = null;
-                    fluexValDic.TryGetValue(Convert.ToInt64(fItem["FlexId_Id"]), out fDynObj);
+                    DynamicObject flexValData = null;
+                    fluexValDic.TryGetValue(Convert.ToInt64(fItem["FlexId_Id"]), out flexValData);
 
-                    if (fDynObj == null)
+                    if (flexValData == null)
                     {
                         continue;
                     }
 
-                    string propertyName = fDynObj["FlexNumber"].ToString();
+                    string propertyName = flexValData["FlexNumber"].ToString();
                     if (string.IsNullOrWhiteSpace(propertyName))
                     {
                         continue;
@@ -146,7 +146,7 @@ namespace Kingdee.K3.SCM.App.Validator
                     // characters.
                     propertyName = propertyName.Substring(1, propertyName.Length - 1);
 
-                    string strFlexName = fDynObj["Name"].ToString();
+                    string strFlexName = flexValData["Name"].ToString();
                     // With no location value at all, every enabled dimension is reported as
                     // missing.
                     if (mapInfo == null)
@@ -158,16 +158,16 @@ namespace Kingdee.K3.SCM.App.Validator
                     // plain values count as empty when blank.
                     if (mapInfo[propertyName] is DynamicObject)
                     {
-                        string strIsNull = Convert.ToString(mapInfo[propertyName + "_Id"]);
-                        if (string.IsNullOrWhiteSpace(strIsNull) || strIsNull == "0")
+                        string dimensionValue = Convert.ToString(mapInfo[propertyName + "_Id"]);
+                        if (string.IsNullOrWhiteSpace(dimensionValue) || dimensionValue == "0")
                         {
                             sbEntryVal.AppendFormat("{0}{1}{2}", openBrackets, strFlexName, closeBrackets);
                         }
                     }
                     else
                     {
-                        string strIsNull = Convert.ToString(mapInfo[propertyName]);
-                        if (string.IsNullOrWhiteSpace(strIsNull))
+                        string dimensionValue = Convert.ToString(mapInfo[propertyName]);
+                        if (string.IsNullOrWhiteSpace(dimensionValue))
                         {
                             sbEntryVal.AppendFormat("{0}{1}{2}", openBrackets, strFlexName, closeBrackets);
                         }
@@ -179,7 +179,7 @@ namespace Kingdee.K3.SCM.App.Validator
                 {
                     var strMessage = string.Format(strTip, EntryName, item["Seq"], material["Number"], material["Name"], elementName, sbEntryVal.ToString());
                     // 添加Error
-                    var error = new ValidationErrorInfo("", ((object)item["Id"]).ToString(), item.DataEntityIndex, item.RowIndex, "StockLoc001", strMessage, "", ErrorLevel.SysError);
+                    var error = new ValidationErrorInfo("", item["Id"].ToString(), item.DataEntityIndex, item.RowIndex, "StockLoc001", strMessage, "", ErrorLevel.SysError);
                     validateContext.AddError(item.DataEntity, error);
                 }
             }
