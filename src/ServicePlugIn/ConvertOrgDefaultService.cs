@@ -285,7 +285,7 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
             }
             // The org is loaded with the field's own reference type, so the stored object matches
             // the field's metadata.
-            DynamicObjectType orgFieldDynamicObjectType = orgField.DynamicProperty.ComplexPropertyType;
+            DynamicObjectType orgFieldDynamicObjectType = (DynamicObjectType)orgField.DynamicProperty.ComplexPropertyType;
 
             IViewService viewService = ServiceHelper.GetService<IViewService>();
             DynamicObject extDy = viewService.LoadSingle(this.Context, orgId, orgFieldDynamicObjectType);
@@ -316,9 +316,8 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
         }
         private void SetEntityOrgValue(Entity entity, DynamicObject headdata)
         {
-            if (entity is SubHeadEntity submain)
+            if (entity is SubHeadEntity sub)
             {
-                SubHeadEntity sub = submain;
                 DynamicObjectCollection subdata = sub.DynamicProperty.GetValue<DynamicObjectCollection>(headdata);
                 // FirstOrDefault yields null for an empty sub-head, which has no row to fill.
                 DynamicObject subdynamic = subdata.FirstOrDefault();
@@ -370,7 +369,7 @@ namespace Kingdee.K3.SCM.App.ServicePlugIn
         }
         private void SetSingleOrg(OrgField orgField, long orgId, DynamicObject dataitem)
         {
-            DynamicObjectType orgFieldDynamicObjectType = orgField.DynamicProperty.ComplexPropertyType;
+            DynamicObjectType orgFieldDynamicObjectType = (DynamicObjectType)orgField.DynamicProperty.ComplexPropertyType;
             IViewService viewService = ServiceHelper.GetService<IViewService>();
             DynamicObject extDy = viewService.LoadSingle(this.Context, orgId, orgFieldDynamicObjectType);
             orgField.RefIDDynamicProperty.SetValue(dataitem, orgId);

@@ -96,7 +96,7 @@ namespace Kingdee.K3.SCM.App.Utils
         /// <param name="value"></param>
         public static void SetRelatedFieldValue(Context ctx, RelatedFlexGroupField field, DynamicObject data, long value)
         {
-            DynamicObjectType dtype = field.DynamicProperty.ComplexPropertyType;
+            DynamicObjectType dtype = (DynamicObjectType)field.DynamicProperty.ComplexPropertyType;
             if (value > 0)
             {
                 var referenceData = LoadReferenceData(ctx, dtype, value);
