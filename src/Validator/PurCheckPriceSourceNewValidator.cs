@@ -271,14 +271,14 @@ namespace Kingdee.K3.SCM.App.Validator
         /// <param name="purCheckPriceSourceParams"></param>
         /// <param name="checkPriceSourceResults"></param>
         /// <param name="mainOrgId"></param>
-        /// <param name="objc"></param>
+        /// <param name="dataEntity"></param>
         /// <param name="billNo"></param>
         /// <param name="entryItem"></param>
         /// <param name="verifyParam"></param>
         /// <param name="rowModel"></param>
         /// <param name="funcLib"></param>
         /// <returns></returns>
-        private bool ProcessCheckItem(Dictionary<Int64, List<Kingdee.K3.Core.SCM.PUR.PurCheckPriceSourceParam>> purCheckPriceSourceParams, List<PurCheckPriceSourceResult> checkPriceSourceResults, Int64 mainOrgId, DynamicObject objc, string billNo, DynamicObject entryItem, VerifyExpressionParameter verifyParam, DynamicRowModel rowModel, FunctionManage funcLib)
+        private bool ProcessCheckItem(Dictionary<Int64, List<Kingdee.K3.Core.SCM.PUR.PurCheckPriceSourceParam>> purCheckPriceSourceParams, List<PurCheckPriceSourceResult> checkPriceSourceResults, Int64 mainOrgId, DynamicObject dataEntity, string billNo, DynamicObject entryItem, VerifyExpressionParameter verifyParam, DynamicRowModel rowModel, FunctionManage funcLib)
         {
             DynamicObject material = entryItem[this.MaterialKey] as DynamicObject;
             if (material == null)
@@ -317,7 +317,7 @@ namespace Kingdee.K3.SCM.App.Validator
                             verifyParam = new VerifyExpressionParameter(((IDynamicRowModel)(rowModel)), ConditionParser.PrepareExpression(forbitCheckParam.Filter), funcLib);
                             verifyParam.RowModel = rowModel;
                             verifyParam.ActiveRow = entryItem;
-                            verifyParam.RowModel.Model.DataObject = DynamicFormModelHelper.GetHeadDataObject(objc);
+                            verifyParam.RowModel.Model.DataObject = DynamicFormModelHelper.GetHeadDataObject(dataEntity);
                             if (ConditionParser.VerifyExpression(verifyParam))
                             {
                                 isProcess = true;
@@ -365,7 +365,7 @@ namespace Kingdee.K3.SCM.App.Validator
                             verifyParam = new VerifyExpressionParameter(((IDynamicRowModel)(rowModel)), ConditionParser.PrepareExpression(checkParam.Filter), funcLib);
                             verifyParam.RowModel = rowModel;
                             verifyParam.ActiveRow = entryItem;
-                            verifyParam.RowModel.Model.DataObject = DynamicFormModelHelper.GetHeadDataObject(objc);
+                            verifyParam.RowModel.Model.DataObject = DynamicFormModelHelper.GetHeadDataObject(dataEntity);
                             if (ConditionParser.VerifyExpression(verifyParam))
                             {
                                 var materialNumber = Convert.ToString(material["number"]);

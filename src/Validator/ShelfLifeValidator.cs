@@ -44,7 +44,7 @@ namespace Kingdee.K3.SCM.App.Validator
             DateTime scDt;
             int onlineUseTime = 0;
             DynamicObject dataEntity;
-            DynamicObjectCollection entries, materialStock;
+            DynamicObjectCollection entryRows, materialStock;
             String Unit;
             Field billNoField = validateContext.BusinessInfo.GetBillNoField();
             string BillNo = string.Empty;
@@ -74,19 +74,19 @@ namespace Kingdee.K3.SCM.App.Validator
                     // Only the date part of the business date is compared, so the time of day
                     // never makes an entry fail.
                     rkDt = DateTime.Parse(dataEntity[FDate].ToString()).Date;
-                    entries = dataEntity[FEntys] as DynamicObjectCollection;
-                    for (int j = 0; j < entries.Count; j++)
+                    entryRows = dataEntity[FEntys] as DynamicObjectCollection;
+                    for (int j = 0; j < entryRows.Count; j++)
                     {
-                        DynamicObject mate = entries[j][FMaterial] as DynamicObject;
+                        DynamicObject mate = entryRows[j][FMaterial] as DynamicObject;
                         if (mate != null)
                         {
                             materialStock = mate["MaterialStock"] as DynamicObjectCollection;
                             // Only the first MaterialStock row is consulted. Entries without a
                             // shelf-life flag or without an expiry date are skipped without a
                             // message.
-                            if (materialStock.Count > 0 && Convert.ToBoolean(materialStock[0]["IsKFPeriod"]) && entries[j][FExpiryDate] != null)
+                            if (materialStock.Count > 0 && Convert.ToBoolean(materialStock[0]["IsKFPeriod"]) && entryRows[j][FExpiryDate] != null)
                             {
-                                scDt = DateTime.Parse(entries[j][FExpiryDate].ToString());
+                                scDt = DateTime.Parse(entryRows[j][FExpiryDate].ToString());
                                 if (materialStock[0]["ExpUnit"] != null)
                                 {
                                     Unit = materialStock[0]["ExpUnit"].ToString();
@@ -118,7 +118,7 @@ namespace Kingdee.K3.SCM.App.Validator
                                         // business date is reported.
                                         if (rkDt.CompareTo(dtOnlineLife) > 0)
                                         {
-                                            messages.Add(string.Format(ResManager.LoadKDString("第{0}条分录到货超出在架寿命期", "004075030003832", SubSystemType.SCM), entries[j][FSEQ]));
+                                            messages.Add(string.Format(ResManager.LoadKDString("第{0}条分录到货超出在架寿命期", "004075030003832", SubSystemType.SCM), entryRows[j][FSEQ]));
                                         }
                                     }
                                 }
