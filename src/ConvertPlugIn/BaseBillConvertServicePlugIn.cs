@@ -393,8 +393,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                             // SingleOrDefault throws if the material has more than one property
                             // row with id 10003.
                             DynamicObject bomInvPty = (from p in materialInvPty
-                                                           where Convert.ToInt64(p["InvPtyId_Id"]) == 10003L
-                                                           select p).SingleOrDefault();
+                                                       where Convert.ToInt64(p["InvPtyId_Id"]) == 10003L
+                                                       select p).SingleOrDefault();
                             // The BOM is kept only when the material has the 10003 inventory
                             // property row and that row is enabled.
                             if (bomInvPty == null || !Convert.ToBoolean(bomInvPty["IsEnable"]))
@@ -418,8 +418,8 @@ namespace Kingdee.K3.SCM.App.ConvertPlugIn
                             // Auxiliary properties are kept when at least one of the material's
                             // auxiliary property rows is enabled.
                             if ((from p in materialAuxPty
-                                           where Convert.ToBoolean(p["IsEnable1"])
-                                           select p).Count() < 1)
+                                 where Convert.ToBoolean(p["IsEnable1"])
+                                 select p).Count() < 1)
                             {
                                 entryData[auxPropPty] = null;
                                 entryData[auxPropPty + "_Id"] = 0;

@@ -111,7 +111,7 @@ namespace Kingdee.K3.SCM.App.Parallel
             else
             {
                 object removedValue = null;
-                removed =this._dict.TryRemove(name.ToLower(), out removedValue);
+                removed = this._dict.TryRemove(name.ToLower(), out removedValue);
             }
             return removed;
         }
